@@ -1,0 +1,38 @@
+using System;
+
+namespace PeachDataServer
+{
+    public partial class GenerateStatistics
+    {
+        private bool closeDB(DAO.Database db)
+        {
+            try
+            {
+                db.Close();
+            }
+            catch (Exception)
+            {
+            }
+            return true;
+        }
+        private string setDBLcn(string strValue)
+        {
+            // Zero means not yet looked up; later calls reuse the cached version.
+            if (AccessDB == 0) AccessDB = accessVersion();
+            if (AccessDB == 12)
+            {
+                // Ordinal search for "\12" anywhere; a null path counts as lacking it and then
+                // becomes "\12\".
+                if ((strValue ?? string.Empty).IndexOf("\\12", StringComparison.Ordinal) < 0)
+                {
+                    strValue += "\\12\\";
+                    // Appending "\12\" to "C:\Data\" yields "C:\Data\\12\"; one pass collapses it
+                    // to "C:\Data\12\".
+                    strValue = strValue.Replace("\\\\", "\\");
+                } 
+                
+            }
+            return strValue;
+        }
+    }
+}
