@@ -12,11 +12,8 @@ using System.Reflection;
 using GemBox.Spreadsheet;
 using System.IO.Compression;
 using code = System.Convert;
-using PDax_Routines;
 using System.Web.UI.WebControls;
-using Microsoft.Reporting.WebForms;
 using System.Collections.Generic;
-using PDax_Routines.Properties;
 
 namespace QuasaNo
 {

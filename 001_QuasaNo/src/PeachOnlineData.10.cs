@@ -6,7 +6,6 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Office.Interop.Access;
 using Microsoft.Office.Interop.Access.Dao;
-using Microsoft.Reporting.WebForms;
 using System.Reflection;
 using GemBox.Spreadsheet;
 using System.Timers;
@@ -27,7 +26,7 @@ namespace QuasaNo
         internal string UpdateGLPost(string DBLocation, string trnID = "", int maxRecords = 0)
         {
             UpdateGL glUpdate = new UpdateGL();
-            return glUpdate.GLPost(DBLocation, "", maxRecords);
+            return glUpdate.GLPost(DBLocation, trnID, maxRecords);
         }
 
         internal string GLRebuild(string DBLocation, string GLFromDate, bool repostTrading = false, string GLToDate = "", bool SalesOnly = false)
@@ -325,11 +324,11 @@ namespace QuasaNo
                 if (Strings.Trim(calcPin) == Strings.Trim(Conversion.Str(calcNum)))
                 {
                     bool wasEdit = Operators.ConditionalCompareObjectEqual(this.EditRec(ref sqlInfo), false, false);
-                    if (wasEdit) throw new Exception("Error EditRec Info - " + errorMessage);
+                    if (wasEdit) throw new Exception("Error EditRec Info - " + PBS.errorMessage);
                     sqlInfo.Fields["Licence"].Value = calcPin;
                     sqlInfo.Fields["LicDate"].Value = licDate;
                     wasEdit = Operators.ConditionalCompareObjectEqual(this.UpdateRec(ref sqlInfo), false, false);
-                    if (wasEdit) throw new Exception("Error UpdateRec Info - " + errorMessage);
+                    if (wasEdit) throw new Exception("Error UpdateRec Info - " + PBS.errorMessage);
                     strSQL = "Success";
 
                 }

@@ -348,7 +348,7 @@ namespace QuasaNo
             try
             {
                 SQLWhere = "Select * from POLUsers where UserName ='" + (username ?? "").Replace("'", "''") + "' and Password ='" + (pwd ?? "").Replace("'", "''") + "'";
-                rv = GetPDX(SQLWhere, dbLocation);
+                rv = GetPBSDataDX(SQLWhere, dbLocation);
                 retValue = rv;
             }
             catch (Exception ex)

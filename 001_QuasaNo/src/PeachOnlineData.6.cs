@@ -31,7 +31,7 @@ namespace QuasaNo
                 }
                 else
                 {
-                    pwd = VELVATIX.Base64Decode(pwd);
+                    pwd = PBS.Base64Decode(pwd);
 
                     sResults = "";
 
@@ -99,9 +99,9 @@ namespace QuasaNo
                                 dt = CreateDataTableFromDX(sResults);
                                 if (dt.Rows.Count > 0)
                                 {
-                                    if (!VELVATIX.fnTrue(dt.Rows[0]["DisableAccess"]))
+                                    if (!PBS.fnTrue(dt.Rows[0]["DisableAccess"]))
                                     {
-                                        if (!VELVATIX.fnTrue(dt.Rows[0]["DisablePeachService"])) actGood = true;
+                                        if (!PBS.fnTrue(dt.Rows[0]["DisablePeachService"])) actGood = true;
                                         else {
                                             s = "!Peach Service currently disabled for this user...";
                                         }
@@ -242,7 +242,7 @@ namespace QuasaNo
             catch (Exception err)
             {
 
-                VELVATIX.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, err.Message);
+                PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, err.Message);
                 s = "!POLXConnect: " + err.Message;
 
             }

@@ -1,6 +1,4 @@
-using busobj;
 using GemBox.Spreadsheet;
-using Microsoft.Reporting.WebForms;
 using System.Data;
 using System.Drawing.Imaging;
 using System.IO.Compression;
@@ -11,7 +9,7 @@ using System.Web.Services;
 
 namespace PeachDataServer
 {
-	public partial class PeachOnlineData
+	public partial class PeachOnlineData : QuasaNo.PeachOnlineData
 	{
         /// <summary>
         /// Round trip: package text in, table set through the lookup, package text out, so the

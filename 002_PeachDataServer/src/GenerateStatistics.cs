@@ -4,7 +4,7 @@ namespace PeachDataServer
 {
     public partial class GenerateStatistics
     {
-        private bool closeDB(DAO.Database db)
+        private bool closeDB(Microsoft.Office.Interop.Access.Dao.Database db)
         {
             try
             {
