@@ -7,11 +7,114 @@ namespace QuasaNo
 {
     public partial class PeachOnlineData
     {
-        internal double CalcTaxPrice(double price, string disc, float taxRate) { throw new NotImplementedException("issue 5"); }
-        internal double MURound(double value, string roundTo) { throw new NotImplementedException("issue 5"); }
-        internal double CalcPrice(string priceLvl, double price, Recordset info, Recordset prod, Recordset cust, Recordset pbsInfo, Recordset busInfo, float qty, string priceDate, bool flag) { throw new NotImplementedException("issue 5"); }
-        internal double SpecPriceArray(string priceLvl, string price, Recordset info, Recordset prod, Recordset cust, Recordset pbsInfo, Recordset busInfo, object rows, int qty, int rowCount, string priceDate, bool flag) { throw new NotImplementedException("issue 5"); }
-        internal string createJSONFromRecordSet(ref Recordset rs, bool x) { throw new NotImplementedException("issue 5"); }
+        /// <summary>
+        /// price less disc percent, to the cent; with a tax rate the cent rounding is done on the
+        /// amount without tax and the tax is then put back.
+        /// </summary>
+        internal double CalcTaxPrice(double price, string disc, float taxRate)
+        {
+            double result = price * (100 - Conversion.Val(disc)) / 100;
+            if (taxRate > 0)
+                return Rounding(result / (100 + taxRate) * 100, 0.01) * (100 + taxRate) / 100;
+            return Rounding(result, 0.01);
+        }
+
+        /// <summary>"N" or "" to the cent, "D" to the dollar, a number n to the nearest n cents.</summary>
+        internal double MURound(double value, string roundTo)
+        {
+            roundTo = Strings.UCase(Strings.Trim(roundTo));
+            if (roundTo == "D")
+                return Rounding(value, 1);
+            if (Conversion.Val(roundTo) > 0)
+                return Rounding(value, Conversion.Val(roundTo) / 100);
+            return Rounding(value, 0.01);
+        }
+
+        /// <summary>
+        /// The price of the customer's level: A to F choose Price1 to Price6 of the product, G to K
+        /// count as A; a level whose price is 0 keeps price.
+        /// </summary>
+        internal double CalcPrice(string priceLvl, double price, Recordset info, Recordset prod, Recordset cust, Recordset pbsInfo, Recordset busInfo, float qty, string priceDate, bool flag)
+        {
+            string level = Strings.UCase(Strings.Left(Strings.Trim(priceLvl), 1));
+            if (Operators.CompareString(level, "F", false) > 0 & Operators.CompareString(level, "L", false) < 0)
+                level = "A";
+            CustomerPLvl = "";
+            int n = Strings.InStr("ABCDEF", level);
+            if (level != "" && n > 0 && Conversion.Val(Operators.ConcatenateObject(prod.Fields["Price" + n].Value, "")) > 0)
+            {
+                price = Conversion.Val(Operators.ConcatenateObject(prod.Fields["Price" + n].Value, ""));
+                CustomerPLvl = level;
+            }
+            basePrice = Rounding(price, 0.01);
+            return basePrice;
+        }
+
+        /// <summary>
+        /// The lowest price of the customer's special price rows (GetRows over CustCode, Group,
+        /// SubGroup, Disc, GrpPrice, Part, Price, QtyPrice, RefPrice, StartDate, EndDate, PromoCode,
+        /// Brand) that hold the pricing date and whose QtyPrice is not above qty; 0 when none.
+        /// </summary>
+        internal double SpecPriceArray(string priceLvl, string price, Recordset info, Recordset prod, Recordset cust, Recordset pbsInfo, Recordset busInfo, object rows, int qty, int rowCount, string priceDate, bool flag)
+        {
+            object[,] r = (object[,])rows;
+            DateTime pricingDate = Information.IsDate(priceDate) ? Conversions.ToDate(priceDate) : Conversions.ToDate(info.Fields["PbsDate"].Value);
+            string part = xTrim(prod.Fields["Part"].Value);
+            double best = 0;
+            for (int i = 0; i < rowCount && i <= r.GetUpperBound(1); i++)
+            {
+                if (Information.IsDate(r[9, i]) && DateTime.Compare(pricingDate, Conversions.ToDate(r[9, i])) < 0)
+                    continue;
+                if (Information.IsDate(r[10, i]) && DateTime.Compare(pricingDate, Conversions.ToDate(r[10, i])) > 0)
+                    continue;
+                double disc = PBS.xVal(r[3, i]);
+                double qtyPrice = PBS.xVal(r[7, i]);
+                double p;
+                bool fromDisc = true;
+                if (string.Equals(xTrim(r[5, i]), part, StringComparison.OrdinalIgnoreCase))
+                {
+                    p = Rounding(Conversion.Val(price) * (100 - disc) / 100, 0.01);
+                    if (PBS.xVal(r[6, i]) > 0)
+                    {
+                        p = PBS.xVal(r[6, i]);
+                        fromDisc = false;
+                    }
+                    if (qtyPrice > 0)
+                        QtyPriceLevels += (QtyPriceLevels == "" ? "" : ",") + Conversions.ToString(qtyPrice) + "@" + Conversions.ToString(p);
+                }
+                else
+                {
+                    int n = Strings.InStr("ABCDEF", Strings.UCase(xTrim(r[4, i])));
+                    double levelPrice = xTrim(r[4, i]).Length == 1 && n > 0 ? PBS.xVal(prod.Fields["Price" + n].Value) : Conversion.Val(price);
+                    p = Rounding(levelPrice * (100 - disc) / 100, 0.01);
+                }
+                if (qtyPrice > qty || p <= 0 || (best > 0 && p >= best))
+                    continue;
+                best = p;
+                if (PBS.xVal(r[8, i]) > 0)
+                    CRefPrice = PBS.xVal(r[8, i]);
+                CustomerDisc = fromDisc ? xTrim(r[3, i]) : "";
+            }
+            return best;
+        }
+
+        /// <summary>The current record as one JSON object.</summary>
+        internal string createJSONFromRecordSet(ref Recordset rs, bool x)
+        {
+            string c = "";
+            for (int i = 0; i < rs.Fields.Count; i++)
+            {
+                object v = rs.Fields[i].Value;
+                string s;
+                if (v == null || v is DBNull) s = "null";
+                else if (v is bool) s = (bool)v ? "true" : "false";
+                else if (v is string || v is DateTime) s = PBS.fnQ(Conversions.ToString(v));
+                else s = Conversions.ToString(v);
+                c += (i > 0 ? "," : "") + PBS.fnQ(rs.Fields[i].Name) + ":" + s;
+            }
+            return "{" + c + "}";
+        }
+
         internal string UpdateCustomerOrderDX(string dx, string DBLocation) { throw new NotImplementedException("issue 6"); }
         internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
         internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }

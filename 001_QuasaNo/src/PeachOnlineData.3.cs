@@ -186,7 +186,7 @@ namespace QuasaNo
 
 
                     sqlstr = "Select Part,GrpCode,PriceLvl, Markup, Price1,Price2,Price3,Price4,Price5,Price6,AveCost, LastCost,CurrCost";
-                    sqlstr = sqlstr + ",TaxCode,FixPrice,OldPrice1,OldPrice2,OldPrice3,OldPrice4,OldPrice5,OldPrice6,PriceUpdated from Product";
+                    sqlstr = sqlstr + ",TaxCode,FixPrice,OldPrice1,OldPrice2,OldPrice3,OldPrice4,OldPrice5,OldPrice6,PriceUpdated,PrefSupp from Product";
                     if (part == "")
                     {
                         if (PLvlCode != "(ALL)")

@@ -104,7 +104,7 @@ namespace QuasaNo {
                     Recordset oProdCsgn = db.OpenRecordset("ProdCsgn");
                     oProdCsgn.Index = "Part";
                     Recordset oProdAlt = db.OpenRecordset("ProdAlt");
-                    oProdAlt.Index = "ProdSupp";
+                    oProdAlt.Index = "PartSupp";
                     Recordset oProdArea = db.OpenRecordset("CsgnArea");
                     oProdArea.Index = "Area";
                     string strSelect = "Select c.CustCode,p.OrderAccess,p.CheckAvailable,p.Warehouse,p.MaxOrderStock,p.LocalStock,p.AvailableIncludesBO";
@@ -452,7 +452,7 @@ namespace QuasaNo {
                                 fieldValue[12] = QtyPriceLevels;
                                 if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(pbsiInfo.Fields["GSTIncPrice"].Value, true, false)))
                                 {
-                                    float TaxRateValue = (float)Conversion.Val(Operators.ConcatenateObject(pbs_info.Fields["TaxRateG"].Value, ""));
+                                    float TaxRateValue = (float)Conversion.Val(Operators.ConcatenateObject(pbsiInfo.Fields["TaxRateG"].Value, ""));
                                     if (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["TaxCode"].Value, ""))), "F", false) == 0)
                                         TaxRateValue = 0;
                                     // reverse GST

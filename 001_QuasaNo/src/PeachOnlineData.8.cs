@@ -126,7 +126,7 @@ namespace QuasaNo
                 rs21.Index = "Area";
                 rs.Index = "Part";
                 rs2.Index = "Part";
-                rs3.Index = "ProdSupp";
+                rs3.Index = "PartSupp";
 
                 string mySQLStmt = "Select c.CustCode,p.OrderAccess,p.CheckAvailable,p.Warehouse,p.MaxOrderStock,p.LocalStock,p.AvailableIncludesBO";
                 mySQLStmt += ",p.PriceListOnly,p.FlaggedNotes,p.ShowProductNotes,p.ViewSales,p.DisableAccess,p.DisablePeachService,p.Rebate,p.SuppressRefPrice ";

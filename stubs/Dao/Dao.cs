@@ -383,7 +383,7 @@ namespace Microsoft.Office.Interop.Access.Dao
                 }
                 while (r.Read())
                 {
-                    var row = new Row { Id = skip == 1 ? Convert.ToInt64(r.GetValue(0)) : 0, V = new object[kinds.Length] };
+                    var row = new Row { Id = skip == 1 ? r.GetValue(0) as long? ?? 0 : 0, V = new object[kinds.Length] };
                     for (int i = 0; i < kinds.Length; i++) row.V[i] = Database.Conv(Raw(r, i + skip), kinds[i]);
                     rows.Add(row);
                 }
@@ -418,11 +418,11 @@ namespace Microsoft.Office.Interop.Access.Dao
             }
         }
 
-        int CompareKeys(object[] a, object[] b, int n)
+        int CompareKeys(object[] row, object[] keys)
         {
-            for (int k = 0; k < n; k++)
+            for (int k = 0; k < keys.Length; k++)
             {
-                int c = Database.Compare(a[indexFields[k]], b[k]);
+                int c = Database.Compare(row[indexFields[k]], keys[k]);
                 if (c != 0) return c;
             }
             return 0;
@@ -431,7 +431,27 @@ namespace Microsoft.Office.Interop.Access.Dao
         void Sort()
         {
             if (indexFields != null)
-                rows = rows.OrderBy(r => r.V, Comparer<object[]>.Create((a, b) => CompareKeys(a, indexFields.Select(i => b[i]).ToArray(), indexFields.Length))).ToList();
+                rows = rows.OrderBy(r => r.V, Comparer<object[]>.Create((a, b) =>
+                {
+                    foreach (int i in indexFields)
+                    {
+                        int c = Database.Compare(a[i], b[i]);
+                        if (c != 0) return c;
+                    }
+                    return 0;
+                })).ToList();
+        }
+
+        // First row (from lo) whose keys compare >= 0 (or > 0 when strict); rows are in index order.
+        int Bound(object[] keys, bool strict)
+        {
+            int lo = 0, hi = rows.Count;
+            while (lo < hi)
+            {
+                int mid = (lo + hi) / 2, c = CompareKeys(rows[mid].V, keys);
+                if (strict ? c > 0 : c >= 0) hi = mid; else lo = mid + 1;
+            }
+            return lo;
         }
 
         /// <summary>Finds by the current Index: "=", "&gt;=", "&gt;" give the first match, "&lt;=", "&lt;" the last. Missing keys are ignored.</summary>
@@ -440,26 +460,17 @@ namespace Microsoft.Office.Interop.Access.Dao
             if (indexFields == null) throw new Exception("Operation is not supported for this type of object.");
             var keys = new[] { Key1 }.Concat(Keys ?? new object[0]).TakeWhile(k => !(k is Missing)).Take(indexFields.Length)
                 .Select((k, j) => Database.Conv(k, kinds[indexFields[j]])).ToArray();
-            string op = Comparison.Trim();
-            int found = -1;
-            if (op.StartsWith("<"))
+            int lower = Bound(keys, false), upper = Bound(keys, true), found;
+            switch (Comparison.Trim())
             {
-                for (int p = rows.Count - 1; p >= 0 && found < 0; p--)
-                {
-                    int c = CompareKeys(rows[p].V, keys, keys.Length);
-                    if (op == "<" ? c < 0 : c <= 0) found = p;
-                }
+                case "=": found = lower < upper ? lower : -1; break;
+                case ">": found = upper; break;
+                case "<": found = lower - 1; break;
+                case "<=": found = upper - 1; break;
+                default: found = lower; break;
             }
-            else
-            {
-                for (int p = 0; p < rows.Count && found < 0; p++)
-                {
-                    int c = CompareKeys(rows[p].V, keys, keys.Length);
-                    if (op == "=" ? c == 0 : op == ">" ? c > 0 : c >= 0) found = p;
-                }
-            }
-            NoMatch = found < 0;
-            pos = found < 0 ? rows.Count : found;
+            NoMatch = found < 0 || found >= rows.Count;
+            pos = NoMatch ? rows.Count : found;
             deleted = false;
             buffer = null;
         }

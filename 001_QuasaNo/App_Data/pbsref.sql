@@ -1,0 +1,32 @@
+-- Schema of the reference database pbsref.mdb (SQLite DDL with Access type names).
+CREATE TABLE RefPart (
+  UID INTEGER PRIMARY KEY,
+  Part TEXT COLLATE NOCASE,
+  "Desc" TEXT COLLATE NOCASE,
+  Barcode TEXT COLLATE NOCASE,
+  Brand TEXT COLLATE NOCASE,
+  AAPI TEXT COLLATE NOCASE,
+  MFGCode TEXT COLLATE NOCASE,
+  OEM TEXT COLLATE NOCASE,
+  Markup TEXT COLLATE NOCASE,
+  Cost DOUBLE DEFAULT 0,
+  PriceA DOUBLE DEFAULT 0,
+  PriceB DOUBLE DEFAULT 0,
+  PriceC DOUBLE DEFAULT 0,
+  PriceD DOUBLE DEFAULT 0,
+  PriceE DOUBLE DEFAULT 0,
+  PriceF DOUBLE DEFAULT 0,
+  OldPriceA DOUBLE DEFAULT 0,
+  OldPriceB DOUBLE DEFAULT 0,
+  OldPriceC DOUBLE DEFAULT 0,
+  OldPriceD DOUBLE DEFAULT 0,
+  OldPriceE DOUBLE DEFAULT 0,
+  OldPriceF DOUBLE DEFAULT 0,
+  DateUpdated DATETIME
+);
+CREATE INDEX "RefPart.AAPI" ON RefPart (AAPI);
+CREATE INDEX "RefPart.Barcode" ON RefPart (Barcode);
+CREATE INDEX "RefPart.MfgPart" ON RefPart (MFGCode, Part);
+CREATE INDEX "RefPart.OEM" ON RefPart (OEM);
+CREATE INDEX "RefPart.Part" ON RefPart (Part);
+CREATE INDEX "RefPart.PartBrand" ON RefPart (Part, Brand);
