@@ -9,6 +9,8 @@ ROOT=$PWD
 RUN=$ROOT/.run
 export LANG=en_NZ.UTF-8
 export WINPATH_ROOT=${WINPATH_ROOT:-$RUN/winroot}
+export HTTP_PORT=${HTTP_PORT:-8080}
+FCGI_PORT=${FCGI_PORT:-9000} PORTAL_PORT=${PORTAL_PORT:-80} LICENCE_PORT=${LICENCE_PORT:-82}
 
 install() {
     local need=""
@@ -47,30 +49,30 @@ http {
     client_body_temp_path $RUN/logs;
     fastcgi_temp_path $RUN/logs;
     server {
-        listen 127.0.0.1:8080;
-        listen 127.0.0.1:80;
+        listen 127.0.0.1:$HTTP_PORT;
+        listen 127.0.0.1:$PORTAL_PORT;
         root $ROOT/001_QuasaNo;
         rewrite (?i)^/peachonline/peachonlineserver\.aspx\$ /peachonline/PeachOnlineServer.aspx last;
         location / {
-            fastcgi_pass 127.0.0.1:9000;
+            fastcgi_pass 127.0.0.1:$FCGI_PORT;
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";
             fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
         }
     }
     server {
-        listen 127.0.0.1:82;
+        listen 127.0.0.1:$LICENCE_PORT;
         location / { return 403 "!Licence request refused"; }
     }
 }
 CONF
     LD_PRELOAD="$ROOT/001_QuasaNo/bin/libwinpath.so" setsid fastcgi-mono-server4 \
-        "/applications=/peachonline:$ROOT/001_QuasaNo" /socket=tcp:127.0.0.1:9000 \
+        "/applications=/peachonline:$ROOT/001_QuasaNo" /socket=tcp:127.0.0.1:$FCGI_PORT \
         > "$RUN/logs/fastcgi.log" 2>&1 < /dev/null &
     echo $! > "$RUN/fastcgi.pid"
     nginx -c "$RUN/nginx.conf"
     for i in $(seq 1 60); do
-        curl -sf -o /dev/null "http://127.0.0.1:8080/peachonline/peachonlineserver.aspx?f=ping" && return 0
+        curl -sf -o /dev/null "http://127.0.0.1:$HTTP_PORT/peachonline/peachonlineserver.aspx?f=ping" && return 0
         sleep 1
     done
     echo "the server did not answer" >&2
