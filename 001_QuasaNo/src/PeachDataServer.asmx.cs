@@ -617,12 +617,14 @@ namespace QuasaNo
 				foreach (ExcelRow excelRow in exlWorksheet.Rows)
 				{
 					returnString2 = "";
+					bool firstCell = true;
 
 					foreach (ExcelCell excelCell in excelRow.AllocatedCells)
 					{
 						//first value in row
-						if (Operators.CompareString(returnString2, "", false) > 0)
+						if (!firstCell)
 							returnString2 = returnString2 + "~_";
+						firstCell = false;
 
 						if (excelCell.ValueType != CellValueType.Null)
 							returnString2 = Conversions.ToString(Operators.ConcatenateObject(returnString2, excelCell.Value));
@@ -632,7 +634,7 @@ namespace QuasaNo
 						}
 					}
 					//first row
-					if (Operators.CompareString(returnString1, "", false) > 0)
+					if (excelRow.Index > 0)
 						returnString1 = returnString1 + "~|";
 
 					returnString1 = returnString1+ returnString2;
