@@ -10,6 +10,7 @@ RUN=$ROOT/.run
 export LANG=en_NZ.UTF-8
 export WINPATH_ROOT=${WINPATH_ROOT:-$RUN/winroot}
 export HTTP_PORT=${HTTP_PORT:-8080}
+export PORTAL_DATA=${PORTAL_DATA:-$RUN/portal-users.txt}
 FCGI_PORT=${FCGI_PORT:-9000} PORTAL_PORT=${PORTAL_PORT:-80} LICENCE_PORT=${LICENCE_PORT:-82}
 
 install() {
@@ -67,7 +68,7 @@ http {
 }
 CONF
     LD_PRELOAD="$ROOT/001_QuasaNo/bin/libwinpath.so" setsid fastcgi-mono-server4 \
-        "/applications=/peachonline:$ROOT/001_QuasaNo" /socket=tcp:127.0.0.1:$FCGI_PORT \
+        "/applications=/peachonline:$ROOT/001_QuasaNo,/ipad:$ROOT/stubs/portal" /socket=tcp:127.0.0.1:$FCGI_PORT \
         > "$RUN/logs/fastcgi.log" 2>&1 < /dev/null &
     echo $! > "$RUN/fastcgi.pid"
     nginx -c "$RUN/nginx.conf"
