@@ -21,26 +21,19 @@ namespace QuasaNo
             return DBEngine.OpenDatabase(DBLocation + "\\pbs.mdb", false, false, ";pwd=" + dbPwd);
         }
 
-        private static Recordset OpenQuery(Database db, string sql, params object[] values)
+        // A PARAMETERS query with its values in the order declared.
+        private static QueryDef Query(Database db, string sql, params object[] values)
         {
             QueryDef qd = db.CreateQueryDef("", sql);
             for (int i = 0; i < values.Length; i++)
                 qd.Parameters[i].Value = values[i];
-            return qd.OpenRecordset();
-        }
-
-        private static void Execute(Database db, string sql, params object[] values)
-        {
-            QueryDef qd = db.CreateQueryDef("", sql);
-            for (int i = 0; i < values.Length; i++)
-                qd.Parameters[i].Value = values[i];
-            qd.Execute();
+            return qd;
         }
 
         private static void AddEntry(Database db, string GLCode, object trnDate, double amount, string trnID)
         {
-            Execute(db, "PARAMETERS pCode Text(255), pDate DateTime, pAmount Double, pID Text(255); Insert into GLTrans (GLCode, TrnDate, Amount, TrnID, Source) values (pCode, pDate, pAmount, pID, 'T')",
-                GLCode, trnDate, amount, trnID);
+            Query(db, "PARAMETERS pCode Text(255), pDate DateTime, pAmount Double, pID Text(255); Insert into GLTrans (GLCode, TrnDate, Amount, TrnID, Source) values (pCode, pDate, pAmount, pID, 'T')",
+                GLCode, trnDate, amount, trnID).Execute();
         }
 
         /// <summary>
@@ -57,8 +50,8 @@ namespace QuasaNo
                 string salesGL = PBS.xTrim(bus.Fields["SalesGL"].Value);
                 string gstGL = PBS.xTrim(bus.Fields["GSTGL"].Value);
                 bus.Close();
-                Recordset trans = OpenQuery(db, "PARAMETERS pID Text(255); Select ID, TrnDate, Total, SalesTax, GLCode, GLPosted from PBSTrans where (TrnType = 'IE' or TrnType = 'TI' or TrnType = 'JN') and (GLPosted = False or GLPosted is null) and (pID = '' or ID = pID) order by TrnDate, ID",
-                    trnID ?? "");
+                Recordset trans = Query(db, "PARAMETERS pID Text(255); Select ID, TrnDate, Total, SalesTax, GLCode, GLPosted from PBSTrans where (TrnType = 'IE' or TrnType = 'TI' or TrnType = 'JN') and (GLPosted = False or GLPosted is null) and (pID = '' or ID = pID) order by TrnDate, ID",
+                    trnID ?? "").OpenRecordset();
                 HashSet<string> touched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int posted = 0;
                 while (!trans.EOF && (maxRecords <= 0 || posted < maxRecords))
@@ -109,15 +102,15 @@ namespace QuasaNo
             Database db = OpenDB(DBLocation);
             double balance = 0;
             DateTime from = DateTime.MinValue;
-            Recordset ob = OpenQuery(db, "PARAMETERS pCode Text(255), pDate DateTime; Select top 1 OBDate, Amount from GLOB where GLCode = pCode and OBDate <= pDate order by OBDate desc",
-                GLCode, date);
+            Recordset ob = Query(db, "PARAMETERS pCode Text(255), pDate DateTime; Select top 1 OBDate, Amount from GLOB where GLCode = pCode and OBDate <= pDate order by OBDate desc",
+                GLCode, date).OpenRecordset();
             if (!ob.EOF)
             {
                 from = Conversions.ToDate(ob.Fields["OBDate"].Value);
                 balance = PBS.xVal(ob.Fields["Amount"].Value);
             }
             ob.Close();
-            Recordset entries = OpenQuery(db, "PARAMETERS pCode Text(255); Select TrnDate, Amount from GLTrans where GLCode = pCode", GLCode);
+            Recordset entries = Query(db, "PARAMETERS pCode Text(255); Select TrnDate, Amount from GLTrans where GLCode = pCode", GLCode).OpenRecordset();
             while (!entries.EOF)
             {
                 DateTime day = Conversions.ToDate(entries.Fields["TrnDate"].Value).Date;
@@ -159,7 +152,7 @@ namespace QuasaNo
                 {
                     double balance = calcGLBalance(DBLocation, code, DateTime.MaxValue, true);
                     Database db = OpenDB(DBLocation);
-                    Execute(db, "PARAMETERS pBalance Double, pCode Text(255); Update GL set Balance = pBalance where GLCode = pCode", balance, code);
+                    Query(db, "PARAMETERS pBalance Double, pCode Text(255); Update GL set Balance = pBalance where GLCode = pCode", balance, code).Execute();
                     db.Close();
                 }
                 return "Success";
@@ -184,8 +177,8 @@ namespace QuasaNo
                 {
                     double amount = calcGLBalance(DBLocation, code, obDate.AddDays(-1), true);
                     Database db = OpenDB(DBLocation);
-                    Execute(db, "PARAMETERS pCode Text(255), pDate DateTime; Delete from GLOB where GLCode = pCode and OBDate = pDate", code, obDate);
-                    Execute(db, "PARAMETERS pCode Text(255), pDate DateTime, pAmount Double; Insert into GLOB (GLCode, OBDate, Amount) values (pCode, pDate, pAmount)", code, obDate, amount);
+                    Query(db, "PARAMETERS pCode Text(255), pDate DateTime; Delete from GLOB where GLCode = pCode and OBDate = pDate", code, obDate).Execute();
+                    Query(db, "PARAMETERS pCode Text(255), pDate DateTime, pAmount Double; Insert into GLOB (GLCode, OBDate, Amount) values (pCode, pDate, pAmount)", code, obDate, amount).Execute();
                     db.Close();
                 }
                 return "Success";
@@ -218,7 +211,7 @@ namespace QuasaNo
                         DateTime day = Conversions.ToDate(trans.Fields["TrnDate"].Value).Date;
                         if (day >= from && day <= to)
                         {
-                            Execute(db, "PARAMETERS pID Text(255); Delete from GLTrans where Source = 'T' and TrnID = pID", PBS.xTrim(trans.Fields["ID"].Value));
+                            Query(db, "PARAMETERS pID Text(255); Delete from GLTrans where Source = 'T' and TrnID = pID", PBS.xTrim(trans.Fields["ID"].Value)).Execute();
                             trans.Edit();
                             trans.Fields["GLPosted"].Value = false;
                             trans.Update();
