@@ -293,7 +293,10 @@ namespace QuasaNo
                 if (maxUsers < 1 | maxUsers > 100) strSQL = "!Please enter your maximum number of concurrent users ...";
 
                 if (Strings.Mid(pinCode, 5, 1) != "-")
+                {
                     strSQL = "!Incorrect PIN Code format";
+                    return strSQL;
+                }
 
                 calcMonth = (int)Math.Round(Conversion.Val(Strings.Mid(pinCode, 1, 2)));
                 if (calcMonth == 9 | calcMonth == 4 | calcMonth == 6 | calcMonth == 11)

@@ -117,7 +117,37 @@ namespace QuasaNo
 
         internal string UpdateCustomerOrderDX(string dx, string DBLocation) { throw new NotImplementedException("issue 6"); }
         internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
-        internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
-        internal string updateRemoteSQL(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
+
+        /// <summary>The rows of sql in dbPath\dbName on another server, as DX, or "!" + the error.</summary>
+        internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server)
+        {
+            return postRemoteSQL("GetPBSDataDX", sql, dbPath, dbName, server);
+        }
+
+        /// <summary>Runs the update sql on dbPath\dbName of another server: its answer, or "!" + the error.</summary>
+        internal string updateRemoteSQL(string sql, string dbPath, string dbName, string server)
+        {
+            return postRemoteSQL("updateSQL", sql, dbPath, dbName, server);
+        }
+
+        private string postRemoteSQL(string f, string sql, string dbPath, string dbName, string server)
+        {
+            try
+            {
+                using (var wc = new System.Net.WebClient())
+                {
+                    wc.Proxy = null;
+                    wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                    wc.Headers.Add("User-Agent", "PBSWS");
+                    return wc.UploadString(setProtocol(server + "/peachonline/peachonlineserver.aspx"), "f=" + f + "&sql=" + System.Net.WebUtility.UrlEncode(sql)
+                        + "&dbLocation=" + System.Net.WebUtility.UrlEncode(dbPath) + "&dbName=" + System.Net.WebUtility.UrlEncode(dbName));
+                }
+            }
+            catch (Exception ex)
+            {
+                PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                return "!" + ex.Message;
+            }
+        }
     }
 }
