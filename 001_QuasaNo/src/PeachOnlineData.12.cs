@@ -115,7 +115,11 @@ namespace QuasaNo
             return "{" + c + "}";
         }
 
-        internal string UpdateCustomerOrderDX(string dx, string DBLocation) { throw new NotImplementedException("issue 6"); }
+        internal string UpdateCustomerOrderDX(string dx, string DBLocation)
+        {
+            UpdateInvoice invUpdate = new UpdateInvoice();
+            return invUpdate.UpdateCustomerOrderDX(dx, DBLocation);
+        }
         internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
         internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
         internal string updateRemoteSQL(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
