@@ -115,7 +115,11 @@ namespace QuasaNo
             return "{" + c + "}";
         }
 
-        internal string UpdateCustomerOrderDX(string dx, string DBLocation) { throw new NotImplementedException("issue 6"); }
+        internal string UpdateCustomerOrderDX(string dx, string DBLocation)
+        {
+            UpdateInvoice invUpdate = new UpdateInvoice();
+            return invUpdate.UpdateCustomerOrderDX(dx, DBLocation);
+        }
         internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
 
         /// <summary>The rows of sql in dbPath\dbName on another server, as DX, or "!" + the error.</summary>
