@@ -1,8 +1,6 @@
-<%@ Page Language="C#" %>
-<%-- Stand-in for the parts portal's sign-in service (f=getpolusercdx&u&pwd&usercookie): it looks the posted user and
+<%@ Page Language="C#" %><%-- Stand-in for the parts portal's sign-in service (f=getpolusercdx&u&pwd&usercookie): it looks the posted user and
      password up in its data file ($PORTAL_DATA, one line a user: UserName|Password|IPExternal|DataFolder|SSL) and
-     answers that user's record as DX, or "" when there is none. --%>
-<script runat="server">
+     answers that user's record as DX, or "" when there is none. --%><script runat="server">
     protected void Page_Load(object sender, EventArgs e)
     {
         Response.ContentType = "text/plain";
