@@ -116,7 +116,32 @@ namespace QuasaNo
         }
 
         internal string UpdateCustomerOrderDX(string dx, string DBLocation) { throw new NotImplementedException("issue 6"); }
-        internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
+
+        /// <summary>
+        /// pbs.mdb or pbo.mdb gone after an optimise that did not finish: each missing one is restored from the
+        /// copy the optimise leaves beside it (pbs.bak, pbo.bak); "" when both are there again.
+        /// </summary>
+        internal string recoverDatabases(string dbLocation)
+        {
+            try
+            {
+                foreach (string name in new[] { "pbs", "pbo" })
+                {
+                    string mdb = dbLocation + "\\" + name + ".mdb";
+                    if (!System.IO.File.Exists(mdb) && System.IO.File.Exists(dbLocation + "\\" + name + ".bak"))
+                        System.IO.File.Copy(dbLocation + "\\" + name + ".bak", mdb);
+                    if (!System.IO.File.Exists(mdb))
+                        return "!Database not found: " + name + ".mdb";
+                }
+                return "";
+            }
+            catch (Exception ex)
+            {
+                PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                return "!" + ex.Message;
+            }
+        }
+
         internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
         internal string updateRemoteSQL(string sql, string dbPath, string dbName, string server) { throw new NotImplementedException("issue 8"); }
     }
