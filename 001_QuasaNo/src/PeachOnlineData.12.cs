@@ -120,7 +120,6 @@ namespace QuasaNo
             UpdateInvoice invUpdate = new UpdateInvoice();
             return invUpdate.UpdateCustomerOrderDX(dx, DBLocation);
         }
-        internal string recoverDatabases(string dbLocation) { throw new NotImplementedException("issue 8"); }
 
         /// <summary>The rows of sql in dbPath\dbName on another server, as DX, or "!" + the error.</summary>
         internal string getRemotePbsDataDX(string sql, string dbPath, string dbName, string server)
@@ -146,6 +145,31 @@ namespace QuasaNo
                     return wc.UploadString(setProtocol(server + "/peachonline/peachonlineserver.aspx"), "f=" + f + "&sql=" + System.Net.WebUtility.UrlEncode(sql)
                         + "&dbLocation=" + System.Net.WebUtility.UrlEncode(dbPath) + "&dbName=" + System.Net.WebUtility.UrlEncode(dbName));
                 }
+            }
+            catch (Exception ex)
+            {
+                PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                return "!" + ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// pbs.mdb or pbo.mdb gone after an optimise that did not finish: each missing one is restored from the
+        /// copy the optimise leaves beside it (pbs.bak, pbo.bak); "" when both are there again.
+        /// </summary>
+        internal string recoverDatabases(string dbLocation)
+        {
+            try
+            {
+                foreach (string name in new[] { "pbs", "pbo" })
+                {
+                    string mdb = dbLocation + "\\" + name + ".mdb";
+                    if (!System.IO.File.Exists(mdb) && System.IO.File.Exists(dbLocation + "\\" + name + ".bak"))
+                        System.IO.File.Copy(dbLocation + "\\" + name + ".bak", mdb);
+                    if (!System.IO.File.Exists(mdb))
+                        return "!Database not found: " + name + ".mdb";
+                }
+                return "";
             }
             catch (Exception ex)
             {
