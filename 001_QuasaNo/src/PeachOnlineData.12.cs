@@ -26,7 +26,7 @@ namespace QuasaNo
             if (roundTo == "D")
                 return Rounding(value, 1);
             if (Conversion.Val(roundTo) > 0)
-                return Rounding(value, Conversion.Val(roundTo) / 100);
+                return Rounding(value * 100, Conversion.Val(roundTo)) / 100;
             return Rounding(value, 0.01);
         }
 
@@ -60,7 +60,7 @@ namespace QuasaNo
             object[,] r = (object[,])rows;
             DateTime pricingDate = Information.IsDate(priceDate) ? Conversions.ToDate(priceDate) : Conversions.ToDate(info.Fields["PbsDate"].Value);
             string part = xTrim(prod.Fields["Part"].Value);
-            double best = 0;
+            double best = 0, bestRef = 0;
             for (int i = 0; i < rowCount && i <= r.GetUpperBound(1); i++)
             {
                 if (Information.IsDate(r[9, i]) && DateTime.Compare(pricingDate, Conversions.ToDate(r[9, i])) < 0)
@@ -91,10 +91,11 @@ namespace QuasaNo
                 if (qtyPrice > qty || p <= 0 || (best > 0 && p >= best))
                     continue;
                 best = p;
-                if (PBS.xVal(r[8, i]) > 0)
-                    CRefPrice = PBS.xVal(r[8, i]);
+                bestRef = PBS.xVal(r[8, i]);
                 CustomerDisc = fromDisc ? xTrim(r[3, i]) : "";
             }
+            if (bestRef > 0)
+                CRefPrice = bestRef;
             return best;
         }
 
