@@ -2,7 +2,6 @@ using Microsoft.Office.Interop.Access.Dao;
 using QuasaNo;
 using Xunit;
 
-/// <summary>The pricing members the portal functions and repriceProducts rest on.</summary>
 public class PricingTests
 {
     readonly PeachOnlineData page = new PeachOnlineData();

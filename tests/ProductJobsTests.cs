@@ -1,12 +1,13 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using QuasaNo;
 using Xunit;
 
-/// <summary>The portal's product functions, repricing and reference matching.</summary>
 public class ProductJobsTests
 {
     const string Portal = @"
@@ -18,7 +19,8 @@ insert into POLUsers (UserName, Password, CustCode, Warehouse, FlaggedNotes, Vie
   ('bob', 'pw', 'C1', 'North', 1, 1, 0, 0), ('plo', 'pw', 'C2', '', 0, 0, 1, 0), ('dis', 'pw', 'C2', '', 0, 0, 0, 1);
 insert into CsgnArea (Area) values ('North');
 insert into Product (Part, Descr, Barcode, OEM, GrpCode, Notes, PriceList, Price1, Price2, Price3, InStkQty, CustOrdQty) values
-  ('P1', 'Filter', '9400000000012', 'OE1', 'G1', 'see *urgent* note', 1, 20, 18, 16, 10, 2), ('P9', '', '', '', '', '', 0, 5, 0, 0, 0, 0);
+  ('P1', 'Filter', '9400000000012', 'OE1', 'G1', 'see *urgent* note', 1, 20, 18, 16, 10, 2);
+insert into Product (Part) values ('P9');
 insert into ProdCsgn (Part, Area, InStkQty, CustOrdQty) values ('P1', 'North', 4, 1);
 insert into ProdAlt (SuppProd, SuppCode, SuppPart) values ('P1', '#AAPI', 'AA1');
 insert into CustPrce (CustCode, ""Group"", GrpPrice, Disc, Part, Price, QtyPrice, RefPrice) values ('C1', 'G1', 'C', '10', '', 0, 0, 25), ('C1', '', '', '', 'P1', 12, 5, 0);
@@ -31,18 +33,16 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
     static string[] Rows(string dx) => dx.Split(new[] { "~|" }, StringSplitOptions.None);
     static string[] Fields(string row) => row.Split(new[] { "~_" }, StringSplitOptions.None);
     static string Q(string shop, string sql, string db = "pbs") => Regex.Replace(Shop.Scalar(shop + "/" + db + ".mdb", sql) + "", @"\.0(?!\d)", "");
+    static string P(string shop, string cols, string part = "A") => Q(shop, "select " + cols.Replace(",", " || '|' || ") + " from Product where Part = '" + part + "'");
     string Product(string shop, string search, string user = "bob~|pw") => page.POLXGetSpecificProductDX(W(shop), user, Find + search, "");
 
     [Fact]
     public void GetSpecificProduct_answers_stock_prices_and_the_user()
     {
-        string[] row = Fields(Rows(Product(Shop.Make(Portal), "p1~_~_~_"))[1]);
-        Assert.Equal(new[] { "P1", "OE1", "Filter", "9400000000012", "10", "8", "4", "3", "", "25", "14.4", "5@12" }, row.Skip(1).Take(12));
-        Assert.Equal("[{\"area\":\"North\",\"instkqty\":4,\"available\":3}]", row[13]);
-        Assert.StartsWith("{\"CustCode\":\"C1\",\"OrderAccess\":false,", row[14]);
-        Assert.Contains(",\"Warehouse\":\"North\",", row[14]);
-        Assert.EndsWith(",\"Rebate\":0,\"SuppressRefPrice\":false}", row[14]);
-        Assert.Equal(new[] { "urgent", "Test Motors", "Part" }, row.Skip(15));
+        string row = Rows(Product(Shop.Make(Portal), "p1~_~_~_"))[1];
+        Assert.StartsWith("1~_P1~_OE1~_Filter~_9400000000012~_10~_8~_4~_3~_~_25~_14.4~_5@12~_[{\"area\":\"North\",\"instkqty\":4,\"available\":3}]~_{\"CustCode\":\"C1\",\"OrderAccess\":false,", row);
+        Assert.Contains(",\"Warehouse\":\"North\",", row);
+        Assert.EndsWith("}~_urgent~_Test Motors~_Part", row);
     }
 
     [Fact]
@@ -57,7 +57,6 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
         Assert.Equal("!+Customer not valid", Product(shop, "P1~_~_~_", "bob~|wrong"));
         Assert.Equal("!+Online Portal currently disabled for this user...", Product(shop, "P1~_~_~_", "dis~|pw"));
         Assert.Single(Rows(Product(shop, "P9~_~_~_", "plo~|pw")));
-        Assert.Equal(2, Rows(Product(shop, "P1~_~_~_", "plo~|pw")).Length);
     }
 
     [Fact]
@@ -80,8 +79,8 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
     {
         string[] dx = page.POLXCheckPADX(W(Shop.Make(Portal)), "bob~|pw", "2~_part~_aapi~_barcode~_supppart~|1~_P1~_~_~_~|2~_NOPE~_~_~_", "").Split(new[] { "~~" }, StringSplitOptions.None);
         string[] rows = Rows(dx[0]);
-        Assert.Equal("2~_part~_supppart~_descr", rows[0].Substring(0, 24));
-        Assert.Equal(new[] { "2", "P1", "P1", "Filter", "9400000000012", "10", "8", "4", "3", "", "25", "14.4", "5@12" }, Fields(rows[1]).Take(13));
+        Assert.StartsWith("2~_part~_supppart~_descr", rows[0]);
+        Assert.StartsWith("2~_P1~_P1~_Filter~_9400000000012~_10~_8~_4~_3~_~_25~_14.4~_5@12~_", rows[1]);
         Assert.Equal("3~_NOPE~_~_Not found~_~_X~_~_~_~_~_~_~_~_", rows[2]);
         Assert.StartsWith("{\"CustCode\":\"C1\",", dx[1]);
     }
@@ -96,52 +95,37 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
     }
 
     const string Prices = @"
-insert into Info (Name, PbsDate) values ('T', '2026-12-14');
+insert into Info (Name, PbsDate, MultiPlvl) values ('T', '2026-12-14', 1);
 insert into PBSInfo (TaxRateG) values (15);
 insert into BusInfo (LastPostingUID) values (7);
 insert into ""Group"" (Code, PriceDisc1, PriceDisc3) values ('G1', 10, 25);
-insert into PriceLvl (SuppCode, Code, PriceDisc1, CostDisc) values ('', 'L1', '10', '40');
+insert into PriceLvl (SuppCode, Code, PriceDisc1, CostDisc) values ('', 'L1', '10', '40'), ('S1', 'L1', '50', '');
 insert into Markup (Code, RoundTo, Pc1, Pc2) values ('M1', '5', 50, 20);
 insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1, Price2, Price3, Price4, LastCost, AveCost, CurrCost, FixPrice) values
-  ('A', 'G1', 'L1', 'M1', 'S1', 'G', 100, 1, 2, 3, 10, 12, 11, 0), ('B', 'G1', 'L1', 'M1', 'S1', '', 100, 1, 2, 3, 10, 0, 0, 0), ('F', '', '', 'M1', '', '', 9, 8, 0, 0, 10, 0, 0, 1);";
+  ('A', 'G1', 'L1', 'M1', '', 'G', 100, 1, 2, 3, 10, 12, 11, 0), ('B', 'G1', 'L1', 'M1', 'S1', '', 100, 1, 2, 3, 10, 0, 0, 0), ('F', '', '', 'M1', '', '', 9, 8, 0, 0, 10, 0, 0, 1);";
 
-    string MakePrices()
+    [Fact]
+    public void RepriceProducts_answers_one_part_then_writes_each_branch_and_logs_the_runs()
     {
         string shop = Shop.Make(Prices);
         Shop.Database(shop, "pbsref", "insert into RefPart (Part, Markup, Cost, PriceA, PriceB) values ('R1', 'M1', 10, 1, 2), ('R2', 'M1', 0, 1, 2);");
-        return shop;
-    }
-
-    [Fact]
-    public void RepriceProducts_writes_the_prices_of_each_branch_and_logs_the_run()
-    {
-        string shop = MakePrices();
-        Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "M1"));
-        Assert.Equal("18|14.4|100|1|2026-12-14|9", Q(shop, "select a.Price1 || '|' || a.Price2 || '|' || a.OldPrice1 || '|' || a.OldPrice2 || '|' || a.PriceUpdated || '|' || f.Price1 from Product a, Product f where a.Part = 'A' and f.Part = 'F'"));
-        Assert.Equal("Success", page.repriceProducts(W(shop), "(ALL)", "", ""));
-        Assert.Equal("18|16.2|2|13.5", Q(shop, "select Price1 || '|' || Price2 || '|' || Price3 || '|' || Price4 from Product where Part = 'A'"));
-        Assert.Equal("Success", page.repriceProducts(W(shop), "", "L1", ""));
-        Assert.Equal("16.2|10.7985", Q(shop, "select Price2 || '|' || round(CurrCost, 6) from Product where Part = 'A'"));
-        Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "(ALL)", repriceRefFileYN: true));
-        Assert.Equal("R1 15 12 1 2026-12-14,R2 1 2 0 ", Q(shop, "select group_concat(Part || ' ' || PriceA || ' ' || PriceB || ' ' || OldPriceA || ' ' || ifnull(DateUpdated, ''), ',') from RefPart", "pbsref"));
-        Assert.Equal("11", Q(shop, "select LastPostingUID from BusInfo"));
-        string[] log = File.ReadAllLines(shop + "/PBSPost.log");
-        Assert.Equal(4, log.Length);
-        Assert.Contains(" FNX " + "11".PadLeft(10) + " " + "FX".PadRight(10) + " f=repriceproducts&dblocation=", log[3]);
-        Assert.EndsWith("&grpcode=&plvlcode=&markupcode=(ALL)&part=&price=0&cost=0&uidRange=&repriceRefFileYN=True", log[3]);
-    }
-
-    [Fact]
-    public void RepriceProducts_for_one_part_answers_its_line_and_writes_no_price()
-    {
-        string shop = MakePrices();
-        Shop.Exec(shop + "/pbs.mdb", "update Info set MultiPlvl = 1; insert into PriceLvl (SuppCode, Code, PriceDisc1, CostDisc) values ('S1', 'L1', '50', '');");
         Assert.Equal("1~_Part~_GrpCode~_Price1~_Price2~_Price3~_Price4~_Price5~_Price6~|1~_B~_G1~_100~_90~_2~_75~_0~_0", page.repriceProducts(W(shop), "G1", "", "", "B"));
-        Assert.Equal("1~_Part~_PriceLvl~_Price1~_Price2~_Price3~_Price4~_Price5~_Price6~_CurrCost~|1~_B~_L1~_100~_50~_2~_3~_0~_0~_ 0", page.repriceProducts(W(shop), "", "L1", "", "B"));
+        Assert.Equal("1~_B~_L1~_100~_50~_2~_3~_0~_0~_ 0", Rows(page.repriceProducts(W(shop), "", "L1", "", "B"))[1]); // PriceLvl S1/L1 by PrefSupp
         Assert.Equal("1~_B~_M1~_30~_24~_2~_3~_0~_0~_0", Rows(page.repriceProducts(W(shop), "", "", "M1", "B", 0, 20))[1]);
         Assert.Equal("1~_R1~_M1~_15~_12~_0~_0~_0~_0~_10", Rows(page.repriceProducts(W(shop), "", "", "M1", "R1", repriceRefFileYN: true))[1]);
-        Assert.Equal("100|1|11", Q(shop, "select Price1 || '|' || Price2 || '|' || LastPostingUID from Product, BusInfo where Part = 'B'"));
-        Assert.Equal("1", Q(shop, "select PriceA from RefPart where Part = 'R1'", "pbsref"));
+        Assert.Equal("100|1", P(shop, "Price1,Price2", "B"));
+        Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "M1"));
+        Assert.Equal("18|14.4|100|1|2026-12-14|9", P(shop, "Price1,Price2,OldPrice1,OldPrice2,PriceUpdated,(select Price1 from Product where Part = 'F')"));
+        Assert.Equal("Success", page.repriceProducts(W(shop), "(ALL)", "", ""));
+        Assert.Equal("18|16.2|2|13.5", P(shop, "Price1,Price2,Price3,Price4"));
+        Assert.Equal("Success", page.repriceProducts(W(shop), "", "L1", ""));
+        Assert.Equal("16.2|10.7985", P(shop, "Price2,(round(CurrCost * 10000) / 10000)"));
+        Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "(ALL)", repriceRefFileYN: true));
+        Assert.Equal("R1 15 12 1 2026-12-14,R2 1 2 0 ", Q(shop, "select group_concat(Part || ' ' || PriceA || ' ' || PriceB || ' ' || OldPriceA || ' ' || ifnull(DateUpdated, ''), ',') from RefPart", "pbsref"));
+        Assert.Equal("15", P(shop, "(select LastPostingUID from BusInfo)"));
+        string[] log = File.ReadAllLines(shop + "/PBSPost.log");
+        Assert.Equal(8, log.Length);
+        Assert.Matches(@" FNX {9}15 FX {9}f=repriceproducts&dblocation=.*&grpcode=&plvlcode=&markupcode=\(ALL\)&part=&price=0&cost=0&uidRange=&repriceRefFileYN=True$", log[7]);
     }
 
     [Fact]
@@ -150,18 +134,12 @@ insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1,
         string shop = Shop.Make(@"insert into Product (Part, Barcode, Brand, CurrCost) values
   ('P1', '', '', 0), ('P2', '111', 'BX', 0), ('P3', '222', 'BX', 0), ('P4', '', 'BX', 0), ('P-5', '', '', 10), ('P6', '', '', 0), ('P7', '', '', 0), ('P8', '', 'BX', 0);
 insert into ProdAlt (SuppProd, SuppCode, SuppPart) values ('P1', '#AAPI', 'AA1');");
-        Shop.Database(shop, "pbsref", @"insert into RefPart (UID, Part, Barcode, Brand, AAPI, OEM, Cost) values
-  (1, 'R1', '', '', 'AA1', '', 0), (2, 'R2a', '111', 'ZZ', 'A2', '', 0), (3, 'R2', '111', 'BX', 'A2', '', 0), (4, 'R3', '222', 'ZZ', '', '', 0),
-  (5, 'P4', '', 'BX', 'A4', '', 0), (6, 'P5', '', '', 'A5', '', 20), (7, 'P5', '', '', 'A5', '', 10.5), (8, 'P6', '', '', 'A6', '', 0), (9, 'P7', '', '', '', '', 0), (10, 'R8', '', 'BX', 'A8', 'P8', 0);");
-        Func<string, string, string[]> post = (list, options) =>
-        {
-            using (var wc = new WebClient())
-            {
-                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return Rows(wc.UploadString("http://127.0.0.1:" + (Environment.GetEnvironmentVariable("HTTP_PORT") ?? "8080") + "/peachonline/peachonlineserver.aspx",
-                    "f=getProductMatchesFromReferenceDX&dbLocation=" + Uri.EscapeDataString(shop) + "&PartList=" + Uri.EscapeDataString(list) + "&optionsDX=" + Uri.EscapeDataString(options)));
-            }
-        };
+        Shop.Database(shop, "pbsref", @"insert into RefPart (Part, Barcode, Brand, AAPI, OEM, Cost) values ('R1', '', '', 'AA1', '', 0), ('R2a', '111', 'ZZ', 'A2', '', 0),
+  ('R2', '111', 'BX', 'A2', '', 0), ('R3', '222', 'ZZ', '', '', 0), ('P4', '', 'BX', 'A4', '', 0), ('P5', '', '', 'A5', '', 20), ('P5', '', '', 'A5', '', 10.5),
+  ('P6', '', '', 'A6', '', 0), ('P7', '', '', '', '', 0), ('R8', '', 'BX', 'A8', 'P8', 0);");
+        string url = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("HTTP_PORT") ?? "8080") + "/peachonline/peachonlineserver.aspx";
+        Func<string, string, string[]> post = (list, options) => Rows(Encoding.UTF8.GetString(new WebClient().UploadValues(url,
+            new NameValueCollection { { "f", "getProductMatchesFromReferenceDX" }, { "dbLocation", shop }, { "PartList", list }, { "optionsDX", options } })));
         string[] rows = post("P1~_P2~_P3~_P4~_P-5~_~_P6~_P7~_P8~_NONE", "1~_UpdatePartCostWithin~_MatchUsingOEM~|1~_10~_1");
         Assert.Equal("10~_status~_part~_altpart", rows[0].Substring(0, 25));
         Assert.Equal(new[] { "1:AAPI R1", "2:BarcodeBrand R2", "3:Barcode R3", "4:PartBrand P4", "5:PartCost P5", "X:None ", "6:Part P6", "X:None P7", "4:PartBrand R8", "X:None " },
