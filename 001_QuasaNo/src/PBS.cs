@@ -75,9 +75,10 @@ namespace QuasaNo
         /// <summary>The nearest multiple of step, halves away from zero.</summary>
         public static double Rounding(double value, double step)
         {
+            step = Math.Round(step, 6);
             if (step == 0) return value;
             double n = Math.Round(Math.Round(value / step, 6), MidpointRounding.AwayFromZero);
-            return step < 1 ? n / Math.Round(1 / step) : n * step;
+            return Math.Round(n * step, 10);
         }
 
         public static string getCompressedPart(string part)
