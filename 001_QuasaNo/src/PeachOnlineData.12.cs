@@ -26,7 +26,7 @@ namespace QuasaNo
             if (roundTo == "D")
                 return Rounding(value, 1);
             if (Conversion.Val(roundTo) > 0)
-                return Rounding(value * 100, Conversion.Val(roundTo)) / 100;
+                return Rounding(value, Conversion.Val(roundTo) / 100);
             return Rounding(value, 0.01);
         }
 
