@@ -8,14 +8,14 @@ namespace QuasaNo
     public partial class PeachOnlineData
     {
         /// <summary>
-        /// price less disc percent, to the cent; with a tax rate the cent rounding is done on the
-        /// amount without tax and the tax is then put back.
+        /// price less disc percent, to the cent; with a tax rate the amount without tax is rounded
+        /// to the cent, the tax put back and the result rounded to the cent.
         /// </summary>
         internal double CalcTaxPrice(double price, string disc, float taxRate)
         {
             double result = price * (100 - Conversion.Val(disc)) / 100;
             if (taxRate > 0)
-                return Rounding(result / (100 + taxRate) * 100, 0.01) * (100 + taxRate) / 100;
+                return Rounding(Rounding(result / (100 + taxRate) * 100, 0.01) * (100 + taxRate) / 100, 0.01);
             return Rounding(result, 0.01);
         }
 
