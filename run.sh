@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # The PeachOnline data server: ./run.sh test | start | stop
 #   test   installs what is missing, builds everything, starts the server, runs the tests, stops it
-#   start  installs what is missing, builds and serves http://127.0.0.1:8080/peachonline/peachonlineserver.aspx
+#   start  installs what is missing, builds and serves http://127.0.0.1:$HTTP_PORT/peachonline/peachonlineserver.aspx
+#          (HTTP_PORT 8080 by default)
 #   stop   stops the server
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -11,7 +12,7 @@ export LANG=en_NZ.UTF-8
 export WINPATH_ROOT=${WINPATH_ROOT:-$RUN/winroot}
 export HTTP_PORT=${HTTP_PORT:-8080}
 export PORTAL_DATA=${PORTAL_DATA:-$RUN/portal-users.txt}
-FCGI_PORT=${FCGI_PORT:-9000} PORTAL_PORT=${PORTAL_PORT:-80} LICENCE_PORT=${LICENCE_PORT:-82}
+FCGI_PORT=${FCGI_PORT:-9000}
 
 install() {
     local need=""
@@ -51,7 +52,7 @@ http {
     fastcgi_temp_path $RUN/logs;
     server {
         listen 127.0.0.1:$HTTP_PORT;
-        listen 127.0.0.1:$PORTAL_PORT;
+        listen 127.0.0.1:80;
         root $ROOT/001_QuasaNo;
         rewrite (?i)^/peachonline/peachonlineserver\.aspx\$ /peachonline/PeachOnlineServer.aspx last;
         location / {
@@ -62,7 +63,7 @@ http {
         }
     }
     server {
-        listen 127.0.0.1:$LICENCE_PORT;
+        listen 127.0.0.1:82;
         location / { return 403 "!Licence request refused"; }
     }
 }
@@ -86,7 +87,7 @@ case "${1:-}" in
         trap stop EXIT
         LD_PRELOAD="$ROOT/001_QuasaNo/bin/libwinpath.so" dotnet test "$ROOT/tests/QuasaNo.Tests.csproj" --no-build
         ;;
-    start) install; build; start; echo "serving http://127.0.0.1:8080/peachonline/peachonlineserver.aspx (stop: ./run.sh stop)" ;;
+    start) install; build; start; echo "serving http://127.0.0.1:$HTTP_PORT/peachonline/peachonlineserver.aspx (stop: ./run.sh stop)" ;;
     stop) stop ;;
     *) echo "usage: $0 test|start|stop" >&2; exit 2 ;;
 esac

@@ -18,6 +18,8 @@ public class DataJobsTests
         Assert.Equal("2~_Descr~_Part~_Price1~|1~_Oil filter~_P2~_9.95~|2~_Oil filter~_P3~_7", page.GetXDX(ask, shop + "\\pbs.mdb", "Product", "OIL FILTER", ""));
         Assert.Equal("1~_Descr~_Part~_Price1~|1~_Oil filter~_P3~_7", page.GetXDX(ask, shop + "\\pbs.mdb", "Product", "Oil filter", "p3"));
         Assert.Equal("0~_Descr~_Part~_Price1", page.GetXDX(ask, shop + "\\pbs.mdb", "Product", "Wheel", ""));
+        Assert.Equal("!Could not find file '" + shop + "\\none.mdb'.", page.GetXDX(ask, shop + "\\none.mdb", "Product", "P1", ""));
+        Assert.StartsWith("!", page.GetXDX(ask, shop + "\\pbs.mdb", "NoTable", "P1", ""));
     }
 
     [Fact]
@@ -48,9 +50,9 @@ public class DataJobsTests
         var page = new PeachOnlineData();
         Assert.Equal(shop + "\\PBSPost.Log not found...", page.checkLogFile(shop));
         page.updatePBSPostLog(shop, "12/12/2026 09:30 FNX         41 FX         f=repriceproducts");
-        page.updatePBSPostLog(shop, "13/12/2026 10:15 FNX         42 FX         f=repriceproducts");
+        page.updatePBSPostLog(shop, "13/12/2026 14:05 FNX         42 FX         f=repriceproducts");
         page.updatePBSPostLog(shop, "14/12/2026 11:45 FNX         43 FX         f=repriceproducts");
-        Assert.Equal(" 2,13/Dec/2026 10:15", page.checkLogFile(shop));
+        Assert.Equal(" 2,13/Dec/2026 14:05", page.checkLogFile(shop));
         Shop.Exec(shop + "/pbs.mdb", "update Info set PbsDate = '2026-12-22'");
         Assert.Equal("!Log File Transaction date is more than 7 days different than Database date... ", page.checkLogFile(shop));
     }

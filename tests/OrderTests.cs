@@ -36,8 +36,8 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
         string check = page.POLXCheckPADX(folder, "u~|p", "RecordCount~_part~|1~_P1~|2~_P2", "");
         string[] priced = check.Split(new[] { "~~" }, System.StringSplitOptions.None)[0].Split(new[] { "~|" }, System.StringSplitOptions.None);
         Assert.Equal(PBS.getO(priced, 1, "price") + " " + PBS.getO(priced, 2, "price"), Q(folder, "select group_concat(printf('%g', Price), ' ') from stktrans"));
-        Assert.Equal("4.0 24.0,2.0 40.0", Q(folder, "select group_concat(CustOrdQty||' '||CustOrdVal) from Product"));
-        Assert.Equal(3.0, Q(folder, "select CustOrdQty from ProdCsgn"));
+        Assert.Equal("4.0 24.0 -3.0 -15.0,2.0 40.0 -2.0 -24.0", Q(folder, "select group_concat(CustOrdQty||' '||CustOrdVal||' '||LocalQty||' '||LocalVal) from Product"));
+        Assert.Equal(0.0, Q(folder, "select CustOrdQty from ProdCsgn"));
         Assert.Equal(101L, Q(folder, "select LastPackSlip from BusInfo"));
 
         Assert.Equal("!+Product: P9 not found...", page.POLXCreateCOfromSODX(folder, "u~|p", dx.Replace("P2", "P9")));
@@ -48,12 +48,14 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
     {
         string folder = Make();
         var page = new PeachOnlineData();
-        const string header = "UID~_CustCode~_PackSlip~_DueDate";
-        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_20/12/2026", "~|2~_P1~_W~_3~_3~_10~_~_8~|3~_P2~_G~_2~_2~_20~_~_20"), folder));
+        const string header = "UID~_CustCode~_PackSlip~_DueDate~_Area";
+        Shop.Exec(folder.Replace('\\', '/') + "/pbs.mdb", "update Product set LocalQty = 10");
+        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_20/12/2026~_North", "~|2~_P1~_W~_3~_3~_10~_~_8~|3~_P2~_G~_2~_2~_20~_~_20"), folder));
         long uid = (long)Q(folder, "select UID from PBSTrans");
 
-        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, uid + "~_C1~_101~_20/12/2026", "~|2~_P1~_W~_1~_1~_10~_~_8~|3~_P2~_G~_5~_5~_20~_~_20"), folder));
-        Assert.Equal("2.0 8.0,5.0 100.0", Q(folder, "select group_concat(CustOrdQty||' '||CustOrdVal) from Product"));
+        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, uid + "~_C1~_101~_20/12/2026~_North", "~|2~_P1~_W~_1~_1~_10~_~_8~|3~_P2~_G~_5~_5~_20~_~_20"), folder));
+        Assert.Equal("2.0 8.0 9.0 45.0,5.0 100.0 5.0 60.0", Q(folder, "select group_concat(CustOrdQty||' '||CustOrdVal||' '||LocalQty||' '||LocalVal) from Product"));
+        Assert.Equal(0.0, Q(folder, "select CustOrdQty from ProdCsgn"));
         Assert.Equal("CO101 108.0", Q(folder, "select group_concat(ID||' '||SubTotal) from PBSTrans"));
         Assert.Equal("P1 1.0,P2 5.0", Q(folder, "select group_concat(Part||' '||Ord) from stktrans"));
         Assert.Equal(101L, Q(folder, "select LastPackSlip from BusInfo"));
@@ -67,9 +69,9 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
     {
         string folder = Make(1);
         var page = new PeachOnlineData();
-        const string header = "UID~_CustCode~_PackSlip~_Freight~_TaxNumber";
-        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_50~_", "~|2~_P1~_W~_2~_2~_11.5~_~_11.5"), folder));
-        Assert.Equal("Success:CO102", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_50~_EXEMPT", "~|2~_P1~_W~_2~_2~_11.5~_~_11.5"), folder));
+        const string header = "UID~_CustCode~_PackSlip~_Freight~_TaxNumber~_PayDate~_DueDate~_Cartons";
+        Assert.Equal("Success:CO101", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_50~_~_~_~_", "~|2~_P1~_W~_2~_2~_11.5~_~_11.5"), folder));
+        Assert.Equal("Success:CO102", page.UpdateCustomerOrderDX(Order(header, "0~_C1~_0~_50~_EXEMPT~_~_~_", "~|2~_P1~_W~_2~_2~_11.5~_~_11.5"), folder));
         Assert.Equal("CO101 20.0 10.5 23.0 0.0 80.5,CO102 23.0 7.5 0.0 23.0 80.5",
             Q(folder, "select group_concat(ID||' '||SubTotal||' '||SalesTax||' '||TaxG||' '||TaxF||' '||Total) from (select * from PBSTrans order by ID)"));
     }
@@ -87,6 +89,7 @@ insert into CsgnArea (Area, ""Exclude"") values ('North', 0), ('South', 1), ('We
         invoice.CsgnAreaSet.Index = "Area";
         Assert.Equal(12f, invoice.getInStkQtyDAO("P1", "North", false));
         Assert.Equal(2f, invoice.getInStkQtyDAO("P1", "south", true));
+        Assert.Equal(0f, invoice.getInStkQtyDAO("P1", "Zone", true));
         Assert.Equal(14f, invoice.getInStkQtyDAO("P1", "all", true));
         Assert.Equal(0f, invoice.getInStkQtyDAO("P1", "", true));
         Assert.Equal(0f, invoice.getInStkQtyDAO("P3", "ALL", true));

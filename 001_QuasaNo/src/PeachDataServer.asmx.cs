@@ -541,7 +541,7 @@ namespace QuasaNo
 
 						file.Close();
 
-						functionReturnValue = Conversion.Str(count) + "," + LogDate.ToString("dd/MMM/yyyy hh:mm");
+						functionReturnValue = Conversion.Str(count) + "," + LogDate.ToString("dd/MMM/yyyy HH:mm");
 
 					}
 					catch (System.Exception ex)

@@ -69,10 +69,7 @@ namespace QuasaNo
 
         internal string GetPBSDataDX(string sql, string dbLocation)
         {
-            DataSet ds = GetPBSDataDS(sql, dbLocation);
-            if (Strings.Mid(ds.DataSetName, 1, 1) == "!")
-                return ds.DataSetName;
-            return CreateDXFromDataSet(ds);
+            return CreateDXFromDataSet(GetPBSDataDS(sql, dbLocation));
         }
 
         private static DataTable CreateDataTableFromRecordset(Recordset rs)
@@ -97,10 +94,13 @@ namespace QuasaNo
 
         /// <summary>
         /// Tables joined by "~~", rows by "~|", fields by "~_"; the header row holds the row count
-        /// and the column names, each data row its number and its values.
+        /// and the column names, each data row its number and its values. A DataSet whose
+        /// DataSetName starts with "!" answers that message.
         /// </summary>
         internal string CreateDXFromDataSet(DataSet ds)
         {
+            if (Strings.Mid(ds.DataSetName, 1, 1) == "!")
+                return ds.DataSetName;
             string[] tables = new string[ds.Tables.Count];
             for (int t = 0; t < ds.Tables.Count; t++)
             {

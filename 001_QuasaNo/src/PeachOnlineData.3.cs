@@ -596,7 +596,7 @@ namespace QuasaNo
                     logString = logString + "&markupcode=" + markupCode + "&part=" + part + "&price=" + Conversions.ToString(price);
                     logString = logString + "&cost=" + Conversions.ToString(cost);
                     logString = logString + "&uidRange=" + UIDRange + "&repriceRefFileYN=" + Conversions.ToString(repriceRefFileYN);
-                    log = DateTime.Now.ToString("dd/MM/yyyy hh:mm") + " FNX " + adjUID + " " + ltype + " " + logString.Replace("\r", "").Replace("\n", "");
+                    log = DateTime.Now.ToString("dd/MM/yyyy HH:mm") + " FNX " + adjUID + " " + ltype + " " + logString.Replace("\r", "").Replace("\n", "");
 
                     updatePBSPostLog(dbLocation, log);
                 }

@@ -59,10 +59,6 @@ namespace QuasaNo
                 Custset = custqry.OpenRecordset();
                 Prodset = Pbodb.OpenRecordset("Product");
                 Prodset.Index = "Part";
-                CsgnSet = Pbodb.OpenRecordset("ProdCsgn");
-                CsgnSet.Index = "Part";
-                CsgnAreaSet = Pbodb.OpenRecordset("CsgnArea");
-                CsgnAreaSet.Index = "Area";
                 PboSet = Pbodb.OpenRecordset("PBSTrans");
                 PrimaryGSTRate = 100 / PBS.xVal(Infoset.Fields["TaxRateG"].Value);
                 GSTInvPrice = PBS.xTrue(Infoset.Fields["GSTIncPrice"].Value) ? 1 : 0;
@@ -114,12 +110,13 @@ namespace QuasaNo
                     stkset.Fields["Descr"].Value = PBS.getO(stkO, i, "Description");
                     stkset.Fields["Ord"].Value = ord;
                     stkset.Fields["Supp"].Value = sup;
-                    stkset.Fields["RefPrice"].Value = PBS.getO(stkO, i, "RefPrice");
+                    stkset.Fields["RefPrice"].Value = Conversion.Val(PBS.getO(stkO, i, "RefPrice"));
                     stkset.Fields["Disc"].Value = PBS.getO(stkO, i, "Disc");
                     stkset.Fields["Price"].Value = price;
                     stkset.Fields["Cost"].Value = cost;
                     stkset.Fields["TaxCode"].Value = taxCode;
-                    stkset.Fields["DueDate"].Value = PBS.getO(pbsO, 1, "DueDate");
+                    if (PBS.getO(pbsO, 1, "DueDate") != "")
+                        stkset.Fields["DueDate"].Value = PBS.getO(pbsO, 1, "DueDate");
                     stkset.Fields["Area"].Value = area;
                     if (!UpdateRec(ref stkset)) throw new Exception(PBS.errorMessage);
 
@@ -134,20 +131,13 @@ namespace QuasaNo
                     SalesTax = SalesTax + lineTax;
                     COGS = COGS + sup * cost;
 
+                    // The product is changed the way DeleteCustOrdersDAO changes it back.
                     EditRec(ref Prodset);
                     Prodset.Fields["CustOrdQty"].Value = PBS.xVal(Prodset.Fields["CustOrdQty"].Value) + ord;
                     Prodset.Fields["CustOrdVal"].Value = PBS.xVal(Prodset.Fields["CustOrdVal"].Value) + ord * price;
+                    Prodset.Fields["LocalQty"].Value = PBS.xVal(Prodset.Fields["LocalQty"].Value) - ord;
+                    Prodset.Fields["LocalVal"].Value = PBS.xVal(Prodset.Fields["LocalQty"].Value) * cost;
                     if (!UpdateRec(ref Prodset)) throw new Exception(PBS.errorMessage);
-                    if (area != "")
-                    {
-                        CsgnSet.Seek("=", part, area);
-                        if (!CsgnSet.NoMatch)
-                        {
-                            EditRec(ref CsgnSet);
-                            CsgnSet.Fields["CustOrdQty"].Value = PBS.xVal(CsgnSet.Fields["CustOrdQty"].Value) + ord;
-                            if (!UpdateRec(ref CsgnSet)) throw new Exception(PBS.errorMessage);
-                        }
-                    }
                 }
                 stkset.Close();
 
@@ -164,7 +154,8 @@ namespace QuasaNo
                 string[] names = pbsO[0].Replace("~_", PBS.splitFields).Split(PBS.splitFields[0]);
                 PboSet.AddNew();
                 for (int c = 1; c < names.Length; c++)
-                    PboSet.Fields[names[c]].Value = PBS.getO(pbsO, 1, names[c]);
+                    if (PBS.getO(pbsO, 1, names[c]) != "")
+                        PboSet.Fields[names[c]].Value = PBS.getO(pbsO, 1, names[c]);
                 PboSet.Fields["ID"].Value = id;
                 PboSet.Fields["TrnType"].Value = "CO";
                 PboSet.Fields["TrnDate"].Value = Infoset.Fields["PbsDate"].Value;

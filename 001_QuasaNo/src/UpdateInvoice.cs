@@ -416,9 +416,7 @@ namespace QuasaNo
                 }
                 else if (Operators.CompareString(Area, "", false) > 0)
                 {
-                    // Seek ">=" can land on the next area or part when there is no exact match,
-                    // and that row's quantity is then returned as it stands.
-                    CsgnSet.Seek(">=", CGPart, Area);
+                    CsgnSet.Seek("=", CGPart, Area);
                     if (!CsgnSet.NoMatch)
                         getInStkQty = (float)Conversion.Val(Operators.ConcatenateObject(CsgnSet.Fields["InStkQty"].Value, ""));
                 }

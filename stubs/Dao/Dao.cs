@@ -1,6 +1,5 @@
 // Stand-in for the Access database engine (DAO): only the members the program calls, with the work handed to SQLite.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -78,13 +77,6 @@ namespace Microsoft.Office.Interop.Access.Dao
 
         /// <summary>The query is not saved in the file, whatever the name.</summary>
         public QueryDef CreateQueryDef(string Name, string SQLText) { return new QueryDef(this, SQLText); }
-
-        /// <summary>Runs an action query (Access SQL).</summary>
-        public void Execute(string Query, object Options = null)
-        {
-            var ps = new List<Parameter>();
-            Exec(Translate(Query, ps), ps);
-        }
 
         public void Close() { cn.Close(); }
 
@@ -289,7 +281,7 @@ namespace Microsoft.Office.Interop.Access.Dao
         public object Value { get { return rs.Get(index); } set { rs.Set(index, value); } }
     }
 
-    public class Fields : IEnumerable
+    public class Fields
     {
         internal readonly List<Field> list = new List<Field>();
         public Field this[string name]
@@ -303,17 +295,16 @@ namespace Microsoft.Office.Interop.Access.Dao
         }
         public Field this[int index] { get { return list[index]; } }
         public int Count { get { return list.Count; } }
-        public IEnumerator GetEnumerator() { return list.GetEnumerator(); }
     }
 
     public class Parameter
     {
         internal string Type;
-        public string Name { get; set; }
+        internal string Name;
         public object Value { get; set; }
     }
 
-    public class Parameters : IEnumerable
+    public class Parameters
     {
         internal readonly List<Parameter> list = new List<Parameter>();
         public Parameter this[string name]
@@ -326,8 +317,6 @@ namespace Microsoft.Office.Interop.Access.Dao
             }
         }
         public Parameter this[int index] { get { return list[index]; } }
-        public int Count { get { return list.Count; } }
-        public IEnumerator GetEnumerator() { return list.GetEnumerator(); }
     }
 
     public class QueryDef
@@ -488,7 +477,10 @@ namespace Microsoft.Office.Interop.Access.Dao
 
         internal void Set(int i, object value)
         {
-            if (buffer == null) throw new Exception("Update or CancelUpdate without AddNew or Edit.");
+            if (buffer == null) throw new Exception("Update without AddNew or Edit.");
+            string s = value as string;
+            if (s != null && "dfi".IndexOf(kinds[i]) >= 0 && !(kinds[i] == 'd' ? Database.ParseDate(s).HasValue : Information.IsNumeric(s)))
+                throw new Exception("Data type conversion error.");
             buffer[i] = Database.Conv(value, kinds[i]);
             changed[i] = true;
         }
@@ -509,8 +501,6 @@ namespace Microsoft.Office.Interop.Access.Dao
             if (EOF) throw new Exception("No current record.");
             Move(deleted ? pos : pos + 1);
         }
-
-        public void MovePrevious() { Move(pos - 1); }
 
         /// <summary>Returns object[field, row] for up to NumRows rows (default 1) from the current one, moving past them.</summary>
         public object GetRows(object NumRows = null)
@@ -549,7 +539,7 @@ namespace Microsoft.Office.Interop.Access.Dao
         /// table with Index set, else at the end) and the current row stays the one current before AddNew.</summary>
         public void Update(int UpdateType = 1, bool Force = false)
         {
-            if (buffer == null) throw new Exception("Update or CancelUpdate without AddNew or Edit.");
+            if (buffer == null) throw new Exception("Update without AddNew or Edit.");
             var cols = Enumerable.Range(0, kinds.Length).Where(i => changed[i]).ToList();
             var values = cols.Select(i => buffer[i]).ToList();
             var names = cols.Select(i => Database.Q(Fields.list[i].Name)).ToList();
@@ -593,7 +583,6 @@ namespace Microsoft.Office.Interop.Access.Dao
             buffer = null;
         }
 
-        public void CancelUpdate() { buffer = null; }
 
         /// <summary>Deletes the current row; there is no current row until the next move.</summary>
         public void Delete()

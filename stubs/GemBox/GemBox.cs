@@ -95,7 +95,6 @@ namespace GemBox.Spreadsheet
     {
         readonly List<ExcelWorksheet> sheets = new List<ExcelWorksheet>();
 
-        public int Count { get { return sheets.Count; } }
         public ExcelWorksheet this[int index] { get { return sheets[index]; } }
 
         public ExcelWorksheet this[string name]
@@ -207,7 +206,5 @@ namespace GemBox.Spreadsheet
                 return CellValueType.String;
             }
         }
-
-        public override string ToString() { return value == null ? "" : value.ToString(); }
     }
 }
