@@ -33,12 +33,6 @@
 #include <unistd.h>
 #include <utime.h>
 
-/* Old-glibc stat entry points (no longer declared by glibc >= 2.33 headers). */
-int __xstat(int ver, const char *p, struct stat *st);
-int __xstat64(int ver, const char *p, struct stat64 *st);
-int __lxstat(int ver, const char *p, struct stat *st);
-int __lxstat64(int ver, const char *p, struct stat64 *st);
-
 #define REAL(f) static __typeof__(f) *real; \
     if (!real) real = (__typeof__(f) *)dlsym(RTLD_NEXT, #f)
 #define MAP(x) char buf_##x[PATH_MAX]; x = map(x, buf_##x)
@@ -146,31 +140,10 @@ static const char *map_at(int fd, const char *p, char *out)
     return (fd == AT_FDCWD || m[0] == '/') ? m : p;
 }
 
-int openat(int fd, const char *p, int fl, ...)
-{
-    char b[PATH_MAX];
-    GET_MODE(fl); REAL(openat);
-    return real(fd, map_at(fd, p, b), fl, mode);
-}
-
-int openat64(int fd, const char *p, int fl, ...)
-{
-    char b[PATH_MAX];
-    GET_MODE(fl); REAL(openat64);
-    return real(fd, map_at(fd, p, b), fl, mode);
-}
-
 int fstatat(int fd, const char *p, struct stat *st, int fl)
 {
     char b[PATH_MAX];
     REAL(fstatat);
-    return real(fd, map_at(fd, p, b), st, fl);
-}
-
-int fstatat64(int fd, const char *p, struct stat64 *st, int fl)
-{
-    char b[PATH_MAX];
-    REAL(fstatat64);
     return real(fd, map_at(fd, p, b), st, fl);
 }
 
@@ -186,7 +159,6 @@ WRAP1(int, rmdir, (const char *p), (p))
 WRAP1(int, unlink, (const char *p), (p))
 WRAP1(int, remove, (const char *p), (p))
 WRAP1(int, creat, (const char *p, mode_t m), (p, m))
-WRAP1(int, creat64, (const char *p, mode_t m), (p, m))
 WRAP1(FILE *, fopen, (const char *p, const char *m), (p, m))
 WRAP1(FILE *, fopen64, (const char *p, const char *m), (p, m))
 WRAP1(char *, realpath, (const char *p, char *r), (p, r))
@@ -196,14 +168,6 @@ WRAP1(int, chdir, (const char *p), (p))
 WRAP1(int, truncate, (const char *p, off_t n), (p, n))
 WRAP1(int, utime, (const char *p, const struct utimbuf *t), (p, t))
 WRAP1(int, utimes, (const char *p, const struct timeval t[2]), (p, t))
-
-/* Compat-only symbols in new glibc: fail cleanly if absent. */
-#define WRAPX(f, st_t) int f(int v, const char *p, st_t *st) { \
-    REAL(f); MAP(p); if (!real) { errno = ENOSYS; return -1; } return real(v, p, st); }
-WRAPX(__xstat, struct stat)
-WRAPX(__xstat64, struct stat64)
-WRAPX(__lxstat, struct stat)
-WRAPX(__lxstat64, struct stat64)
 
 /* Mono sees "x\\y\\z" as one component, so Directory.CreateDirectory makes a single
    mkdir call: create the missing parents of a mapped path too. */
