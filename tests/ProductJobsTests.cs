@@ -35,6 +35,7 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
     static string Q(string shop, string sql, string db = "pbs") => Regex.Replace(Shop.Scalar(shop + "/" + db + ".mdb", sql) + "", @"\.0(?!\d)", "");
     static string P(string shop, string cols, string part = "A") => Q(shop, "select " + cols.Replace(",", " || '|' || ") + " from Product where Part = '" + part + "'");
     string Product(string shop, string search, string user = "bob~|pw") => page.POLXGetSpecificProductDX(W(shop), user, Find + search, "");
+    string Price(string shop, string sql) { Shop.Exec(shop + "/pbs.mdb", sql); var r = Fields(Rows(Product(shop, "P1~_~_~_"))[1]); return r[10] + "/" + r[11]; }
 
     [Fact]
     public void GetSpecificProduct_answers_stock_prices_and_the_user()
@@ -63,7 +64,7 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
     public void GetSpecificProduct_applies_promotions_supplier_price_markup_future_and_gst()
     {
         string shop = Shop.Make(Portal);
-        Func<string, string> price = sql => { Shop.Exec(shop + "/pbs.mdb", sql); var r = Fields(Rows(Product(shop, "P1~_~_~_"))[1]); return r[10] + "/" + r[11]; };
+        Func<string, string> price = sql => Price(shop, sql);
         Assert.Equal("25/14.4", price("update Product set Promo2 = 12, ProstDate = '2026-12-01', ProFinDate = '2026-12-13'"));
         Assert.Equal("25/12", price("update Product set ProFinDate = '2026-12-14'"));
         Assert.Equal("11/11", price("update Product set Price6 = 11, PriceFRetail = 1; update Customer set PrimarySupplierPriceF = 1, EnforcePriceF = 1"));
@@ -72,6 +73,17 @@ insert into stktrans (ID, Reference, Part, Supp, Price, Lne) values ('IE100', 'C
         Assert.Equal("30/30", price("update Product set Future1 = 30; update Customer set Cycle = 1"));
         Assert.Equal("21.74/11.48", price("update Product set Future1 = 0, TaxCode = 'G'; update PBSInfo set GSTIncPrice = 1"));
         Assert.Equal("25/13.2", price("update Product set TaxCode = 'F'"));
+    }
+
+    [Fact]
+    public void Special_prices_take_the_lowest_row_of_the_pricing_date_and_ordered_quantity()
+    {
+        string shop = Shop.Make(Portal); // C1 at level B (18): group G1 at C (16) less 10% = 14.4 ref 25; P1 12 from 5 on
+        Assert.Equal("20/13.5", Price(shop, @"insert into CustPrce (CustCode, Part, Price, Disc, StartDate, EndDate) values
+  ('C1', 'P1', 10, '', null, '2026-12-13'), ('C1', 'P1', 11, '', '2026-12-15', null), ('C1', 'P1', 0, '25', '2026-12-14', '2026-12-14')"));
+        Assert.Equal("25/12.6", Price(shop, "update CustPrce set GrpPrice = '', Disc = '30' where \"Group\" = 'G1'"));
+        page.POLXCreateCOfromSODX(W(shop), "bob~|pw", "RecordCount~_DueDate~|1~_20/12/2026~~RecordCount~_Part~_Ord~|1~_P1~_5");
+        Assert.Equal("12", Q(shop, "select Price from stktrans where TrnType = 'CO'"));
     }
 
     [Fact]
@@ -99,8 +111,8 @@ insert into Info (Name, PbsDate, MultiPlvl) values ('T', '2026-12-14', 1);
 insert into PBSInfo (TaxRateG) values (15);
 insert into BusInfo (LastPostingUID) values (7);
 insert into ""Group"" (Code, PriceDisc1, PriceDisc3) values ('G1', 10, 25);
-insert into PriceLvl (SuppCode, Code, PriceDisc1, CostDisc) values ('', 'L1', '10', '40'), ('S1', 'L1', '50', '');
-insert into Markup (Code, RoundTo, Pc1, Pc2) values ('M1', '5', 50, 20);
+insert into PriceLvl (SuppCode, Code, PriceDisc1, CostDisc) values ('', 'L1', '10', '41'), ('S1', 'L1', '49.995', '');
+insert into Markup (Code, RoundTo, Pc1, Pc2) values ('M1', '5', 50, 20), ('M2', 'D', 55, 22);
 insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1, Price2, Price3, Price4, LastCost, AveCost, CurrCost, FixPrice) values
   ('A', 'G1', 'L1', 'M1', '', 'G', 100, 1, 2, 3, 10, 12, 11, 0), ('B', 'G1', 'L1', 'M1', 'S1', '', 100, 1, 2, 3, 10, 0, 0, 0), ('F', '', '', 'M1', '', '', 9, 8, 0, 0, 10, 0, 0, 1);";
 
@@ -110,16 +122,16 @@ insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1,
         string shop = Shop.Make(Prices);
         Shop.Database(shop, "pbsref", "insert into RefPart (Part, Markup, Cost, PriceA, PriceB) values ('R1', 'M1', 10, 1, 2), ('R2', 'M1', 0, 1, 2);");
         Assert.Equal("1~_Part~_GrpCode~_Price1~_Price2~_Price3~_Price4~_Price5~_Price6~|1~_B~_G1~_100~_90~_2~_75~_0~_0", page.repriceProducts(W(shop), "G1", "", "", "B"));
-        Assert.Equal("1~_B~_L1~_100~_50~_2~_3~_0~_0~_ 0", Rows(page.repriceProducts(W(shop), "", "L1", "", "B"))[1]); // PriceLvl S1/L1 by PrefSupp
-        Assert.Equal("1~_B~_M1~_30~_24~_2~_3~_0~_0~_0", Rows(page.repriceProducts(W(shop), "", "", "M1", "B", 0, 20))[1]);
-        Assert.Equal("1~_R1~_M1~_15~_12~_0~_0~_0~_0~_10", Rows(page.repriceProducts(W(shop), "", "", "M1", "R1", repriceRefFileYN: true))[1]);
+        Assert.Equal("1~_B~_L1~_100~_50.01~_2~_3~_0~_0~_ 0", Rows(page.repriceProducts(W(shop), "", "L1", "", "B"))[1]); // PriceLvl S1/L1 by PrefSupp
+        Assert.Equal("1~_B~_M1~_30.1~_24.08~_2~_3~_0~_0~_0", Rows(page.repriceProducts(W(shop), "", "", "M1", "B", 0, 20.07))[1]); // 5c, then cents
+        Assert.Equal("1~_R1~_M2~_16~_12~_0~_0~_0~_0~_10", Rows(page.repriceProducts(W(shop), "", "", "M2", "R1", repriceRefFileYN: true))[1]); // dollars
         Assert.Equal("100|1", P(shop, "Price1,Price2", "B"));
         Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "M1"));
         Assert.Equal("18|14.4|100|1|2026-12-14|9", P(shop, "Price1,Price2,OldPrice1,OldPrice2,PriceUpdated,(select Price1 from Product where Part = 'F')"));
         Assert.Equal("Success", page.repriceProducts(W(shop), "(ALL)", "", ""));
         Assert.Equal("18|16.2|2|13.5", P(shop, "Price1,Price2,Price3,Price4"));
         Assert.Equal("Success", page.repriceProducts(W(shop), "", "L1", ""));
-        Assert.Equal("16.2|10.7985", P(shop, "Price2,(round(CurrCost * 10000) / 10000)"));
+        Assert.Equal("16.2|10.61", P(shop, "Price2,CurrCost")); // 10.62: 9.23 without tax, tax put back
         Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "(ALL)", repriceRefFileYN: true));
         Assert.Equal("R1 15 12 1 2026-12-14,R2 1 2 0 ", Q(shop, "select group_concat(Part || ' ' || PriceA || ' ' || PriceB || ' ' || OldPriceA || ' ' || ifnull(DateUpdated, ''), ',') from RefPart", "pbsref"));
         Assert.Equal("15", P(shop, "(select LastPostingUID from BusInfo)"));
