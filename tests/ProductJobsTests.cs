@@ -131,7 +131,7 @@ insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1,
         Assert.Equal("Success", page.repriceProducts(W(shop), "(ALL)", "", ""));
         Assert.Equal("18|16.2|2|13.5", P(shop, "Price1,Price2,Price3,Price4"));
         Assert.Equal("Success", page.repriceProducts(W(shop), "", "L1", ""));
-        Assert.Equal("16.2|10.61", P(shop, "Price2,CurrCost")); // 10.62: 9.23 without tax, tax put back
+        Assert.Equal("16.2|10.61", P(shop, "Price2,CurrCost")); // 18 less 41% = 10.62: 9.23 without tax, tax put back, to the cent
         Assert.Equal("Success", page.repriceProducts(W(shop), "", "", "(ALL)", repriceRefFileYN: true));
         Assert.Equal("R1 15 12 1 2026-12-14,R2 1 2 0 ", Q(shop, "select group_concat(Part || ' ' || PriceA || ' ' || PriceB || ' ' || OldPriceA || ' ' || ifnull(DateUpdated, ''), ',') from RefPart", "pbsref"));
         Assert.Equal("15", P(shop, "(select LastPostingUID from BusInfo)"));
