@@ -583,7 +583,6 @@ namespace Microsoft.Office.Interop.Access.Dao
             buffer = null;
         }
 
-
         /// <summary>Deletes the current row; there is no current row until the next move.</summary>
         public void Delete()
         {
