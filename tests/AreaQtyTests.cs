@@ -20,6 +20,6 @@ public class AreaQtyTests
         Assert.Equal("[['Area','In Stk','Avail'],['North',10,4.5],['South',2,2]]", withAreas);
 
         string totals = page.createAreaQtyDRV("", product.Rows[0], new DataRowView[0]);
-        Assert.Equal("[['In Stk',12,],['C/Ord',3,],['BkOrd',1,],['S/Ord',4.5,]]", totals);
+        Assert.Equal("[['In Stk',12],['C/Ord',3],['BkOrd',1],['S/Ord',4.5]]", totals);
     }
 }

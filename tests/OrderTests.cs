@@ -41,6 +41,13 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
         Assert.Equal(101L, Q(folder, "select LastPackSlip from BusInfo"));
 
         Assert.Equal("!+Product: P9 not found...", page.POLXCreateCOfromSODX(folder, "u~|p", dx.Replace("P2", "P9")));
+
+        // Each line is priced on its own: a special price (P1) or a promotion (P2) on an earlier line leaves P3 its supplier price.
+        Shop.Exec(folder.Replace('\\', '/') + "/pbs.mdb", @"update Customer set PriceLvl = 'A', PrimarySupplierPriceF = 1; insert into CustPrce (CustCode, Part, Price) values ('C1', 'P1', 9);
+            update Product set Promo1 = 15, ProstDate = '2026-12-01', ProFinDate = '2026-12-31' where Part = 'P2'; insert into Product (Part, Price1, Price6, PriceFRetail) values ('P3', 50, 40, 1);");
+        foreach (string first in new[] { "P1", "P2" })
+            page.POLXCreateCOfromSODX(folder, "u~|p", "RecordCount~_DueDate~|1~_20/12/2026~~RecordCount~_Part~_Ord~|1~_" + first + "~_1~|2~_P3~_1");
+        Assert.Equal("P1 9.0,P3 40.0,P2 15.0,P3 40.0", Q(folder, "select group_concat(Part||' '||Price) from (select * from stktrans where ID > 'CO101' order by ID, Lne)"));
     }
 
     [Fact]

@@ -41,13 +41,14 @@ insert into PBSTrans (ID, TrnType, CustCode, Freight) values ('IE7', 'IE', 'C1',
     public void VerifyPOLUser_gives_a_token_to_a_local_user_else_the_portal_decides()
     {
         string shop = Shop.Make(Users);
-        File.WriteAllText(Environment.GetEnvironmentVariable("PORTAL_DATA"), "ann|pw3|" + Server + "|" + shop + "|False\n");
+        File.WriteAllText(Environment.GetEnvironmentVariable("PORTAL_DATA"), "ann|pw3|" + Server + "|" + shop + "|False\namp|p&q+r|" + Server + "|" + shop + "|False\n");
         var page = new PeachOnlineData();
         Assert.StartsWith("1~_UID~_UserName~_Password~_CustCode~", page.GetPOLUser("BOB", "pw", shop));
         Assert.Matches("^0~_UID", page.GetPOLUser("bob", "pw2", shop));
         Assert.Matches("^[0-9a-f]{32}$", page.VerifyPOLUser("bob", "pw", shop, "partsportal.example"));
         Assert.Equal(DateTime.Today, ((DateTime)Convert.ChangeType(Shop.Scalar(shop + "/pbs.mdb", "select LastLoginDate from POLUsers where UserName = 'bob'"), typeof(DateTime))).Date);
         Assert.Matches("^[0-9a-f]{32}$", page.VerifyPOLUser("ann", "pw3", shop, "partsportal.example"));
+        Assert.Matches("^[0-9a-f]{32}$", page.VerifyPOLUser("amp", "p&q+r", shop, "partsportal.example"));
         Assert.Equal("", page.VerifyPOLUser("zed", "pw", shop, "partsportal.example"));
         File.WriteAllText(shop + "/Lock.PBS", "Month end\n");
         Assert.Equal("!Database is currently locked: Month end", page.VerifyPOLUser("bob", "pw", shop, "partsportal.example"));

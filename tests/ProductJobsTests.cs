@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using QuasaNo;
 using Xunit;
 
@@ -138,6 +141,9 @@ insert into Product (Part, GrpCode, PriceLvl, Markup, PrefSupp, TaxCode, Price1,
         string[] log = File.ReadAllLines(shop + "/PBSPost.log");
         Assert.Equal(8, log.Length);
         Assert.Matches(@" FNX {9}15 FX {9}f=repriceproducts&dblocation=.*&grpcode=&plvlcode=&markupcode=\(ALL\)&part=&price=0&cost=0&uidRange=&repriceRefFileYN=True$", log[7]);
+        shop = Shop.Make(Prices);
+        Assert.Equal("Success", page.repriceProducts(W(shop), "G1", "", "", UIDRange: "2-3"));
+        Assert.Equal("1|90", Q(shop, "select group_concat(Price2, '|') from Product where Part in ('A', 'B')")); // UIDs 2 to 3 only
     }
 
     [Fact]
@@ -158,5 +164,10 @@ insert into ProdAlt (SuppProd, SuppCode, SuppPart) values ('P1', '#AAPI', 'AA1')
             rows.Skip(1).Select(r => Fields(r)[1] + " " + Fields(r)[6]));
         Assert.Equal("7", Fields(rows[5])[5]);
         Assert.Equal(new[] { "6:Part 6", "X:None " }, post("P-5~_P8", "").Skip(1).Select(r => Fields(r)[1] + " " + Fields(r)[5]));
+        var match = typeof(PeachOnlineData).GetMethod("getProductMatchesFromReferenceDX", BindingFlags.NonPublic | BindingFlags.Instance);
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"); // a decimal comma
+        try { Assert.Contains("~|1~_5:PartCost~_", (string)match.Invoke(page, new object[] { shop, "P-5", "1~_UpdatePartCostWithin~|1~_10.5" })); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
     }
 }

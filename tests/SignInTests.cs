@@ -46,6 +46,7 @@ insert into POLUsers (UserName, Password, CustCode, MobileAccess, DisableAccess)
         Assert.Equal("!Invalid Username and Password", page.getMobileUserPDX(shop, "DEMO_bob", " "));
         Assert.Equal("!Invalid Username and Password", page.getMobileUserPDX(shop, "DEMO_bob", "pw2"));
         Assert.Equal("!Invalid Username and Password", page.getMobileUserPDX(shop, "DEMO_ann", "pw1", "PDA"));
+        Assert.Equal("!Invalid Username and Password", page.getMobileUserPDX(shop, "DEMO_bob", "pw2", "XYZ"));
         Assert.Equal("!Mobile Access not allowed for User", page.getMobileUserPDX(shop, "DEMO_ann", "pw2"));
         Assert.Equal("!Invalid Username and Password", page.getMobileUserPDX(shop, "pol1", "px", "POL"));
         Shop.Exec(pbs, "update POLUsers set DisableAccess = 1;");
@@ -72,6 +73,7 @@ insert into POLUsers (UserName, Password, CustCode, MobileAccess, DisableAccess)
         Assert.Matches(Token, page.verifyUser(shop, "pbs.mdb", "DEMO_bob", "pw1"));
         Assert.Equal("!Invalid Username and password ...", page.verifyUser(shop, "pbs.mdb", "DEMO_bob", "pw2"));
         Assert.Equal("!Invalid Username and password ...", page.verifyUser(shop, "pbs.mdb", "DEMO_admin", "a1"));
+        Assert.Equal("!Invalid Username and password ...", page.verifyUser(shop, "pbs.mdb", "bob", "pw1"));
         Assert.Matches(Token, page.verifyUser(shop, "pbs.mdb", "DEMO_admin", "a1", true));
         Assert.Matches(Token, page.verifyUser(shop, "pbs.mdb", "DEMO_admin", "a2", true));
         Assert.Equal("a2", Shop.Scalar(pbs, "select group_concat(\"Value\") from Userlist where UserName = 'DEMO_admin' and Field = 'password'"));

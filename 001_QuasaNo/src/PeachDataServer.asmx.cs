@@ -45,6 +45,7 @@ namespace QuasaNo
             string processString, processString2;
 
             POLCreditenials = POLCreditenials.Replace("^", "&").Replace("`", "<");
+            Database Database = null;
             try
             {
                 if (Strings.Left(DBLocation, 2) == "./")
@@ -90,7 +91,7 @@ namespace QuasaNo
 					return S;
 				}
 
-				Database Database = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb",false, true, ";pwd=" + this.dbPwd);
+				Database = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb",false, true, ";pwd=" + this.dbPwd);
 
                 Info = Database.OpenRecordset("Select Name, PbsDate, PriceLvl, PrntRetail, BaseCost, QtyPrice, PriceLvl2 from Info");
                 PBSInfo = Database.OpenRecordset("Select TaxRateG, Pos, RefPriceB, GSTIncPrice, CurrentCostAsBase, PriceBySupplier, PriceDecimal,CustomerPart from PBSInfo");
@@ -160,6 +161,8 @@ namespace QuasaNo
 			{
 				Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
 				PBS.LogError(this.GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message + " " + InvNo);
+                if (Database != null)
+                    Database.Close();
                 functionReturnValue = "!" + ex.Message;
                 Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
             }
@@ -369,6 +372,12 @@ namespace QuasaNo
 
 					}
 
+
+					if (Operators.CompareString(userType, "MOB", false) != 0 & Operators.CompareString(userType, "POL", false) != 0 & Operators.CompareString(userType, "PDA", false) != 0)
+					{
+						Stringtest = invalidPwd;
+						return Stringtest;
+					}
 
 					path = DBLocation + "\\PeachAPI\\PeachAPIConn.txt";
 					path = path.Replace(@"\\", "\\");

@@ -210,22 +210,22 @@ namespace QuasaNo
                     c += ",";
                 c += "[";
                 c += "'In Stk',";
-                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["Instkqty"], "")))) + ",";
+                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["Instkqty"], ""))));
                 c += "]";
                 c += ",";
                 c += "[";
                 c += "'C/Ord',";
-                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["CustOrdQty"], "")))) + ",";
+                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["CustOrdQty"], ""))));
                 c += "]";
                 c += ",";
                 c += "[";
                 c += "'BkOrd',";
-                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["BkOrdQty"], "")))) + ",";
+                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["BkOrdQty"], ""))));
                 c += "]";
                 c += ",";
                 c += "[";
                 c += "'S/Ord',";
-                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["SuppOrdQty"], "")))) + ",";
+                c = c + PBS.fnDlm(formatN1(Conversion.Val(Operators.ConcatenateObject(drProduct["SuppOrdQty"], ""))));
                 c += "]";
             }
             c += "]";

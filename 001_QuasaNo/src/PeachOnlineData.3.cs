@@ -14,8 +14,8 @@ namespace QuasaNo
             Recordset OutRs;
             double CurrCost;
             double LastCost;
-            Database db;
-            Database refDB;
+            Database db = null;
+            Database refDB = null;
             double price1;
             double price2;
             double price3;
@@ -40,6 +40,7 @@ namespace QuasaNo
             Recordset GrpRs;
             bool multiplvlYN;
             bool RoundPrice2YN;
+            string uidFilter = "UID >= pUIDFrom and UID <= pUIDTo";
             try
             {
                 sqlstr = "";
@@ -78,12 +79,12 @@ namespace QuasaNo
                         {
                             sqlstr = sqlstr + " where GrpCode ='" + GrpCode.Replace("'", "''") + "'";
                             if (UIDRange != "")
-                                sqlstr = sqlstr + " and  " + UIDRange;
+                                sqlstr = sqlstr + " and  " + uidFilter;
                         }
                         else
                         {
                             if (UIDRange != "")
-                                sqlstr = sqlstr + " where  " + UIDRange;
+                                sqlstr = sqlstr + " where  " + uidFilter;
                         }
                         sqlstr = sqlstr + " Order by Part";
                     }
@@ -92,7 +93,7 @@ namespace QuasaNo
                         sqlstr = sqlstr + " where part = '" + part.Replace("'", "''") + "'";
                     }
 
-                    InRs = db.OpenRecordset(sqlstr);
+                    InRs = openUIDRangeRecordset(db, sqlstr, UIDRange);
                     if (InRs.RecordCount > 0)
                     {
                         InRs.MoveFirst();
@@ -193,12 +194,12 @@ namespace QuasaNo
                         {
                             sqlstr = sqlstr + " where PriceLvl ='" + PLvlCode.Replace("'", "''") + "'";
                             if (UIDRange != "")
-                                sqlstr = sqlstr + " and  " + UIDRange;
+                                sqlstr = sqlstr + " and  " + uidFilter;
                         }
                         else
                         {
                             if (UIDRange != "")
-                                sqlstr = sqlstr + " where  " + UIDRange;
+                                sqlstr = sqlstr + " where  " + uidFilter;
                         }
                         sqlstr = sqlstr + " Order by Part";
                     }
@@ -207,7 +208,7 @@ namespace QuasaNo
                         sqlstr = sqlstr + " where part = '" + part.Replace("'", "''") + "'";
                     }
 
-                    InRs = db.OpenRecordset(sqlstr);
+                    InRs = openUIDRangeRecordset(db, sqlstr, UIDRange);
                     if (InRs.RecordCount > 0)
                     {
                         InRs.MoveFirst();
@@ -316,12 +317,12 @@ namespace QuasaNo
                             {
                                 sqlstr = sqlstr + " where Markup ='" + markupCode.Replace("'", "''") + "'";
                                 if (UIDRange != "")
-                                    sqlstr = sqlstr + " and  " + UIDRange;
+                                    sqlstr = sqlstr + " and  " + uidFilter;
                             }
                             else
                             {
                                 if (UIDRange != "")
-                                    sqlstr = sqlstr + " where  " + UIDRange;
+                                    sqlstr = sqlstr + " where  " + uidFilter;
                             }
                             sqlstr = sqlstr + " Order by Part";
                         }
@@ -329,7 +330,7 @@ namespace QuasaNo
                         {
                             sqlstr = sqlstr + " where part = '" + part.Replace("'", "''") + "'";
                         }
-                        InRs = db.OpenRecordset(sqlstr);
+                        InRs = openUIDRangeRecordset(db, sqlstr, UIDRange);
                         if (InRs.RecordCount > 0)
                         {
                             InRs.MoveFirst();
@@ -460,12 +461,12 @@ namespace QuasaNo
                             {
                                 sqlstr = sqlstr + " where Markup ='" + markupCode.Replace("'", "''") + "'";
                                 if (UIDRange != "")
-                                    sqlstr = sqlstr + " and  " + UIDRange;
+                                    sqlstr = sqlstr + " and  " + uidFilter;
                             }
                             else
                             {
                                 if (UIDRange != "")
-                                    sqlstr = sqlstr + " where  " + UIDRange;
+                                    sqlstr = sqlstr + " where  " + uidFilter;
                             }
                             sqlstr = sqlstr + " Order by Part";
                         }
@@ -474,7 +475,7 @@ namespace QuasaNo
                             sqlstr = sqlstr + " where part = '" + part.Replace("'", "''") + "'";
                         }
                         refDB = DBEngine.OpenDatabase(dbLocation + @"\pbsref.mdb", false, false, ";pwd=" + dbPwd);
-                        InRs = refDB.OpenRecordset(sqlstr);
+                        InRs = openUIDRangeRecordset(refDB, sqlstr, UIDRange);
                         if (InRs.RecordCount > 0)
                         {
                             InRs.MoveFirst();
@@ -569,6 +570,7 @@ namespace QuasaNo
 
                         InRs.Close();
                         refDB.Close();
+                        refDB = null;
 
                     }
 
@@ -584,6 +586,7 @@ namespace QuasaNo
                 UpdateRec(ref OutRs);
                 OutRs.Close();
                 db.Close();
+                db = null;
                 if (!processingPBSPostLog)
                 {
                     string adjUID;
@@ -609,10 +612,29 @@ namespace QuasaNo
             catch (Exception ex)
             {
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                if (refDB != null)
+                    refDB.Close();
+                if (db != null)
+                    db.Close();
                 result = "!" + ex.Message;
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Opens sql, whose UID filter names pUIDFrom and pUIDTo, with the first and last UID of UIDRange
+        /// ("100-200", or one UID) bound as parameters; UIDRange "" opens sql as it is.
+        /// </summary>
+        private static Recordset openUIDRangeRecordset(Database db, string sql, string UIDRange)
+        {
+            if (UIDRange == "")
+                return db.OpenRecordset(sql);
+            string[] uids = UIDRange.Split('-');
+            QueryDef qd = db.CreateQueryDef("", "PARAMETERS pUIDFrom Long, pUIDTo Long; " + sql);
+            qd.Parameters["pUIDFrom"].Value = Conversion.Val(uids[0]);
+            qd.Parameters["pUIDTo"].Value = Conversion.Val(uids[uids.Length - 1]);
+            return qd.OpenRecordset();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using Microsoft.VisualBasic;
@@ -11,9 +12,9 @@ namespace QuasaNo
         private string getProductMatchesFromReferenceDX(string dbLocation, string PartList, string optionsDX)
         {
             string getProductMatchesFromReferenceDXRet = default;
-            Microsoft.Office.Interop.Access.Dao.Database PADB;
+            Microsoft.Office.Interop.Access.Dao.Database PADB = null;
             Microsoft.Office.Interop.Access.Dao.Recordset PARs;
-            Microsoft.Office.Interop.Access.Dao.Database PBSdb;
+            Microsoft.Office.Interop.Access.Dao.Database PBSdb = null;
             Microsoft.Office.Interop.Access.Dao.Recordset PBSrsp;
             Microsoft.Office.Interop.Access.Dao.Recordset relRef;
             Microsoft.Office.Interop.Access.Dao.Recordset relValues;
@@ -346,9 +347,9 @@ namespace QuasaNo
                                     // Cost 11: abs(11-10) / ((11+10)/2) * 100 = 1 / 10.5 * 100 ≈
                                     // 9.52, so the row matches when UsePF is 9.52 or more.
                                     // val(Cost &'') turns a null Cost into 0 instead of null. The
-                                    // numbers are put into the SQL as text, so their string form
-                                    // has to be readable by the Access query parser.
-                                    FieldValues = FieldValues + " and abs((val(Cost &'')- " + Conversions.ToString(sCost) + ") / ((Cost+ " + Conversions.ToString(sCost) + ")/2) * 100) <= " + Conversions.ToString(UsePF);
+                                    // numbers are put into the SQL as text, in the invariant culture's
+                                    // form, which the Access query parser reads on any machine.
+                                    FieldValues = FieldValues + " and abs((val(Cost &'')- " + sCost.ToString(CultureInfo.InvariantCulture) + ") / ((Cost+ " + sCost.ToString(CultureInfo.InvariantCulture) + ")/2) * 100) <= " + UsePF.ToString(CultureInfo.InvariantCulture);
                                     relValues = openReferenceQuery(PBSdb, FieldValues, Searchfor);
                                     // When several reference rows fall within the tolerance, the
                                     // first one returned is taken.
@@ -436,8 +437,8 @@ namespace QuasaNo
 
                 // write the build array back as a delimited string
                 ret = string.Join("~|", roH);
-                // The recordsets are closed before their databases. This happens only on success,
-                // so an exception leaves them to the runtime.
+                // The recordsets are closed before their databases. On an exception the catch
+                // closes the databases, and their recordsets with them.
                 PARs.Close();
                 PBSrsp.Close();
                 relRef.Close();
@@ -448,6 +449,10 @@ namespace QuasaNo
             catch (Exception ex)
             {
                 PBS.LogError(this.GetType().Name + " : " + MethodBase.GetCurrentMethod().Name, ex.Message);
+                if (PBSdb != null)
+                    PBSdb.Close();
+                if (PADB != null)
+                    PADB.Close();
                 // A leading "!" tells the caller the result is an error message and not a table.
                 getProductMatchesFromReferenceDXRet = "!" + ex.Message;
             }

@@ -13,7 +13,7 @@ namespace QuasaNo
         internal string getdatelist(string db, string strSQL, int maxItems)
 
         {
-            Database db1;
+            Database db1 = null;
             Recordset rs;
             string result;
             string dateField = "DueDate";
@@ -44,6 +44,12 @@ namespace QuasaNo
                         {
                             while ((rs.EOF == false && Information.IsDate(rs.Fields[dateField].Value) == false))
                                 rs.MoveNext();
+                            if (rs.EOF)
+                            {
+                                rs.Close();
+                                db1.Close();
+                                return "";
+                            }
                         }
                         dt = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
                         lastDate = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
@@ -88,6 +94,8 @@ namespace QuasaNo
             catch (Exception ex)
             {
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                if (db1 != null)
+                    db1.Close();
                 result = "!getDateList:" + ex.Message;
             }
             return result;
@@ -172,7 +180,7 @@ namespace QuasaNo
                     V12UserDb = "Provider=Microsoft.ACE.OLEDB.12.0;data source=" + dataPath + userDb + ";Jet OLEDB:Database Password=DB_PASSWORD_PLACEHOLDER;Mode = Read;";
                 OleDbConnection Conn = new OleDbConnection(V12UserDb);
                 RecordsCount = 0;
-                if ((Operators.CompareString(Strings.LCase(username).Split('_')[1], "admin", false) == 0))
+                if ((Strings.InStr(username, "_") > 0 && Operators.CompareString(Strings.LCase(username).Split('_')[1], "admin", false) == 0))
                 {
                     SQLStr = "Select * from Users where Username = '" + adminUser.Replace("'", "''") + "' and password = '" + (password ?? "").Replace("'", "''") + "'";
 
@@ -282,7 +290,7 @@ namespace QuasaNo
         internal string verifyUser(string dbLocation, string db, string user, string pwd, bool changeAdminUser = false)
 
         {
-            Database db1;
+            Database db1 = null;
             string rv;
             string lockstatus = getLockStatus(dbLocation, "READ");
             if ((Operators.CompareString(Strings.Mid(lockstatus, 1, 1), "!", false) == 0))
@@ -294,7 +302,7 @@ namespace QuasaNo
                 db1 = DBEngine.OpenDatabase(dbLocation + @"\" + db, false, false, ";pwd=" + dbPwd);
                 string userText = (user ?? "").Replace("'", "''");
                 string pwdText = (pwd ?? "").Replace("'", "''");
-                if (changeAdminUser & Operators.CompareString(Strings.LCase(user).Split('_')[1], "admin", false) == 0)
+                if (changeAdminUser && Strings.InStr(user, "_") > 0 && Operators.CompareString(Strings.LCase(user).Split('_')[1], "admin", false) == 0)
                 {
                     rs = db1.OpenRecordset("Select * from userlist where username ='" + userText + "' and field = 'password' ");
                     if (rs.RecordCount == 0)
@@ -331,6 +339,8 @@ namespace QuasaNo
             catch (Exception ex)
             {
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                if (db1 != null)
+                    db1.Close();
                 rv = "!verifyUser: " + ex.Message;
             }
             return rv;
@@ -401,7 +411,7 @@ namespace QuasaNo
                     posURL = "http://" + POLWebServer + "/ipad/iPadServer.aspx";
                     if (Strings.InStr(Strings.LCase(POLWebServer), "localhost:", CompareMethod.Binary) > 0)
                         posURL = "http://" + POLWebServer + "/iPadServer.aspx";
-                    postdata = "f=getpolusercdx&u=" + username + "&pwd=" + pwd + "&usercookie=VerifyPOLUser";
+                    postdata = "f=getpolusercdx&u=" + System.Net.WebUtility.UrlEncode(username) + "&pwd=" + System.Net.WebUtility.UrlEncode(pwd) + "&usercookie=VerifyPOLUser";
                     wc = new System.Net.WebClient();
                     try
                     {

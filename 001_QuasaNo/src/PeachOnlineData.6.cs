@@ -151,9 +151,10 @@ namespace QuasaNo
                                 sDataFolder = "c:\\pbsvb64";
 
                                 if (Strings.UCase(dxF) == "+GETPROD") sResults = POLXGetSpecificProductDX(sDataFolder, sUserLogin, dxP, sPicURL);
-                                if (Strings.UCase(dxF) == "+CHECKPA") sResults = POLXCheckPADX(sDataFolder, sUserLogin, dxP, sPicURL);
-                                if (Strings.UCase(dxF) == "+SUBMITORDER") sResults = POLXCreateCOfromSODX(sDataFolder, sUserLogin, dxP);
-                                if (Strings.UCase(dxF) == "+GETINVOICE") sResults = POLXGetInvoiceDetails(sDataFolder, sUserLogin, dxP);
+                                else if (Strings.UCase(dxF) == "+CHECKPA") sResults = POLXCheckPADX(sDataFolder, sUserLogin, dxP, sPicURL);
+                                else if (Strings.UCase(dxF) == "+SUBMITORDER") sResults = POLXCreateCOfromSODX(sDataFolder, sUserLogin, dxP);
+                                else if (Strings.UCase(dxF) == "+GETINVOICE") sResults = POLXGetInvoiceDetails(sDataFolder, sUserLogin, dxP);
+                                else { s = "!Process not defined..."; processDefined = false; }
 
                             } else {
                                 if (Strings.UCase(dxF) == "GETPROD")
@@ -221,7 +222,7 @@ namespace QuasaNo
                                     if (Strings.Mid(sResults, 1, 2) == "!+") sResults = sResults.Replace("!+", "!");
                                     else if (Strings.InStr(Strings.LCase(sResults), "read-only", Microsoft.VisualBasic.CompareMethod.Binary) > 0) sResults = "!Error Code: (301) ";
                                     else if (Strings.InStr(Strings.LCase(sResults), "currently locked", Microsoft.VisualBasic.CompareMethod.Binary) > 0) sResults = "!Error Code: (302) ";
-                                    else if (Strings.InStr(Strings.LCase(sResults), "couldn't find file", Microsoft.VisualBasic.CompareMethod.Binary) > 0) sResults = "!Error Code: (302) ";
+                                    else if (Strings.InStr(Strings.LCase(sResults), "couldn't find file", Microsoft.VisualBasic.CompareMethod.Binary) > 0) sResults = "!Error Code: (303) ";
                                     else if (Strings.InStr(Strings.LCase(sResults), "could not lock file", Microsoft.VisualBasic.CompareMethod.Binary) > 0) sResults = "!Error Code: (304) ";
                                     else sResults = "!Error Code: (333)";
                                 }

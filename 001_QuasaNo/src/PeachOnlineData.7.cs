@@ -52,6 +52,7 @@ namespace QuasaNo {
 
             srchPartDX = srchPartDX.Replace("^", "&").Replace("`", "<");
             POLCreditenials = POLCreditenials.Replace("^", "&").Replace("`", "<");
+            Microsoft.Office.Interop.Access.Dao.Database db = null;
             try {
 
 
@@ -95,7 +96,7 @@ namespace QuasaNo {
                 }
                 else {
 
-                    Microsoft.Office.Interop.Access.Dao.Database db = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb", false, true, ";pwd=" + dbPwd + "");
+                    db = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb", false, true, ";pwd=" + dbPwd + "");
                     Recordset pbs_info = db.OpenRecordset("Select Name, PbsDate, PriceLvl, PrntRetail, BaseCost, QtyPrice, PriceLvl2 from Info");
                     Recordset pbsiInfo = db.OpenRecordset("Select TaxRateG, Pos, RefPriceB, GSTIncPrice, CurrentCostAsBase, PriceBySupplier, PriceDecimal,CustomerPart from PBSInfo");
                     Recordset businfo = db.OpenRecordset("Select UseLowestPriceAS,FixedPriceUsePriceLvl from BusInfo");
@@ -483,6 +484,8 @@ namespace QuasaNo {
             catch (Exception ex) {
 
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message + " " + srchPartDX);
+                if (db != null)
+                    db.Close();
                 result = "!" + ex.Message;
             }
 

@@ -66,6 +66,7 @@ namespace QuasaNo
             string picsPath = AppDomain.CurrentDomain.BaseDirectory + "pics\\";
             partListDX = partListDX.Replace("^", "&").Replace("`", "<");
             POLCreditenials = POLCreditenials.Replace("^", "&").Replace("`", "<");
+            Database db = null;
 
             try
             {
@@ -114,7 +115,7 @@ namespace QuasaNo
                     return retMessage;
                 }
 
-                Database db = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb", false, true, ";pwd="+dbPwd);
+                db = DBEngine.OpenDatabase(DBLocation + @"\PBS.Mdb", false, true, ";pwd="+dbPwd);
                 var rs1 = db.OpenRecordset("Select Name, PbsDate, PriceLvl, PrntRetail, BaseCost, QtyPrice, PriceLvl2 from Info");
                 var rs22 = db.OpenRecordset("Select TaxRateG, Pos, RefPriceB, GSTIncPrice, CurrentCostAsBase, PriceBySupplier, PriceDecimal,CustomerPart from PBSInfo");
                 var rsquik = db.OpenRecordset("Select UseLowestPriceAS,FixedPriceUsePriceLvl from BusInfo");
@@ -508,6 +509,8 @@ namespace QuasaNo
             {
 
                 PBS.LogError(this.GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message + " " + partListDX);
+                if (db != null)
+                    db.Close();
 
                 retMessage = "!" + ex.Message;
                 return retMessage;

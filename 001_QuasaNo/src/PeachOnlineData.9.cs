@@ -42,6 +42,7 @@ namespace QuasaNo
 
             dx = dx.Replace("^", "&").Replace("`", "<");
             POLCreditenials = POLCreditenials.Replace("^", "&").Replace("`", "<");
+            Microsoft.Office.Interop.Access.Dao.Database polDB = null;
 
             try
             {
@@ -98,7 +99,7 @@ namespace QuasaNo
                     return xCreateCOfromSODx;
                 }
 
-                Microsoft.Office.Interop.Access.Dao.Database polDB = DBEngine.OpenDatabase(DBLocation + "\\" + "PBS.Mdb", false, true, ";pwd=" + dbPwd);
+                polDB = DBEngine.OpenDatabase(DBLocation + "\\" + "PBS.Mdb", false, true, ";pwd=" + dbPwd);
 
 
                 Microsoft.Office.Interop.Access.Dao.Recordset pbsinfo = polDB.OpenRecordset("Select Name, PbsDate, PriceLvl, PrntRetail, BaseCost, QtyPrice, PriceLvl2 from Info");
@@ -168,6 +169,8 @@ namespace QuasaNo
                         prodpolcsgn.Stop();
 
                         basePrice = 0;
+                        gdt = 0;
+                        promoApplied = false;
                         var bCapp = 0.00d;
 
                         var pfinv = polDB.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + Customer + "'");
@@ -479,6 +482,8 @@ namespace QuasaNo
             catch (Exception exc)
             {
                 PBS.LogError(this.GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, exc.Message + " " + dx);
+                if (polDB != null)
+                    polDB.Close();
 
                 xCreateCOfromSODx = "!" + exc.Message;
             } // Try catch

@@ -65,11 +65,11 @@ namespace QuasaNo
 
                 if (Conversion.Val(PBS.getO(pbsO, 1, "UID")) > 0)
                 {
-                    if (!DeleteCustOrdersDAO()) return "!" + PBS.errorMessage;
+                    if (!DeleteCustOrdersDAO()) throw new Exception(PBS.errorMessage);
                     QueryDef delqry = Pbodb.CreateQueryDef("", "PARAMETERS pID Text(255); Delete from stktrans where ID = pID");
                     delqry.Parameters["pID"].Value = "CO" + Strings.Trim(PBS.getO(pbsO, 1, "PackSlip"));
                     delqry.Execute();
-                    if (!PbsDeleteDAO()) return "!" + PBS.errorMessage;
+                    if (!PbsDeleteDAO()) throw new Exception(PBS.errorMessage);
                 }
 
                 double packSlip = Conversion.Val(PBS.getO(pbsO, 1, "PackSlip"));
@@ -177,6 +177,8 @@ namespace QuasaNo
             catch (Exception ex)
             {
                 PBS.LogError(GetType().Name + " : " + MethodBase.GetCurrentMethod().Name, ex.Message);
+                if (Pbodb != null)
+                    Pbodb.Close();
                 return "!" + ex.Message;
             }
         }

@@ -38,6 +38,7 @@ namespace QuasaNo
      /// </summary>
      private bool PbsDeleteDAO()
         {
+            Recordset stktransrec = null;
             try
             {
 
@@ -118,7 +119,7 @@ namespace QuasaNo
                             string SQL = "PARAMETERS pID Text(255); Select * from stktrans where ID = pID";
                             QueryDef stktransqry = Pbodb.CreateQueryDef("", SQL);
                             stktransqry.Parameters["pID"].Value = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(PboSet.Fields["ID"].Value, "")));
-                            Recordset stktransrec = stktransqry.OpenRecordset();
+                            stktransrec = stktransqry.OpenRecordset();
                             if (stktransrec.RecordCount == 0)
                             {
 
@@ -299,6 +300,8 @@ namespace QuasaNo
             {
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodInfo.GetCurrentMethod().Name, ex.Message);
                 PBS.errorMessage = ex.Message;
+                if (stktransrec != null)
+                    stktransrec.Close();
                 return false;
             }
         }
@@ -307,12 +310,12 @@ namespace QuasaNo
 
         private bool DeleteCustOrdersDAO()
         {
+            Microsoft.Office.Interop.Access.Dao.Recordset stktranset = null;
             try
             { 
 
                 float quantity;
 
-                Microsoft.Office.Interop.Access.Dao.Recordset stktranset;
                 string SQL;
 
                 if (Conversion.Val(PBS.getO(pbsO,1,"PackSlip")) > 0)
@@ -368,6 +371,8 @@ namespace QuasaNo
             {
                 PBS.LogError(GetType().Name + " : " + System.Reflection.MethodInfo.GetCurrentMethod().Name, ex.Message);
                 PBS.errorMessage = ex.Message;
+                if (stktranset != null)
+                    stktranset.Close();
                 return false;
             }
         }

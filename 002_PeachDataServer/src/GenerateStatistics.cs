@@ -27,8 +27,9 @@ namespace PeachDataServer
                 {
                     strValue += "\\12\\";
                     // Appending "\12\" to "C:\Data\" yields "C:\Data\\12\"; one pass collapses it
-                    // to "C:\Data\12\".
-                    strValue = strValue.Replace("\\\\", "\\");
+                    // to "C:\Data\12\". The first two characters are kept, so a share path keeps its
+                    // leading "\\".
+                    strValue = strValue.Substring(0, 2) + strValue.Substring(2).Replace("\\\\", "\\");
                 } 
                 
             }
