@@ -286,6 +286,8 @@ namespace QuasaNo
                                 Recordset rs4;
 
                                 basePrice = 0d;
+                                baseSpecialPrice = 0;
+                                useAdjustHigh = false;
                                 Recordset rsCust = db.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + custCode.Replace("'", "''") + "'");
                                 CRefPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price1"].Value, "")));
                                 rPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price1"].Value, "")));
