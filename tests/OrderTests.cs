@@ -44,7 +44,7 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
 
         // Each line is priced on its own: a special price (P1) or a promotion (P2) on an earlier line leaves P3 its supplier price.
         Shop.Exec(folder.Replace('\\', '/') + "/pbs.mdb", @"update Customer set PriceLvl = 'A', PrimarySupplierPriceF = 1; insert into CustPrce (CustCode, Part, Price) values ('C1', 'P1', 9);
-            update Product set Promo1 = 15, ProstDate = '2026-12-01', ProFinDate = '2026-12-31' where Part = 'P2'; insert into Product (Part, Price1, Price6, PriceFRetail) values ('P3', 50, 40, 1);");
+            update Product set Promo1 = 15, ProstDate = '2026-12-01', ProFinDate = '2026-12-31' where Part = 'P2'; insert into Product (Part, Price1, Price6, PriceFRetail) values ('P3', 50, 40, 1), ('O''R1', 5, 0, 0);");
         foreach (string first in new[] { "P1", "P2" })
         {
             page.POLXCreateCOfromSODX(folder, "u~|p", "RecordCount~_DueDate~|1~_20/12/2026~~RecordCount~_Part~_Ord~|1~_" + first + "~_1~|2~_P3~_1");
@@ -52,6 +52,7 @@ insert into ProdCsgn (Part, Area) values ('P1', 'North');";
             Assert.Equal("40", PBS.getO(listed, 2, "price"));
         }
         Assert.Equal("P1 9.0,P3 40.0,P2 15.0,P3 40.0", Q(folder, "select group_concat(Part||' '||Price) from (select * from stktrans where ID > 'CO101' order by ID, Lne)"));
+        Assert.Equal("Success:CO104", page.POLXCreateCOfromSODX(folder, "u~|p", "RecordCount~_DueDate~|1~_20/12/2026~~RecordCount~_Part~_Ord~|1~_O'R1~_1"));
     }
 
     [Fact]

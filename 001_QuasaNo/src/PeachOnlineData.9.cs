@@ -173,7 +173,7 @@ namespace QuasaNo
                         promoApplied = false;
                         var bCapp = 0.00d;
 
-                        var pfinv = polDB.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + Customer + "'");
+                        var pfinv = polDB.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + Customer.Replace("'", "''") + "'");
                         CRefPrice = Conversion.Val(prodInfo.Fields["Price1"].Value + "");
                         bCapp = Conversion.Val(prodInfo.Fields["Price1"].Value + "");
                         CustomerDisc = "";
@@ -185,7 +185,7 @@ namespace QuasaNo
                         if (Operators.ConditionalCompareObjectEqual(pfinv.Fields["PriceLastInvoiced"].Value, true, false))
                         {
                             Microsoft.Office.Interop.Access.Dao.Recordset pli = polDB.OpenRecordset("Select top 1 Part,RefPrice,Price from Stktrans where Reference ='" 
-                                + Strings.Trim(pfinv.Fields["CustCode"].Value + "") + "' and Part ='" + prodInfo.Fields["Part"].Value + "'" 
+                                + Strings.Trim(pfinv.Fields["CustCode"].Value + "").Replace("'", "''") + "' and Part ='" + (prodInfo.Fields["Part"].Value + "").Replace("'", "''") + "'" 
                                 + "  and Trntype = 'IE' and DueDate>#" + Strings.Format(DateAndTime.DateAdd("m", -3, Convert.ToDateTime(pbsinfo.Fields["PbsDate"].Value + "")), "dd/MMM/yyyy") + "# Order By DueDate Desc ");
                             if (pli.RecordCount > 0)
                             {
@@ -212,21 +212,21 @@ namespace QuasaNo
 
 
                         var str = "SELECT CustCode,Group,SubGroup,Disc,GrpPrice,Part,Price,QtyPrice,RefPrice,StartDate,EndDate,PromoCode,Brand FROM CustPrce ";
-                        str += "WHERE ((CustCode = '" + Strings.Trim(pfinv.Fields["Custcode"].Value + "") + "'";
+                        str += "WHERE ((CustCode = '" + Strings.Trim(pfinv.Fields["Custcode"].Value + "").Replace("'", "''") + "'";
                         if (Strings.Trim(pfinv.Fields["PriceAs"].Value + "") != "")
-                            str = str + " or CustCode = '" + pfinv.Fields["PriceAs"].Value + "'";
+                            str = str + " or CustCode = '" + (pfinv.Fields["PriceAs"].Value + "").Replace("'", "''") + "'";
                         if (Strings.Trim(pfinv.Fields["PriceAs2"].Value + "") != "")
-                            str = str + " or CustCode = '" + pfinv.Fields["PriceAs2"].Value + "'";
+                            str = str + " or CustCode = '" + (pfinv.Fields["PriceAs2"].Value + "").Replace("'", "''") + "'";
                         if (Strings.Trim(pfinv.Fields["PromoAS"].Value + "") != "")
-                            str = str + " or PromoCode = '" + pfinv.Fields["PromoAS"].Value + "'";
+                            str = str + " or PromoCode = '" + (pfinv.Fields["PromoAS"].Value + "").Replace("'", "''") + "'";
                         str += ")";
-                        str = str + " and (Part = '" + Strings.Trim(prodInfo.Fields["Part"].Value + "") + "'";
+                        str = str + " and (Part = '" + Strings.Trim(prodInfo.Fields["Part"].Value + "").Replace("'", "''") + "'";
                         if (lvl != "")
-                            str = str + " or Group = '" + lvl + "'";
+                            str = str + " or Group = '" + lvl.Replace("'", "''") + "'";
                         if (Strings.Trim(prodInfo.Fields["Brand"].Value + "") != "")
-                            str = str + " or Brand = '" + Strings.Trim(prodInfo.Fields["Brand"].Value + "") + "'";
+                            str = str + " or Brand = '" + Strings.Trim(prodInfo.Fields["Brand"].Value + "").Replace("'", "''") + "'";
                         if (Strings.Trim(prodInfo.Fields["SubGroup"].Value + "") != "" & Strings.InStr(Strings.Trim(prodInfo.Fields["SubGroup"].Value + ""), "|") == 0)
-                            str = str + " or (Group = '*' and subgroup='" + Strings.Trim(prodInfo.Fields["SubGroup"].Value + "") + "')";
+                            str = str + " or (Group = '*' and subgroup='" + Strings.Trim(prodInfo.Fields["SubGroup"].Value + "").Replace("'", "''") + "')";
                         str += "))";
                         str += " ORDER BY  Part, [Group] ASC, SubGroup,Brand, val(QtyPrice & '') ASC";
 
