@@ -42,7 +42,7 @@ namespace QuasaNo
             processingTime3.Start();
             CustCode = "";
             Boolean ViewSales = false;
-            string processString, processString2;
+            string headerDX, linesDX;
 
             POLCreditenials = POLCreditenials.Replace("^", "&").Replace("`", "<");
             Database Database = null;
@@ -130,8 +130,8 @@ namespace QuasaNo
 
 				DXString = "";
 				ds = new DataSet();
-				processString = "";
-				processString2 = "";
+				headerDX = "";
+				linesDX = "";
 				
 				sqlString = "Select custcode, freight from pbstrans where id = 'IE" + (InvNo ?? "").Replace("'", "''") + "' and CustCode = '" + CustCode.Replace("'", "''") + "' ";
 
@@ -141,12 +141,12 @@ namespace QuasaNo
 				if (ds.Tables[0].Rows.Count == 0)
 					throw new ApplicationException("+Invoice not found");
 				
-				processString = CreateDXFromDataSet(ds);
+				headerDX = CreateDXFromDataSet(ds);
 
                 sqlStringStk = "Select part, supp, price from stktrans where id = 'IE" + (InvNo ?? "").Replace("'", "''") + "' and Reference = '" + CustCode.Replace("'", "''") + "' order by Lne";
-				processString2 = GetPBSDataDX(sqlStringStk, DBLocation);
+				linesDX = GetPBSDataDX(sqlStringStk, DBLocation);
 
-				DXString = processString + "~~" + processString2;
+				DXString = headerDX + "~~" + linesDX;
 				
 				Info.Close();
 				PBSInfo.Close();
@@ -173,8 +173,8 @@ namespace QuasaNo
        internal string getMobileUserPDX(string DBLocation, string username, string pwd, string userType = "")
        {
             string errPath, accPortoken;
-			Boolean validLogin, mobileClientAccess, pdaModuleAccess, anyAccess, mobolAccess;
-			string logo, responseString, logoPrefix;
+			Boolean validLogin, mobileClientAccess, pdaModuleAccess, userMobileAccess, mobilePolAccess;
+			string logo, logoPrefix;
 			List<string> fileContents;
 			string[] parts;
 			string DX;
@@ -185,7 +185,7 @@ namespace QuasaNo
 			FileInfo fInfo;
 			string fPath;
 
-			string Stringtest;
+			string result;
 			
 			if (Operators.CompareString(userType, "", false) == 0)
 				userType = "MOB";
@@ -194,22 +194,22 @@ namespace QuasaNo
 			errPath = "!Error Validating: ";
 
 
-			string accDeniedMob, accDeniedPDA, accDeniedPOL, invalidPwd;
+			string accDeniedMob, accDeniedMobUser, accDeniedPDA, invalidPwd;
 			string polDenied, polUserDenied, polDisabled;
 
 			accDeniedMob = "!Mobile Access not allowed";
-			accDeniedPDA = "!Mobile Access not allowed for User";
-			accDeniedPOL = "!PDA Access not allowed";
+			accDeniedMobUser = "!Mobile Access not allowed for User";
+			accDeniedPDA = "!PDA Access not allowed";
 			invalidPwd = "!Invalid Username and Password";
 
 			polDenied = "!PeachOnline Mobile Access not allowed";
 			polUserDenied = "!PeachOnline Mobile Access not allowed for User";
 			polDisabled = "!PeachOnline Mobile Access disabled for User";
 					
-			if (Conversions.ToBoolean(Strings.Trim(username)==""))
-				Stringtest = invalidPwd;
-			else if (Conversions.ToBoolean(Strings.Trim(pwd)==""))
-				Stringtest = invalidPwd;
+			if (Strings.Trim(username)=="")
+				result = invalidPwd;
+			else if (Strings.Trim(pwd)=="")
+				result = invalidPwd;
 			else
 			{
 				try
@@ -234,14 +234,14 @@ namespace QuasaNo
 
 					if (Strings.Mid(dsTemp.DataSetName, 1, 1) == "!")
 					{
-						Stringtest = "!Error getting data: [ER000]";
-						return Stringtest;
+						result = "!Error getting data: [ER000]";
+						return result;
 					}
 
 					validLogin = false;
-					mobolAccess = false;
+					mobilePolAccess = false;
 					pdaModuleAccess = false;
-					anyAccess = false;
+					userMobileAccess = false;
 					mobileClientAccess = false;
 
 					for (int i = 0, loopTo = dsTemp.Tables[0].Rows.Count - 1; i <= loopTo; i++)
@@ -278,14 +278,14 @@ namespace QuasaNo
 						{
 							if (Strings.UCase(xTrim(RuntimeHelpers.GetObjectValue(dr["field"]))) ==
 								"OPTION_ALLOWMOBPOLACCESS")
-								mobolAccess = xTrue(RuntimeHelpers.GetObjectValue(dr["Value"]));
+								mobilePolAccess = xTrue(RuntimeHelpers.GetObjectValue(dr["Value"]));
 						}
 						if (Strings.UCase(xTrim(RuntimeHelpers.GetObjectValue(dr["Username"]))) ==
 							Strings.UCase(username))
 						{
 							if (Strings.UCase(xTrim(RuntimeHelpers.GetObjectValue(dr["field"]))) ==
 								"MOBILE_ACCESS")
-								anyAccess = xTrue(RuntimeHelpers.GetObjectValue(dr["Value"]));
+								userMobileAccess = xTrue(RuntimeHelpers.GetObjectValue(dr["Value"]));
 						}
 					}
 
@@ -294,20 +294,20 @@ namespace QuasaNo
 					{
 						if (!validLogin)
 						{
-							Stringtest = invalidPwd;
-							return Stringtest;
+							result = invalidPwd;
+							return result;
 						}
 
 						if (!mobileClientAccess)
 						{
-							Stringtest = accDeniedMob;
-							return Stringtest;
+							result = accDeniedMob;
+							return result;
 						}
 
-						if (!anyAccess)
+						if (!userMobileAccess)
 						{
-							Stringtest = accDeniedPDA;
-							return Stringtest;
+							result = accDeniedMobUser;
+							return result;
 						}
 
 						tempSQL = "Select field, value from useropt where username ='" + safeUser + "' and value ='true' order by field";
@@ -315,17 +315,17 @@ namespace QuasaNo
 						
 						if (Strings.Mid(dsT.DataSetName, 1, 1) == "!")
 						{
-							Stringtest = errPath + "[ER-M140]";
-							return Stringtest;
+							result = errPath + "[ER-M140]";
+							return result;
 						}
 					}
 
 					if (Operators.CompareString(userType, "POL", false) == 0)
 					{
-						if (!mobolAccess)
+						if (!mobilePolAccess)
 						{
-							Stringtest = polDenied;
-							return Stringtest;
+							result = polDenied;
+							return result;
 						}
 						
 						tempSQL = "Select top 1 * from polusers where username ='" + safeUser + "' and password = '" + safePwd + "'";
@@ -333,26 +333,26 @@ namespace QuasaNo
 						
 						if (Strings.Mid(dsT.DataSetName, 1, 1) == "!")
 						{
-							Stringtest = errPath + "[ER-P140]";
-							return Stringtest;
+							result = errPath + "[ER-P140]";
+							return result;
 						}
 
 						if (dsT.Tables[0].Rows.Count == 0)
 						{
-							Stringtest = invalidPwd;
-							return Stringtest;
+							result = invalidPwd;
+							return result;
 						}
 
 						if (!xTrue(RuntimeHelpers.GetObjectValue(dsT.Tables[0].Rows[0]["MobileAccess"])))
 						{
-							Stringtest = polUserDenied;
-							return Stringtest;
+							result = polUserDenied;
+							return result;
 						}
 
 						if (xTrue(RuntimeHelpers.GetObjectValue(dsT.Tables[0].Rows[0]["DisableAccess"])))
 						{
-							Stringtest = polDisabled;
-							return Stringtest;
+							result = polDisabled;
+							return result;
 						}
 					}
 
@@ -360,14 +360,14 @@ namespace QuasaNo
 					{
 						if (!validLogin)
 						{
-							Stringtest = invalidPwd;
-							return Stringtest;
+							result = invalidPwd;
+							return result;
 						}
 
 						if (!pdaModuleAccess)
 						{
-							Stringtest = accDeniedPOL;
-							return Stringtest;
+							result = accDeniedPDA;
+							return result;
 						}
 
 					}
@@ -375,8 +375,8 @@ namespace QuasaNo
 
 					if (Operators.CompareString(userType, "MOB", false) != 0 & Operators.CompareString(userType, "POL", false) != 0 & Operators.CompareString(userType, "PDA", false) != 0)
 					{
-						Stringtest = invalidPwd;
-						return Stringtest;
+						result = invalidPwd;
+						return result;
 					}
 
 					path = DBLocation + "\\PeachAPI\\PeachAPIConn.txt";
@@ -384,8 +384,8 @@ namespace QuasaNo
 
 					if (!File.Exists(path))
 					{
-						Stringtest = errPath + "[ER150]";
-						return Stringtest;
+						result = errPath + "[ER150]";
+						return result;
 
 					}
 
@@ -404,8 +404,8 @@ namespace QuasaNo
 						}
 						catch (Exception)
 						{
-							Stringtest = errPath + "[ER160]";
-							return Stringtest;
+							result = errPath + "[ER160]";
+							return result;
 						}
 					}
 
@@ -428,8 +428,8 @@ namespace QuasaNo
 
 					if (Operators.CompareString(accPortoken, "", false) == 0)
 					{
-						Stringtest = errPath + "[ER107]";
-						return Stringtest;
+						result = errPath + "[ER107]";
+						return result;
 					}
 
 					logoPrefix = username.Split('_')[0];
@@ -456,18 +456,16 @@ namespace QuasaNo
 					if (Operators.CompareString(userType, "POL", false) == 0)
 						DX = CreateDXFromDataSet(dsT);
 
-					responseString = "";
-					responseString = accPortoken + "~~" + logoVersion + "~~" + DX;
-					Stringtest = responseString;
+					result = accPortoken + "~~" + logoVersion + "~~" + DX;
 
 				}
 				catch (System.Exception ex)
 				{
 					PBS.LogError(this.GetType().Name + " : " + System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
-					Stringtest = "!getMobileUserPDX: " + ex.Message;
+					result = "!getMobileUserPDX: " + ex.Message;
 				}
 			}
-			return Stringtest;
+			return result;
         }
 
         internal string checkLogFile(string dbLocation)
@@ -475,7 +473,7 @@ namespace QuasaNo
 			DateTime LogDate = default;
 			string functionReturnValue;
 			DataSet ds;
-			double lastSaleInvoiceId;
+			double nextPostingUID;
 			DateTime PBSLocalDate;
 			StreamReader file;
 			bool testReaderOpen;
@@ -490,7 +488,7 @@ namespace QuasaNo
 			axisValues = "";
 			string logLine;
 			double postingUID;
-			lastSaleInvoiceId = 0d;
+			nextPostingUID = 0d;
 
 			ds = GetPBSDataDS("Select Name, PbsDate,LastPostingUID from Info,Businfo", dbLocation);
 
@@ -503,7 +501,7 @@ namespace QuasaNo
 				else
 				{
 					PBSLocalDate = Conversions.ToDate(ds.Tables[0].Rows[0]["PbsDate"]);
-					lastSaleInvoiceId = Conversion.Val(RuntimeHelpers.GetObjectValue(Operators.ConcatenateObject(ds.Tables[0].Rows[0]["LastPostingUID"], ""))) + 1;
+					nextPostingUID = Conversion.Val(RuntimeHelpers.GetObjectValue(Operators.ConcatenateObject(ds.Tables[0].Rows[0]["LastPostingUID"], ""))) + 1;
 					file = null;
 					try
 					{
@@ -515,7 +513,7 @@ namespace QuasaNo
 							isContinuation = false;
 							postingUID = Conversion.Val(Strings.Mid(logLine, 22, 10));
 							
-							if (postingUID >= lastSaleInvoiceId)
+							if (postingUID >= nextPostingUID)
 							{
 								Stopwatch processingTime = new Stopwatch();
 								processingTime.Start();
@@ -603,11 +601,11 @@ namespace QuasaNo
             SpreadsheetInfo.SetLicense("YOUR-GEMBOX-LICENSE-KEY");
             string functionReturnValue;
 
-            string returnString1, returnString2;
+            string sheetText, rowText;
 			ExcelFile book = null;
 
-			returnString1 = "";
-			returnString2 = "";
+			sheetText = "";
+			rowText = "";
 
 			try
 			{
@@ -625,31 +623,31 @@ namespace QuasaNo
 
 				foreach (ExcelRow excelRow in exlWorksheet.Rows)
 				{
-					returnString2 = "";
+					rowText = "";
 					bool firstCell = true;
 
 					foreach (ExcelCell excelCell in excelRow.AllocatedCells)
 					{
 						//first value in row
 						if (!firstCell)
-							returnString2 = returnString2 + "~_";
+							rowText = rowText + "~_";
 						firstCell = false;
 
 						if (excelCell.ValueType != CellValueType.Null)
-							returnString2 = Conversions.ToString(Operators.ConcatenateObject(returnString2, excelCell.Value));
+							rowText = Conversions.ToString(Operators.ConcatenateObject(rowText, excelCell.Value));
 						else
 						{
-							returnString2 = returnString2 + "";
+							rowText = rowText + "";
 						}
 					}
 					//first row
 					if (excelRow.Index > 0)
-						returnString1 = returnString1 + "~|";
+						sheetText = sheetText + "~|";
 
-					returnString1 = returnString1+ returnString2;
+					sheetText = sheetText+ rowText;
 				}
 
-				functionReturnValue = returnString1;
+				functionReturnValue = sheetText;
 			}
 			catch (System.Exception ex)
 			{

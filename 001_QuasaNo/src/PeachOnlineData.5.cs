@@ -17,10 +17,10 @@ namespace QuasaNo
             Recordset rs;
             string result;
             string dateField = "DueDate";
-            string dt = "";
-            string dt1 = "";
+            string dateList = "";
+            string finalDate = "";
             double i = 0;
-            double z = 0;
+            double sinceLastDate = 0;
             try
             {
                 db1 = DBEngine.OpenDatabase(db, false, true, ";pwd=" + dbPwd);
@@ -31,9 +31,9 @@ namespace QuasaNo
                 if ((Strings.InStr(Strings.LCase(strSQL), "dateordered") > 0))
                     dateField = "DateOrdered";
 
-                dt = "";
+                dateList = "";
                 i = 0;
-                z = 0;
+                sinceLastDate = 0;
                 string lastDate = "";
                 if ((rs.RecordCount > 0))
                     //It is possible that we have some blanks in the interval section
@@ -51,45 +51,45 @@ namespace QuasaNo
                                 return "";
                             }
                         }
-                        dt = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
+                        dateList = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
                         lastDate = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
                         while (rs.EOF == false)
                         {
                             i += 1;
-                            z += 1;
+                            sinceLastDate += 1;
 
-                            if ((z >= maxItems))
+                            if ((sinceLastDate >= maxItems))
                             {
                                 if (Operators.CompareString(Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy"), lastDate, false) != 0)
                                 {
-                                    dt = dt + "," + Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
+                                    dateList = dateList + "," + Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
                                     lastDate = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
-                                    z = 0;
+                                    sinceLastDate = 0;
                                 }
                             }
                             rs.MoveNext();
 
                         }
                         rs.MoveLast();
-                        dt1 = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
+                        finalDate = Strings.Format(rs.Fields[dateField].Value, "dd/MMM/yyyy");
                         if (Operators.CompareString(lastDate, "", false) > 0)
                         {
                             //not included
-                            if ((Operators.CompareString(dt1, lastDate, false) != 0))
-                                dt = dt + "," + dt1;
+                            if ((Operators.CompareString(finalDate, lastDate, false) != 0))
+                                dateList = dateList + "," + finalDate;
                         }
-                        if (Operators.CompareString(dt, "", false) > 0)
+                        if (Operators.CompareString(dateList, "", false) > 0)
                         {
-                            if ((dt.Split(',').Length == 1))
-                                dt = dt + "," + dt1;
+                            if ((dateList.Split(',').Length == 1))
+                                dateList = dateList + "," + finalDate;
 
                         }
                     }
                 else
-                    dt = "";
+                    dateList = "";
                 rs.Close();
                 db1.Close();
-                result = dt;
+                result = dateList;
             }
             catch (Exception ex)
             {
@@ -104,23 +104,21 @@ namespace QuasaNo
 
         internal string getDBversion(string dbLocation, string db)
         {
-            Database dbEngine;
+            Database database;
             string dbv = "";
             string result;
             try
             {
-                dbEngine = DBEngine.OpenDatabase(dbLocation + "\\" + db, false, false, ";pwd=" + dbPwd);
-                dynamic v;
-                foreach (dynamic prop in dbEngine.Properties)
+                database = DBEngine.OpenDatabase(dbLocation + "\\" + db, false, false, ";pwd=" + dbPwd);
+                foreach (dynamic prop in database.Properties)
                 {
-                    v = prop;
-                    if (Strings.InStr(Strings.LCase(v.Name), "version", CompareMethod.Binary) > 0)
+                    if (Strings.InStr(Strings.LCase(prop.Name), "version", CompareMethod.Binary) > 0)
                     {
-                        dbv = Conversions.ToString(v.Value);
+                        dbv = Conversions.ToString(prop.Value);
                         break;
                     }
                 }
-                dbEngine.Close();
+                database.Close();
                 if ((Operators.CompareString(dbv, "", false) > 0))
                     result = dbv;
                 else
@@ -197,47 +195,47 @@ namespace QuasaNo
                 RecCount = DS.Tables[0].Rows.Count;
                 if (RecCount == 0)
                     throw new Exception("Invalid Username and Password");
-                string[] data1 = new string[UserColumns + 1];
-                string[] data = new string[RecCount + 1];
-                bool isBetaActive = false;
-                bool isDevActive = false;
+                string[] fields = new string[UserColumns + 1];
+                string[] lines = new string[RecCount + 1];
+                bool betaMissing = false;
+                bool devMissing = false;
                 string parentDir = dataPath;
                 if (Operators.CompareString(Strings.Right(parentDir, 1), @"\", false) == 0)
                     parentDir = Strings.Mid(parentDir, 1, parentDir.Length - 1);
                 BetaServicePath = System.IO.Directory.GetParent(parentDir).FullName + @"\v12beta";
                 DevServicePath = System.IO.Directory.GetParent(parentDir).FullName + @"\v12dev";
                 if (System.IO.Directory.Exists(BetaServicePath) == false)
-                    isBetaActive = true;
+                    betaMissing = true;
                 if (System.IO.Directory.Exists(DevServicePath) == false)
-                    isDevActive = true;
+                    devMissing = true;
                 int BetaCol = DS.Tables[0].Columns["Beta"].Ordinal;
                 int DevCol = DS.Tables[0].Columns["Dev"].Ordinal;
                 if ((RecordsCount > 0))
-                    data1[0] = Conversions.ToString(RecordsCount);
+                    fields[0] = Conversions.ToString(RecordsCount);
                 else
-                    data1[0] = Conversions.ToString(RecCount);
+                    fields[0] = Conversions.ToString(RecCount);
                 for (int J = 0; J <= UserColumns - 1; J++)
-                    data1[J + 1] = DS.Tables[0].Columns[J].ColumnName;
-                data[0] = string.Join("~_", data1);
+                    fields[J + 1] = DS.Tables[0].Columns[J].ColumnName;
+                lines[0] = string.Join("~_", fields);
                 for (int I = 0; I <= RecCount - 1; I++)
                 {
                     for (int J = 0; J <= UserColumns - 1; J++)
                     {
-                        data1[J + 1] = Conversions.ToString(Operators.ConcatenateObject(DS.Tables[0].Rows[I][J], ""));
-                        if (isBetaActive)
+                        fields[J + 1] = Conversions.ToString(Operators.ConcatenateObject(DS.Tables[0].Rows[I][J], ""));
+                        if (betaMissing)
                         { 
                             if (J == BetaCol)
-                                data1[J + 1] = "false";
+                                fields[J + 1] = "false";
                         }
-                        if (isDevActive)
+                        if (devMissing)
                         { 
                             if (J == DevCol)
-                                data1[J + 1] = "False";
+                                fields[J + 1] = "False";
                         }
                         if (Operators.CompareString(Strings.LCase(DS.Tables[0].Columns[J].ColumnName), "password", false) == 0)
-                            data1[J + 1] = "******";
+                            fields[J + 1] = "******";
                     }
-                    data[I + 1] = string.Join("~_", data1);
+                    lines[I + 1] = string.Join("~_", fields);
                 }
                 if (PBS.fnTrue(internalServer))
                     webServer = Conversions.ToString(DS.Tables[0].Rows[0]["InternalServerIP"]);
@@ -255,7 +253,7 @@ namespace QuasaNo
                     AppServicePath = "https://" + webServer + "/peachonline/peachonlineserver.aspx";
                 else
                     AppServicePath = "http://" + webServer + "/peachonline/peachonlineserver.aspx";
-                dt = string.Join("~|", data);
+                dt = string.Join("~|", lines);
                 DS.Clear();
                 result = dt;
             }
@@ -354,12 +352,10 @@ namespace QuasaNo
             if ((Operators.CompareString(Strings.Mid(lockstatus, 1, 1), "!", false) == 0))
                 return lockstatus;
             string SQLWhere;
-            string rv;
             try
             {
                 SQLWhere = "Select * from POLUsers where UserName ='" + (username ?? "").Replace("'", "''") + "' and Password ='" + (pwd ?? "").Replace("'", "''") + "'";
-                rv = GetPBSDataDX(SQLWhere, dbLocation);
-                retValue = rv;
+                retValue = GetPBSDataDX(SQLWhere, dbLocation);
             }
             catch (Exception ex)
             {
@@ -433,8 +429,7 @@ namespace QuasaNo
                     }
                     if ((Operators.CompareString(rv, "", false) > 0))
                     {
-                        var pd = new DataTable();
-                        pd = CreateDataTableFromDX(rv);
+                        var pd = CreateDataTableFromDX(rv);
                         if (pd.Rows.Count > 0)
                             polUser = getToken();
                         else

@@ -20,7 +20,7 @@ namespace QuasaNo
             sDataFolder = "";
             sBaseURL = "";
 
-            string s = "", s1, sResults, resURL;
+            string s = "", postData, sResults, resURL;
 
             try
             {
@@ -38,14 +38,14 @@ namespace QuasaNo
                     resURL = "partsportal.example";
                     resURL = "http://" + resURL + "/ipad/iPadServer.aspx";
 
-                    s1 = "f=getpolusercdx" + "&u=" + WebUtility.UrlEncode(username) + "&pwd=" + WebUtility.UrlEncode(pwd) + "&usercookie=" + WebUtility.UrlEncode(userCookie);
+                    postData = "f=getpolusercdx" + "&u=" + WebUtility.UrlEncode(username) + "&pwd=" + WebUtility.UrlEncode(pwd) + "&usercookie=" + WebUtility.UrlEncode(userCookie);
 
                     using (var wc = new WebClient())
                     {
                         wc.Proxy = null;
                         wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                         wc.Headers.Add("User-Agent", "PBSWS");
-                        byte[] bytesData = Encoding.ASCII.GetBytes(s1);
+                        byte[] bytesData = Encoding.ASCII.GetBytes(postData);
                         byte[] rData = wc.UploadData(new Uri(resURL), "POST", bytesData);
 
                         sResults = Encoding.ASCII.GetString(rData);
@@ -53,8 +53,7 @@ namespace QuasaNo
 
                     if (sResults != "" && !sResults.Substring(0, 1).Equals("!"))
                     {
-                        DataTable dt = new DataTable();
-                        dt = CreateDataTableFromDX(sResults);
+                        DataTable dt = CreateDataTableFromDX(sResults);
                         if (dt.Rows.Count > 0)
                         {
                             polGood = true;
@@ -78,14 +77,14 @@ namespace QuasaNo
                         resURL = sBaseURL;
                         resURL = setProtocol(resURL + "/peachonline/peachonlineserver.aspx");
 
-                        s1 = "f=GetPOLUser&u=" + WebUtility.UrlEncode(username) + "&pwd=" + WebUtility.UrlEncode(pwd) + "&DB=" + WebUtility.UrlEncode(sDataFolder);
+                        postData = "f=GetPOLUser&u=" + WebUtility.UrlEncode(username) + "&pwd=" + WebUtility.UrlEncode(pwd) + "&DB=" + WebUtility.UrlEncode(sDataFolder);
 
                         using (var wc = new WebClient())
                         {
                             wc.Proxy = null;
                             wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                             wc.Headers.Add("User-Agent", "PBSWS");
-                            byte[] bytesData = Encoding.ASCII.GetBytes(s1);
+                            byte[] bytesData = Encoding.ASCII.GetBytes(postData);
                             byte[] rData = wc.UploadData(new Uri(resURL), "POST", bytesData);
 
                             sResults = Encoding.ASCII.GetString(rData);
@@ -95,8 +94,7 @@ namespace QuasaNo
                         {
                             if (!sResults.Substring(0, 1).Equals("!"))
                             {
-                                DataTable dt = new DataTable();
-                                dt = CreateDataTableFromDX(sResults);
+                                DataTable dt = CreateDataTableFromDX(sResults);
                                 if (dt.Rows.Count > 0)
                                 {
                                     if (!PBS.fnTrue(dt.Rows[0]["DisableAccess"]))
@@ -132,7 +130,7 @@ namespace QuasaNo
                             string dxF="", dxP="";
                             bool processDefined = true;
 
-                            delimStr = Strings.Chr(149).ToString();
+                            delimStr = PBS.splitTables;
                             dxFunction = dxFunction.Replace("~~~", delimStr);
                             dxF = dxFunction.Split(delimStr[0])[0];
                             dxP = dxFunction.Split(delimStr[0])[1];
@@ -142,7 +140,7 @@ namespace QuasaNo
 
                             sPicURL = setProtocol(sBaseURL);
 
-                            s1 = "";
+                            postData = "";
                             sResults = "";
 
                             if (Strings.Mid(Strings.UCase(dxF), 1, 1) == "+")
@@ -163,7 +161,7 @@ namespace QuasaNo
                                     srchPartDX = dxP;
 
 
-                                    s1 = "f=POLXGetSpecificProductDX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&srchPartDX=" + WebUtility.UrlEncode(srchPartDX) + "&picURL=" + WebUtility.UrlEncode(sPicURL);
+                                    postData = "f=POLXGetSpecificProductDX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&srchPartDX=" + WebUtility.UrlEncode(srchPartDX) + "&picURL=" + WebUtility.UrlEncode(sPicURL);
                                 }
 
                                 if (Strings.UCase(dxF) == "CHECKPA")
@@ -172,7 +170,7 @@ namespace QuasaNo
                                     partListDX = dxP;
 
 
-                                    s1 = "f=POLXCheckPADX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&partListDX=" + WebUtility.UrlEncode(partListDX) + "&picURL=" + WebUtility.UrlEncode(sPicURL);
+                                    postData = "f=POLXCheckPADX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&partListDX=" + WebUtility.UrlEncode(partListDX) + "&picURL=" + WebUtility.UrlEncode(sPicURL);
                                 }
 
                                 if (Strings.UCase(dxF) == "SUBMITORDER")
@@ -181,7 +179,7 @@ namespace QuasaNo
                                     polDXOut = dxP;
 
 
-                                    s1 = "f=POLXCreateCOfromSODX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&dx=" + WebUtility.UrlEncode(polDXOut);
+                                    postData = "f=POLXCreateCOfromSODX" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&dx=" + WebUtility.UrlEncode(polDXOut);
                                 }
 
                                 if (Strings.UCase(dxF) == "GETINVOICE")
@@ -189,10 +187,10 @@ namespace QuasaNo
                                     string invNo;
                                     invNo = dxP;
 
-                                    s1 = "f=POLXGetInvoiceDetails" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&invNo=" + WebUtility.UrlEncode(invNo);
+                                    postData = "f=POLXGetInvoiceDetails" + "&db=" + WebUtility.UrlEncode(sDataFolder) + "&up=" + WebUtility.UrlEncode(sUserLogin) + "&invNo=" + WebUtility.UrlEncode(invNo);
                                 }
 
-                                if (s1 == "")
+                                if (postData == "")
                                 {
                                     s = "!Process not defined...";
                                     processDefined = false;
@@ -207,7 +205,7 @@ namespace QuasaNo
                                         wc.Proxy = null;
                                         wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                                         wc.Headers.Add("User-Agent", "PBSWS");
-                                        byte[] bytesData = Encoding.ASCII.GetBytes(s1);
+                                        byte[] bytesData = Encoding.ASCII.GetBytes(postData);
                                         byte[] rData = wc.UploadData(new Uri(resURL), "POST", bytesData);
 
                                         sResults = Encoding.ASCII.GetString(rData);

@@ -17,12 +17,9 @@ namespace QuasaNo
         internal string GetXDX(string dxData, string db, string TableName,  string Index1, string Index2)
             {
             DataSet CurrentDataSet;
-            // The new DataSet is replaced on the next line by CreateDataSetFromDX's result.
-            DataSet ClientDataSet = new DataSet();
-            ClientDataSet = CreateDataSetFromDX(dxData);
+            DataSet ClientDataSet = CreateDataSetFromDX(dxData);
             CurrentDataSet = GetXDS(ClientDataSet, db, TableName, Index1, Index2);
-            string XDX = CreateDXFromDataSet(CurrentDataSet);
-            return XDX;
+            return CreateDXFromDataSet(CurrentDataSet);
         }
     }
 

@@ -12,12 +12,12 @@ namespace QuasaNo
 			if (Strings.Len(s) >= 8 & Strings.Len(s) <= 16)
 			{
 				result = true;
-				int num2 = Strings.Len(s);
+				int length = Strings.Len(s);
 				// Strings.Mid is 1-based, so positions run from 1 to the length.
-				for (int num = 1; num <= num2; num++)
+				for (int pos = 1; pos <= length; pos++)
 				{
 					// A binary comparison, so only the characters "0" to "9" pass.
-					if (Operators.CompareString(Strings.Mid(s, num, 1), "0", false) < 0 | Operators.CompareString(Strings.Mid(s, num, 1), "9", false) > 0)
+					if (Operators.CompareString(Strings.Mid(s, pos, 1), "0", false) < 0 | Operators.CompareString(Strings.Mid(s, pos, 1), "9", false) > 0)
 					{
 						result = false;
 						break;

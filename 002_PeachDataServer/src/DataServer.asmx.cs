@@ -19,12 +19,9 @@ namespace PeachDataServer
           string TableName, string Index1, string Index2)
         {
             DataSet ds2;
-            DataSet dsData = new DataSet();
-            // This replaces the empty DataSet created above.
-            dsData = CreateDataSetFromDX(dxData);
+            DataSet dsData = CreateDataSetFromDX(dxData);
             ds2 = GetXDS(dsData, db, TableName, Index1, Index2);
-            string xDoc = CreateDXFromDataSet(ds2);
-            return xDoc;
+            return CreateDXFromDataSet(ds2);
         }
     }
 }

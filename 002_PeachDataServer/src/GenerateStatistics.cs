@@ -15,7 +15,7 @@ namespace PeachDataServer
             }
             return true;
         }
-        private string setDBLcn(string strValue)
+        private string setDBLcn(string dbLocation)
         {
             // Zero means not yet looked up; later calls reuse the cached version.
             if (AccessDB == 0) AccessDB = accessVersion();
@@ -23,17 +23,17 @@ namespace PeachDataServer
             {
                 // Ordinal search for "\12" anywhere; a null path counts as lacking it and then
                 // becomes "\12\".
-                if ((strValue ?? string.Empty).IndexOf("\\12", StringComparison.Ordinal) < 0)
+                if ((dbLocation ?? string.Empty).IndexOf("\\12", StringComparison.Ordinal) < 0)
                 {
-                    strValue += "\\12\\";
+                    dbLocation += "\\12\\";
                     // Appending "\12\" to "C:\Data\" yields "C:\Data\\12\"; one pass collapses it
                     // to "C:\Data\12\". The first two characters are kept, so a share path keeps its
                     // leading "\\".
-                    strValue = strValue.Substring(0, 2) + strValue.Substring(2).Replace("\\\\", "\\");
+                    dbLocation = dbLocation.Substring(0, 2) + dbLocation.Substring(2).Replace("\\\\", "\\");
                 } 
                 
             }
-            return strValue;
+            return dbLocation;
         }
     }
 }

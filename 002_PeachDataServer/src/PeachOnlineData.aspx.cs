@@ -13,10 +13,10 @@ namespace PeachDataServer
         private bool isBarcode(string s)
         {
             int i;
-            bool isbarocde = false;
+            bool result = false;
             if (s != null && s.Length >= 8 & s.Length <= 16)
             {
-                isbarocde = true;
+                result = true;
 
                 for (i = 1; i <= s.Length; i++)
                 {
@@ -24,11 +24,11 @@ namespace PeachDataServer
                     // digits, so other Unicode digits are rejected.
                     if (string.CompareOrdinal(s.Substring(i - 1, 1), "0") < 0 | string.CompareOrdinal(s.Substring(i - 1, 1), "9") > 0)
                     {
-                        isbarocde = false; break;
+                        result = false; break;
                     }
                 }
             }
-            return isbarocde;
+            return result;
         }
     }
 }
