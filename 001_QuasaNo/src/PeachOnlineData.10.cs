@@ -58,7 +58,6 @@ namespace QuasaNo
         internal string saveExcelFileDX(string dx, string fileName, string sheetName = "")
         {
             SpreadsheetInfo.SetLicense("GEMBOX-LICENSE-KEY");
-            string strRows;
             string[] arrRows;
 
             string[] arrColumns;
@@ -67,14 +66,13 @@ namespace QuasaNo
             ExcelFile xl = null;
             string strRetVal = "";
 
-            string dxRowSep = Strings.Chr(151).ToString();
-            string dxEndOfLine = Strings.Chr(155).ToString();
+            string dxFieldSep = PBS.splitFields;
+            string dxEndOfLine = PBS.splitRows;
             dx = dx.Replace("~~", PBS.splitTables);
-            dx = dx.Replace("~_", dxRowSep);
+            dx = dx.Replace("~_", dxFieldSep);
             dx = dx.Replace("~|", dxEndOfLine);
 
-            strRows = dx;
-            arrRows = strRows.Split(Convert.ToChar(dxEndOfLine));
+            arrRows = dx.Split(Convert.ToChar(dxEndOfLine));
 
             try
             {
@@ -83,7 +81,7 @@ namespace QuasaNo
                 ExcelWorksheet ws = xl.Worksheets.Add(sheetName);
                 for (r = 0; r <= arrRows.Length - 1; r++)
                 {
-                    arrColumns = arrRows[r].Split(Convert.ToChar(dxRowSep));
+                    arrColumns = arrRows[r].Split(Convert.ToChar(dxFieldSep));
                     for (c = 0; c <= arrColumns.Length - 1; c++)
                     {
                         ExcelCell ecl = ws.Cells[r, c];

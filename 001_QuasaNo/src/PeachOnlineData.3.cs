@@ -11,7 +11,7 @@ namespace QuasaNo
         {
             string result;
             double AveCost;
-            Recordset OutRs;
+            Recordset busInfoRs;
             double CurrCost;
             double LastCost;
             Database db = null;
@@ -23,7 +23,7 @@ namespace QuasaNo
             double price5;
             double price6;
             Recordset InRs;
-            Recordset OutRs2;
+            Recordset markupInfoRs;
             string s;
             string sqlstr;
             Recordset infoRs;
@@ -35,7 +35,7 @@ namespace QuasaNo
             float taxRate;
             float itemTaxRate;
             bool bincPrice;
-            string pvalue;
+            string lookupCode;
             Recordset PlvlRs;
             Recordset GrpRs;
             bool multiplvlYN;
@@ -100,12 +100,12 @@ namespace QuasaNo
                         while (!InRs.EOF)
                         {
                             if (part != "")
-                                pvalue = Strings.Trim(GrpCode);
+                                lookupCode = Strings.Trim(GrpCode);
                             else
-                                pvalue = Strings.Trim(InRs.Fields["GrpCode"].Value + "");
-                            if (Strings.Trim(pvalue) != "")
+                                lookupCode = Strings.Trim(InRs.Fields["GrpCode"].Value + "");
+                            if (Strings.Trim(lookupCode) != "")
                             {
-                                GrpRs.Seek("=", pvalue);
+                                GrpRs.Seek("=", lookupCode);
                                 if (!GrpRs.NoMatch)
                                 {
                                     if (price == 0)
@@ -215,15 +215,15 @@ namespace QuasaNo
                         while (!InRs.EOF)
                         {
                             if (part != "")
-                                pvalue = Strings.Trim(PLvlCode);
+                                lookupCode = Strings.Trim(PLvlCode);
                             else
-                                pvalue = Strings.Trim(InRs.Fields["PriceLvl"].Value + "");
-                            if (Strings.Trim(pvalue) != "")
+                                lookupCode = Strings.Trim(InRs.Fields["PriceLvl"].Value + "");
+                            if (Strings.Trim(lookupCode) != "")
                             {
                                 if (multiplvlYN)
-                                    PlvlRs.Seek("=", Strings.Trim(InRs.Fields["PrefSupp"].Value + ""), pvalue);
+                                    PlvlRs.Seek("=", Strings.Trim(InRs.Fields["PrefSupp"].Value + ""), lookupCode);
                                 else
-                                    PlvlRs.Seek("=", pvalue);
+                                    PlvlRs.Seek("=", lookupCode);
                                 if (!PlvlRs.NoMatch)
                                 {
                                     if (price == 0)
@@ -297,16 +297,16 @@ namespace QuasaNo
                 {
                     markupRs = db.OpenRecordset("Markup");
                     markupRs.Index = "Code";
-                    float TAXPC = 1;
-                    OutRs2 = db.OpenRecordset("Select PbsDate,MarkupCurrentCost,MarkupHigherOnly,TaxRateG,GSTIncPrice,RoundPrice2 from Info,PbsInfo,BusInfo");
-                    OutRs2.MoveFirst();
-                    bincPrice = Conversions.ToBoolean(OutRs2.Fields["GSTIncPrice"].Value);
-                    taxRate = Conversions.ToSingle(Conversion.Val(OutRs2.Fields["TaxRateG"].Value + ""));
-                    pbsDate = Conversions.ToDate(OutRs2.Fields["PbsDate"].Value);
-                    markupHigherYN = Conversions.ToBoolean(OutRs2.Fields["MarkupHigherOnly"].Value);
-                    markupcost = Conversions.ToBoolean(OutRs2.Fields["MarkupCurrentCost"].Value);
-                    RoundPrice2YN = Conversions.ToBoolean(OutRs2.Fields["RoundPrice2"].Value);
-                    OutRs2.Close();
+                    float taxFactor = 1;
+                    markupInfoRs = db.OpenRecordset("Select PbsDate,MarkupCurrentCost,MarkupHigherOnly,TaxRateG,GSTIncPrice,RoundPrice2 from Info,PbsInfo,BusInfo");
+                    markupInfoRs.MoveFirst();
+                    bincPrice = Conversions.ToBoolean(markupInfoRs.Fields["GSTIncPrice"].Value);
+                    taxRate = Conversions.ToSingle(Conversion.Val(markupInfoRs.Fields["TaxRateG"].Value + ""));
+                    pbsDate = Conversions.ToDate(markupInfoRs.Fields["PbsDate"].Value);
+                    markupHigherYN = Conversions.ToBoolean(markupInfoRs.Fields["MarkupHigherOnly"].Value);
+                    markupcost = Conversions.ToBoolean(markupInfoRs.Fields["MarkupCurrentCost"].Value);
+                    RoundPrice2YN = Conversions.ToBoolean(markupInfoRs.Fields["RoundPrice2"].Value);
+                    markupInfoRs.Close();
                     if (!repriceRefFileYN)
                     {
                         sqlstr = "Select Part,GrpCode,PriceLvl, Markup, Price1,Price2,Price3,Price4,Price5,Price6,AveCost, LastCost,CurrCost";
@@ -337,12 +337,12 @@ namespace QuasaNo
                             while (!InRs.EOF)
                             {
                                 if (part != "")
-                                    pvalue = Strings.Trim(markupCode);
+                                    lookupCode = Strings.Trim(markupCode);
                                 else
-                                    pvalue = Strings.Trim(InRs.Fields["Markup"].Value + "");
-                                if (Strings.Trim(pvalue) != "")
+                                    lookupCode = Strings.Trim(InRs.Fields["Markup"].Value + "");
+                                if (Strings.Trim(lookupCode) != "")
                                 {
-                                    markupRs.Seek("=", pvalue);
+                                    markupRs.Seek("=", lookupCode);
                                     if (!markupRs.NoMatch)
                                     {
 
@@ -372,19 +372,19 @@ namespace QuasaNo
                                         if (bincPrice)
                                         {
                                             if (Strings.Trim(InRs.Fields["TaxCode"].Value + "") == "G")
-                                                TAXPC = (float)((100 + taxRate) / 100);
+                                                taxFactor = (100 + taxRate) / 100;
                                             else
-                                                TAXPC = 1;
+                                                taxFactor = 1;
 
                                         }
                                         else
-                                            TAXPC = 1;
+                                            taxFactor = 1;
                                         if (Operators.ConditionalCompareObjectEqual(InRs.Fields["FixPrice"].Value, false, false))
                                         {
                                             string roundto;
                                             roundto = Strings.Trim(markupRs.Fields["RoundTo"].Value + "");
                                             if ((Conversion.Val(markupRs.Fields["Pc1"].Value + "") != 0) & baseCost > 0)
-                                                price1 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc1"].Value + "")) / 100 * TAXPC, roundto);
+                                                price1 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc1"].Value + "")) / 100 * taxFactor, roundto);
 
                                             if (!RoundPrice2YN)
                                             {
@@ -393,15 +393,15 @@ namespace QuasaNo
                                             }
 
                                             if (Conversion.Val(markupRs.Fields["Pc2"].Value + "") != 0)
-                                                price2 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc2"].Value + "")) / 100 * TAXPC, roundto);
+                                                price2 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc2"].Value + "")) / 100 * taxFactor, roundto);
                                             if (Conversion.Val(markupRs.Fields["Pc3"].Value + "") != 0)
-                                                price3 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc3"].Value + "")) / 100 * TAXPC, roundto);
+                                                price3 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc3"].Value + "")) / 100 * taxFactor, roundto);
                                             if (Conversion.Val(markupRs.Fields["Pc4"].Value + "") != 0)
-                                                price4 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc4"].Value + "")) / 100 * TAXPC, roundto);
+                                                price4 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc4"].Value + "")) / 100 * taxFactor, roundto);
                                             if (Conversion.Val(markupRs.Fields["Pc5"].Value + "") != 0)
-                                                price5 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc5"].Value + "")) / 100 * TAXPC, roundto);
+                                                price5 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc5"].Value + "")) / 100 * taxFactor, roundto);
                                             if (Conversion.Val(markupRs.Fields["Pc6"].Value + "") != 0)
-                                                price6 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc6"].Value + "")) / 100 * TAXPC, roundto);
+                                                price6 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc6"].Value + "")) / 100 * taxFactor, roundto);
                                             if (part != "")
                                             {
                                                 s = "1~_Part~_Markup~_Price1~_Price2~_Price3~_Price4~_Price5~_Price6~_CurrCost";
@@ -482,13 +482,13 @@ namespace QuasaNo
                             while (!InRs.EOF)
                             {
                                 if (part != "")
-                                    pvalue = Strings.Trim(markupCode);
+                                    lookupCode = Strings.Trim(markupCode);
                                 else
-                                    pvalue = Strings.Trim(InRs.Fields["Markup"].Value + "");
+                                    lookupCode = Strings.Trim(InRs.Fields["Markup"].Value + "");
                                 baseCost = Conversion.Val(InRs.Fields["Cost"].Value + "");
-                                if (Strings.Trim(pvalue) != "" & baseCost > 0)
+                                if (Strings.Trim(lookupCode) != "" & baseCost > 0)
                                 {
-                                    markupRs.Seek("=", pvalue);
+                                    markupRs.Seek("=", lookupCode);
                                     if (!markupRs.NoMatch)
                                     {
 
@@ -502,28 +502,28 @@ namespace QuasaNo
                                         price5 = Conversion.Val(InRs.Fields["PriceE"].Value + "");
                                         price6 = Conversion.Val(InRs.Fields["PriceF"].Value + "");
                                         if (bincPrice)
-                                            TAXPC = (float)((100 + taxRate) / 100);
+                                            taxFactor = (100 + taxRate) / 100;
                                         else
-                                            TAXPC = 1;
+                                            taxFactor = 1;
                                         string roundto;
                                         roundto = Strings.Trim(markupRs.Fields["RoundTo"].Value + "");
                                         if ((Conversion.Val(markupRs.Fields["Pc1"].Value + "") != 0) & baseCost > 0)
-                                            price1 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc1"].Value + "")) / 100 * TAXPC, roundto);
+                                            price1 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc1"].Value + "")) / 100 * taxFactor, roundto);
                                         if (!RoundPrice2YN)
                                         {
                                             if (Strings.Trim(roundto) != "D")
                                                 roundto = "N";
                                         }
                                         if (Conversion.Val(markupRs.Fields["Pc2"].Value + "") != 0)
-                                            price2 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc2"].Value + "")) / 100 * TAXPC, roundto);
+                                            price2 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc2"].Value + "")) / 100 * taxFactor, roundto);
                                         if (Conversion.Val(markupRs.Fields["Pc3"].Value + "") != 0)
-                                            price3 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc3"].Value + "")) / 100 * TAXPC, roundto);
+                                            price3 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc3"].Value + "")) / 100 * taxFactor, roundto);
                                         if (Conversion.Val(markupRs.Fields["Pc4"].Value + "") != 0)
-                                            price4 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc4"].Value + "")) / 100 * TAXPC, roundto);
+                                            price4 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc4"].Value + "")) / 100 * taxFactor, roundto);
                                         if (Conversion.Val(markupRs.Fields["Pc5"].Value + "") != 0)
-                                            price5 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc5"].Value + "")) / 100 * TAXPC, roundto);
+                                            price5 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc5"].Value + "")) / 100 * taxFactor, roundto);
                                         if (Conversion.Val(markupRs.Fields["Pc6"].Value + "") != 0)
-                                            price6 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc6"].Value + "")) / 100 * TAXPC, roundto);
+                                            price6 = MURound(baseCost * (100 + Conversion.Val(markupRs.Fields["Pc6"].Value + "")) / 100 * taxFactor, roundto);
                                         if (part != "")
                                         {
                                             s = "1~_Part~_Markup~_PriceA~_PriceB~_PriceC~_PriceD~_PriceE~_PriceF~_Cost";
@@ -579,12 +579,12 @@ namespace QuasaNo
 
 
                 AveCost = 0;
-                OutRs = db.OpenRecordset("Select LastPostingUID from BusInfo");
-                EditRec(ref OutRs);
-                OutRs.Fields["LastPostingUID"].Value = Conversion.Val(OutRs.Fields["LastPostingUID"].Value + "") + 1;
-                AveCost = Conversions.ToDouble(OutRs.Fields["LastPostingUID"].Value);
-                UpdateRec(ref OutRs);
-                OutRs.Close();
+                busInfoRs = db.OpenRecordset("Select LastPostingUID from BusInfo");
+                EditRec(ref busInfoRs);
+                busInfoRs.Fields["LastPostingUID"].Value = Conversion.Val(busInfoRs.Fields["LastPostingUID"].Value + "") + 1;
+                AveCost = Conversions.ToDouble(busInfoRs.Fields["LastPostingUID"].Value);
+                UpdateRec(ref busInfoRs);
+                busInfoRs.Close();
                 db.Close();
                 db = null;
                 if (!processingPBSPostLog)

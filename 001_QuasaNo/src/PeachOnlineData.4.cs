@@ -14,12 +14,12 @@ namespace QuasaNo
             string getProductMatchesFromReferenceDXRet = default;
             Microsoft.Office.Interop.Access.Dao.Database PADB = null;
             Microsoft.Office.Interop.Access.Dao.Recordset PARs;
-            Microsoft.Office.Interop.Access.Dao.Database PBSdb = null;
+            Microsoft.Office.Interop.Access.Dao.Database refDb = null;
             Microsoft.Office.Interop.Access.Dao.Recordset PBSrsp;
             Microsoft.Office.Interop.Access.Dao.Recordset relRef;
             Microsoft.Office.Interop.Access.Dao.Recordset relValues;
             string refFmt;
-            string FieldValues;
+            string sql;
             string ret;
             int rocnt;
             string roDlmA;
@@ -29,7 +29,7 @@ namespace QuasaNo
             string roSplit;
             double sCost;
             double UsePF = default;
-            double UseCF = default;
+            double matchUsingOEM = default;
             int rc;
             int tmp;
             string BarCode = "";     // PBS Product BarCode
@@ -38,13 +38,13 @@ namespace QuasaNo
             string pasuppPart;       // PBS AAPI supplier part
             string pbsaltPart;
             string pbsAltBarCode;
-            string reMfg;            // Reference AAPI
+            string reAapi;           // Reference AAPI
             string rePart;           // Found Reference Part
             string relDesc;          // Reference description
-            string relpart;          // Reference barcode
-            string reAAPI;           // Reference brand
+            string reBarcode;        // Reference barcode
+            string reBrand;          // Reference brand
             string reMfgCode;        // Reference manufacturer code
-            string rePartAPI;        // Match status
+            string matchStatus;      // Match status
             string rUID;             // Reference UID
             string rePriA;           // Reference PriA
             string sModel;
@@ -56,7 +56,7 @@ namespace QuasaNo
                 // dbLocation. pbs.mdb holds the shop data and pbsref.mdb holds the reference
                 // catalogue.
                 PADB = DBEngine.OpenDatabase(dbLocation + @"\pbs.mdb", false, false, @";pwd=" + dbPwd);
-                PBSdb = DBEngine.OpenDatabase(dbLocation + @"\pbsref.mdb", false, false, @";pwd=" + dbPwd);
+                refDb = DBEngine.OpenDatabase(dbLocation + @"\pbsref.mdb", false, false, @";pwd=" + dbPwd);
                 // The caller sends "&" as "^" and "<" as "`", and they are restored here before
                 // the part numbers are used.
                 PartList = PartList.Replace("^", "&").Replace("`", "<");
@@ -65,7 +65,7 @@ namespace QuasaNo
                 PBSrsp.Index = "ProdSupp";
 
                 // refpart (Reference Database)
-                relRef = PBSdb.OpenRecordset("refpart");
+                relRef = refDb.OpenRecordset("refpart");
                 relRef.Index = "MfgPart";
 
                 // Product (Source for PBS Part cost, barcode and brand)
@@ -73,9 +73,9 @@ namespace QuasaNo
                 PARs.Index = "Part";
 
                 // Delimiters to identify fields and groups
-                roDlmA = Strings.Chr(149).ToString();
-                roSplit = Strings.Chr(151).ToString();
-                roDlmC = Strings.Chr(155).ToString();
+                roDlmA = PBS.splitTables;
+                roSplit = PBS.splitFields;
+                roDlmC = PBS.splitRows;
                 // The group separator "~_" becomes a single character, so that Split below can cut
                 // on one char.
                 PartList = PartList.Replace("~_", roSplit);
@@ -93,7 +93,7 @@ namespace QuasaNo
                 UsePF = Conversion.Val(PBS.getO(roS, 1, "UpdatePartCostWithin"));
 
                 // filtering
-                UseCF = Conversion.Val(PBS.getO(roS, 1, "MatchUsingOEM"));
+                matchUsingOEM = Conversion.Val(PBS.getO(roS, 1, "MatchUsingOEM"));
 
                 // Count # of parts to be returned
                 rocnt = PartList.Split(roSplit[0]).Count();
@@ -119,14 +119,14 @@ namespace QuasaNo
                     var loopTo1 = roHa.Length - 1;
                     for (int e = 0, tmp1 = loopTo1; e <= tmp1; e++)
                         roHa[e] = "";  // clear the element (array)
-                    rePartAPI = "";
+                    matchStatus = "";
                     rUID = "";
                     rePart = "";
                     relDesc = "";
-                    relpart = "";
-                    reAAPI = "";
+                    reBarcode = "";
+                    reBrand = "";
                     rePriA = "";
-                    reMfg = "";
+                    reAapi = "";
                     reMfgCode = "";
                     pbsaltPart = "";
                     pbsAltBarCode = "";
@@ -166,7 +166,7 @@ namespace QuasaNo
                                 pasuppPart = xTrim(PBSrsp.Fields["SuppPart"].Value);
                             }
 
-                            // Each step runs only while rePartAPI is still empty, so the first
+                            // Each step runs only while matchStatus is still empty, so the first
                             // step that succeeds decides the row. The status prefixes 1 to 6
                             // record that order.
                             if (Operators.CompareString(pasuppPart, "", false) > 0) // if an AAPI item then try to confirm via AAPI
@@ -179,15 +179,15 @@ namespace QuasaNo
                                     relDesc = xTrim(relRef.Fields["Desc"].Value);
                                     rUID = Conversions.ToString(xVal(relRef.Fields["UID"].Value));
                                     rePriA = Conversions.ToString(xVal(relRef.Fields["PriceA"].Value));
-                                    relpart = xTrim(relRef.Fields["Barcode"].Value);
-                                    reAAPI = xTrim(relRef.Fields["Brand"].Value);
-                                    reMfg = xTrim(relRef.Fields["AAPI"].Value);
+                                    reBarcode = xTrim(relRef.Fields["Barcode"].Value);
+                                    reBrand = xTrim(relRef.Fields["Brand"].Value);
+                                    reAapi = xTrim(relRef.Fields["AAPI"].Value);
                                     reMfgCode = xTrim(relRef.Fields["MFGCode"].Value);
-                                    rePartAPI = "1:AAPI";
+                                    matchStatus = "1:AAPI";
                                 }
                             }
 
-                            if (Operators.CompareString(rePartAPI, "", false) == 0) // try by UPC & check UPC
+                            if (Operators.CompareString(matchStatus, "", false) == 0) // try by UPC & check UPC
                             {
                                 if (Operators.CompareString(BarCode, "", false) > 0)
                                 {
@@ -199,8 +199,8 @@ namespace QuasaNo
                                         {
                                             // Barcode and brand are passed as query parameters and
                                             // are not put into the SQL text.
-                                            FieldValues = "PARAMETERS pBarcode Text ( 255 ), pBrand Text ( 255 ); " + refFmt + "where Barcode = pBarcode and brand = pBrand";
-                                            relValues = openReferenceQuery(PBSdb, FieldValues, BarCode, Brand);
+                                            sql = "PARAMETERS pBarcode Text ( 255 ), pBrand Text ( 255 ); " + refFmt + "where Barcode = pBarcode and brand = pBrand";
+                                            relValues = openReferenceQuery(refDb, sql, BarCode, Brand);
                                             if (relValues.RecordCount > 0) // direct Brand & UPC Match
                                             {
                                                 relValues.MoveFirst();
@@ -208,17 +208,17 @@ namespace QuasaNo
                                                 relDesc = xTrim(relValues.Fields["Desc"].Value);
                                                 rUID = Conversions.ToString(xVal(relValues.Fields["UID"].Value));
                                                 rePriA = Conversions.ToString(xVal(relValues.Fields["PriceA"].Value));
-                                                relpart = xTrim(relValues.Fields["Barcode"].Value);
-                                                reAAPI = xTrim(relValues.Fields["Brand"].Value);
-                                                reMfg = xTrim(relValues.Fields["AAPI"].Value);
+                                                reBarcode = xTrim(relValues.Fields["Barcode"].Value);
+                                                reBrand = xTrim(relValues.Fields["Brand"].Value);
+                                                reAapi = xTrim(relValues.Fields["AAPI"].Value);
                                                 reMfgCode = xTrim(relValues.Fields["MFGCode"].Value);
-                                                rePartAPI = "2:BarcodeBrand";
+                                                matchStatus = "2:BarcodeBrand";
                                             }
 
                                             relValues.Close();
                                         }
 
-                                        if (Operators.CompareString(rePartAPI, "", false) == 0) // brand not exact match
+                                        if (Operators.CompareString(matchStatus, "", false) == 0) // brand not exact match
                                         {
                                             // relRef is still on the row found by the barcode seek
                                             // above, because the brand query runs on its own
@@ -228,17 +228,17 @@ namespace QuasaNo
                                             relDesc = xTrim(relRef.Fields["Desc"].Value);
                                             rUID = Conversions.ToString(xVal(relRef.Fields["UID"].Value));
                                             rePriA = Conversions.ToString(xVal(relRef.Fields["PriceA"].Value));
-                                            relpart = xTrim(relRef.Fields["Barcode"].Value);
-                                            reAAPI = xTrim(relRef.Fields["Brand"].Value);
-                                            reMfg = xTrim(relRef.Fields["AAPI"].Value);
+                                            reBarcode = xTrim(relRef.Fields["Barcode"].Value);
+                                            reBrand = xTrim(relRef.Fields["Brand"].Value);
+                                            reAapi = xTrim(relRef.Fields["AAPI"].Value);
                                             reMfgCode = xTrim(relRef.Fields["MFGCode"].Value);
-                                            rePartAPI = "3:Barcode";
+                                            matchStatus = "3:Barcode";
                                         }
                                     }
                                 }
                             }
 
-                            if (Operators.CompareString(rePartAPI, "", false) == 0) // didn't find by barcode and brand so look by part and brand
+                            if (Operators.CompareString(matchStatus, "", false) == 0) // didn't find by barcode and brand so look by part and brand
                             {
                                 if (Operators.CompareString(Brand, "", false) > 0) // Look by Part then by Brand
                                 {
@@ -256,13 +256,13 @@ namespace QuasaNo
                                         relDesc = xTrim(relRef.Fields["Desc"].Value);
                                         rUID = Conversions.ToString(xVal(relRef.Fields["UID"].Value));
                                         rePriA = Conversions.ToString(xVal(relRef.Fields["PriceA"].Value));
-                                        relpart = xTrim(relRef.Fields["Barcode"].Value);
-                                        reAAPI = xTrim(relRef.Fields["Brand"].Value);
-                                        reMfg = xTrim(relRef.Fields["AAPI"].Value);
+                                        reBarcode = xTrim(relRef.Fields["Barcode"].Value);
+                                        reBrand = xTrim(relRef.Fields["Brand"].Value);
+                                        reAapi = xTrim(relRef.Fields["AAPI"].Value);
                                         reMfgCode = xTrim(relRef.Fields["MFGCode"].Value);
-                                        rePartAPI = "4:PartBrand";
+                                        matchStatus = "4:PartBrand";
                                     }
-                                    else if (relRef.NoMatch && UseCF != 0d) // Use OEM - search by OEM and then try by OEM & exact brand match
+                                    else if (relRef.NoMatch && matchUsingOEM != 0d) // Use OEM - search by OEM and then try by OEM & exact brand match
                                     {
                                         Searchfor = sModel;
                                         relRef.Index = "OEM";
@@ -279,9 +279,9 @@ namespace QuasaNo
                                         if (relRef.NoMatch == false)
                                         {
                                             // exact match by OEM and Brand
-                                            FieldValues = "PARAMETERS pSearch Text ( 255 ), pBrand Text ( 255 ); " + refFmt;
-                                            FieldValues = FieldValues + "where OEM = pSearch and brand = pBrand";
-                                            relValues = openReferenceQuery(PBSdb, FieldValues, Searchfor, Brand);
+                                            sql = "PARAMETERS pSearch Text ( 255 ), pBrand Text ( 255 ); " + refFmt;
+                                            sql = sql + "where OEM = pSearch and brand = pBrand";
+                                            relValues = openReferenceQuery(refDb, sql, Searchfor, Brand);
                                             // Only the first row of the OEM and brand query is
                                             // used when several match.
                                             if (relValues.RecordCount > 0) // exact match by OEM and Brand
@@ -291,11 +291,11 @@ namespace QuasaNo
                                                 relDesc = xTrim(relValues.Fields["Desc"].Value);
                                                 rUID = Conversions.ToString(xVal(relValues.Fields["UID"].Value));
                                                 rePriA = Conversions.ToString(xVal(relValues.Fields["PriceA"].Value));
-                                                relpart = xTrim(relValues.Fields["Barcode"].Value);
-                                                reAAPI = xTrim(relValues.Fields["Brand"].Value);
-                                                reMfg = xTrim(relValues.Fields["AAPI"].Value);
+                                                reBarcode = xTrim(relValues.Fields["Barcode"].Value);
+                                                reBrand = xTrim(relValues.Fields["Brand"].Value);
+                                                reAapi = xTrim(relValues.Fields["AAPI"].Value);
                                                 reMfgCode = xTrim(relValues.Fields["MFGCode"].Value);
-                                                rePartAPI = "4:PartBrand";
+                                                matchStatus = "4:PartBrand";
                                             }
 
                                             relValues.Close();
@@ -304,7 +304,7 @@ namespace QuasaNo
                                 }
                             }
 
-                            if (Operators.CompareString(rePartAPI, "", false) == 0 && sCost > 0d && UsePF > 0d) // Cost match - if nothing so far and we have a cost we can try this
+                            if (Operators.CompareString(matchStatus, "", false) == 0 && sCost > 0d && UsePF > 0d) // Cost match - if nothing so far and we have a cost we can try this
                             {
                                 // The index is set again at each step because the earlier steps
                                 // leave relRef on the AAPI, Barcode, PartBrand or OEM index.
@@ -319,7 +319,7 @@ namespace QuasaNo
                                 // Searchfor may already hold the compressed part here. The
                                 // comparison below then stops the same value from being sought
                                 // twice on the OEM index.
-                                if (relRef.NoMatch && UseCF != 0d)
+                                if (relRef.NoMatch && matchUsingOEM != 0d)
                                 {
                                     relRef.Index = "OEM";
                                     relRef.Seek("=", Searchfor);
@@ -333,15 +333,15 @@ namespace QuasaNo
                                 // match by part or OEM with cost within the tolerance
                                 if (relRef.NoMatch == false)
                                 {
-                                    FieldValues = "PARAMETERS pSearch Text ( 255 ); " + refFmt;
+                                    sql = "PARAMETERS pSearch Text ( 255 ); " + refFmt;
                                     // The earlier Part or OEM seeks leave relRef on whichever
                                     // index last found the row. That decides which column the
                                     // query filters on, so that the query searches the same column
                                     // the seek did.
                                     if (Operators.CompareString(relRef.Index, "OEM", false) == 0)
-                                        FieldValues = FieldValues + "where OEM = pSearch ";
+                                        sql = sql + "where OEM = pSearch ";
                                     else
-                                        FieldValues = FieldValues + "where Part = pSearch ";
+                                        sql = sql + "where Part = pSearch ";
                                     // The tolerance is the percentage difference against the mean
                                     // of both costs. For example, with shop cost 10 and reference
                                     // Cost 11: abs(11-10) / ((11+10)/2) * 100 = 1 / 10.5 * 100 ≈
@@ -349,8 +349,8 @@ namespace QuasaNo
                                     // val(Cost &'') turns a null Cost into 0 instead of null. The
                                     // numbers are put into the SQL as text, in the invariant culture's
                                     // form, which the Access query parser reads on any machine.
-                                    FieldValues = FieldValues + " and abs((val(Cost &'')- " + sCost.ToString(CultureInfo.InvariantCulture) + ") / ((Cost+ " + sCost.ToString(CultureInfo.InvariantCulture) + ")/2) * 100) <= " + UsePF.ToString(CultureInfo.InvariantCulture);
-                                    relValues = openReferenceQuery(PBSdb, FieldValues, Searchfor);
+                                    sql = sql + " and abs((val(Cost &'')- " + sCost.ToString(CultureInfo.InvariantCulture) + ") / ((Cost+ " + sCost.ToString(CultureInfo.InvariantCulture) + ")/2) * 100) <= " + UsePF.ToString(CultureInfo.InvariantCulture);
+                                    relValues = openReferenceQuery(refDb, sql, Searchfor);
                                     // When several reference rows fall within the tolerance, the
                                     // first one returned is taken.
                                     if (relValues.RecordCount > 0) // exact match by Cost
@@ -360,18 +360,18 @@ namespace QuasaNo
                                         relDesc = xTrim(relValues.Fields["Desc"].Value);
                                         rUID = Conversions.ToString(xVal(relValues.Fields["UID"].Value));
                                         rePriA = Conversions.ToString(xVal(relValues.Fields["PriceA"].Value));
-                                        relpart = xTrim(relValues.Fields["Barcode"].Value);
-                                        reAAPI = xTrim(relValues.Fields["Brand"].Value);
-                                        reMfg = xTrim(relValues.Fields["AAPI"].Value);
+                                        reBarcode = xTrim(relValues.Fields["Barcode"].Value);
+                                        reBrand = xTrim(relValues.Fields["Brand"].Value);
+                                        reAapi = xTrim(relValues.Fields["AAPI"].Value);
                                         reMfgCode = xTrim(relValues.Fields["MFGCode"].Value);
-                                        rePartAPI = "5:PartCost";
+                                        matchStatus = "5:PartCost";
                                     }
 
                                     relValues.Close();
                                 }
                             }
 
-                            if (Operators.CompareString(rePartAPI, "", false) == 0) // direct part match
+                            if (Operators.CompareString(matchStatus, "", false) == 0) // direct part match
                             {
                                 relRef.Index = "Part";
                                 Searchfor = sModel;
@@ -381,7 +381,7 @@ namespace QuasaNo
                                     Searchfor = compressedPart;
                                     relRef.Seek("=", Searchfor);
                                 }
-                                if (relRef.NoMatch && UseCF != 0d)
+                                if (relRef.NoMatch && matchUsingOEM != 0d)
                                 {
                                     relRef.Index = "OEM";
                                     relRef.Seek("=", Searchfor);
@@ -400,34 +400,34 @@ namespace QuasaNo
                                     relDesc = xTrim(relRef.Fields["Desc"].Value);
                                     rUID = Conversions.ToString(xVal(relRef.Fields["UID"].Value));
                                     rePriA = Conversions.ToString(xVal(relRef.Fields["PriceA"].Value));
-                                    relpart = xTrim(relRef.Fields["Barcode"].Value);
-                                    reAAPI = xTrim(relRef.Fields["Brand"].Value);
-                                    reMfg = xTrim(relRef.Fields["AAPI"].Value);
+                                    reBarcode = xTrim(relRef.Fields["Barcode"].Value);
+                                    reBrand = xTrim(relRef.Fields["Brand"].Value);
+                                    reAapi = xTrim(relRef.Fields["AAPI"].Value);
                                     reMfgCode = xTrim(relRef.Fields["MFGCode"].Value);
-                                    rePartAPI = "6:Part";
+                                    matchStatus = "6:Part";
                                 }
                             }
                         }
                     }
 
                     // clear out ones with no barcode or no aapi
-                    if (Operators.CompareString(reMfg, "", false) == 0 && Operators.CompareString(relpart, "", false) == 0)
-                        rePartAPI = "";
-                    if (Operators.CompareString(rePartAPI, "", false) == 0)
-                        rePartAPI = "X:None";
+                    if (Operators.CompareString(reAapi, "", false) == 0 && Operators.CompareString(reBarcode, "", false) == 0)
+                        matchStatus = "";
+                    if (Operators.CompareString(matchStatus, "", false) == 0)
+                        matchStatus = "X:None";
                     // Row numbers start at 1 to match their slot in roH after the header.
                     roHa[0] = Conversions.ToString(rc + 1);
-                    roHa[1] = rePartAPI;
+                    roHa[1] = matchStatus;
                     roHa[2] = sModel;
                     roHa[3] = pbsaltPart;
                     roHa[4] = pbsAltBarCode;
                     roHa[5] = rUID;
                     roHa[6] = rePart;
                     roHa[7] = relDesc;
-                    roHa[8] = relpart;
-                    roHa[9] = reAAPI;
+                    roHa[8] = reBarcode;
+                    roHa[9] = reBrand;
                     roHa[10] = rePriA;
-                    roHa[11] = reMfg;
+                    roHa[11] = reAapi;
                     roHa[12] = pasuppPart;
                     roHa[13] = reMfgCode;
                     // Fields are joined with "~_" and rows with "~|" below. These are the same
@@ -442,15 +442,15 @@ namespace QuasaNo
                 PARs.Close();
                 PBSrsp.Close();
                 relRef.Close();
-                PBSdb.Close();
+                refDb.Close();
                 PADB.Close();
                 getProductMatchesFromReferenceDXRet = ret;
             }
             catch (Exception ex)
             {
                 PBS.LogError(this.GetType().Name + " : " + MethodBase.GetCurrentMethod().Name, ex.Message);
-                if (PBSdb != null)
-                    PBSdb.Close();
+                if (refDb != null)
+                    refDb.Close();
                 if (PADB != null)
                     PADB.Close();
                 // A leading "!" tells the caller the result is an error message and not a table.
