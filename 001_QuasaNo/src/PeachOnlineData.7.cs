@@ -27,11 +27,11 @@ namespace QuasaNo {
             stopWatch2.Start();
             stopWatch3.Start();
 
-            float CustomerDiscBetween = 1;
-            string CustomerShowPriceNameLevel = "";
+            float qty = 1;
+            string priceDate = "";
 
             string result = "";
-            string CustHasPriceList = "";
+            string priceGroup = "";
             bool customerEnforcePriceF = false;
             bool customerPriceLvlF = false;
 
@@ -39,14 +39,14 @@ namespace QuasaNo {
             string whseCode = "";
 
             double specialPrice = 0;
-            bool basePriceHasValue = false;
+            bool promoPriceUsed = false;
 
             bool availableBO = false;
             bool priceListOnlyF = false;
             bool flaggedNotesF = false;
             bool showProductNotesF = false;
 
-            string picURL1 = AppDomain.CurrentDomain.BaseDirectory + @"pics\";
+            string picsPath = AppDomain.CurrentDomain.BaseDirectory + @"pics\";
             string CustDBaseF = "";
             string fields;
 
@@ -72,24 +72,24 @@ namespace QuasaNo {
                 if (DBLocation == "")
                     DBLocation = @"c:\pbsvb";
 
-                string coded_AAPIDot = Microsoft.VisualBasic.Strings.Chr(149).ToString();
-                string coded_barcode = Microsoft.VisualBasic.Strings.Chr(151).ToString();
-                string coded_tilde = Microsoft.VisualBasic.Strings.Chr(155).ToString();
+                string tableSep = Microsoft.VisualBasic.Strings.Chr(149).ToString();
+                string fieldSep = Microsoft.VisualBasic.Strings.Chr(151).ToString();
+                string rowSep = Microsoft.VisualBasic.Strings.Chr(155).ToString();
 
-                srchPartDX = srchPartDX.Replace("~~", coded_AAPIDot);
-                srchPartDX = srchPartDX.Replace("~_", coded_barcode);
-                srchPartDX = srchPartDX.Replace("~|", coded_tilde);
+                srchPartDX = srchPartDX.Replace("~~", tableSep);
+                srchPartDX = srchPartDX.Replace("~_", fieldSep);
+                srchPartDX = srchPartDX.Replace("~|", rowSep);
 
-                string[] srchPartPara = srchPartDX.Split(coded_tilde.ToCharArray());
-                double customerRefPrice = 0;
+                string[] srchPartPara = srchPartDX.Split(rowSep.ToCharArray());
+                double customerPrice = 0;
                 string cust_UserName = "";
                 string cust_Password = "";
-                fields = POLCreditenials.Replace("~|", coded_tilde);
-                string[] newval1 = fields.Split(coded_tilde.ToCharArray());
+                fields = POLCreditenials.Replace("~|", rowSep);
+                string[] credentials = fields.Split(rowSep.ToCharArray());
 
-                if (newval1.Length > 1) {
-                    cust_UserName = newval1[0];
-                    cust_Password = newval1[1];
+                if (credentials.Length > 1) {
+                    cust_UserName = credentials[0];
+                    cust_Password = credentials[1];
                 }
                 if (cust_UserName == "" | cust_Password == "") {
                     result = "!+Invalid User/Pwd";
@@ -130,11 +130,11 @@ namespace QuasaNo {
                     if (customerCode == "")
                         throw new Exception("+Customer not valid");
 
-                    object[] keyValue = new object[1];
+                    object[] outList = new object[1];
                     object[] fieldValue;
                     fieldValue = new object[18] { 1, "part", "refpart", "descr", "barcode", "instkqty", "available", "localinstkqty", "localavailable"
                                 , "picturefile","refprice","price","qtypricelevels","areaqtyjson","useroptions","flaggednotes","companyname","matchby" };
-                    keyValue[0] = string.Join("~_", fieldValue);
+                    outList[0] = string.Join("~_", fieldValue);
 
                     string search_Part = "";
                     string search_barCode = "";
@@ -190,7 +190,7 @@ namespace QuasaNo {
                             displayProduct = false;
                         if (displayProduct)
                         {
-                            keyValue = (object[])Utils.CopyArray(keyValue, new object[2]);
+                            outList = (object[])Utils.CopyArray(outList, new object[2]);
                             stopWatch1.Stop();
                             fieldValue[0] = 1; //anyProdFound
                             fieldValue[1] = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["Part"].Value), "")));
@@ -220,7 +220,7 @@ namespace QuasaNo {
                                     fieldValue[8] = formatN1(Conversion.Val(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["InStkQty"].Value), "")) - Conversion.Val(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["CustOrdQty"].Value), "")) - Conversion.Val(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["JCOrdQty"].Value), "")) - Conversion.Val(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["BkOrdQty"].Value), "")));
                             }
                             // if there is a picture associated with the item
-                            if (File.Exists(picURL1 + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["Part"].Value), ""))) + ".jpg"))
+                            if (File.Exists(picsPath + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["Part"].Value), ""))) + ".jpg"))
                             {
                                 if (Operators.CompareString(picURL, "", false) > 0)
                                     fieldValue[9] = picURL + "/peachonline/pics/" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(RuntimeHelpers.GetObjectValue(oProd.Fields["Part"].Value), ""))) + ".jpg";
@@ -234,7 +234,7 @@ namespace QuasaNo {
 
                             fieldValue[13] = createAreaQtyNonExclJSON(whseCode, ref oProd, ref oProdCsgn, oProdArea);
                             fieldValue[15] = "";
-                            if (Conversions.ToBoolean(flaggedNotesF))
+                            if (flaggedNotesF)
                             {
                                 string strnotes = xTrim(oProd.Fields["Notes"].Value);
                                 int index = strnotes.IndexOf("*");
@@ -278,18 +278,18 @@ namespace QuasaNo {
                                 stopWatch2.Stop();
 
                                 Recordset oCustomer;
-                                customerRefPrice = 0;
+                                customerPrice = 0;
                                 basePrice = 0;
                                 oCustomer = db.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, "
                                                 + "PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + customerCode.Replace("'", "''") + "'", Missing.Value);
                                 CRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price1"].Value, ""));
-                                customerRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price1"].Value, ""));
+                                customerPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price1"].Value, ""));
                                 CustomerDisc = "";
                                 CustomerPLvl = "";
                                 QtyPriceLevels = "";
                                 ClearCustomerPLvl = false;
 
-                                customerRefPrice = CalcPrice(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, "")), customerRefPrice, pbs_info, oProd, oCustomer, pbsiInfo, businfo, CustomerDiscBetween, CustomerShowPriceNameLevel, customerPriceLvlF);
+                                customerPrice = CalcPrice(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, "")), customerPrice, pbs_info, oProd, oCustomer, pbsiInfo, businfo, qty, priceDate, customerPriceLvlF);
 
                                 if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(oCustomer.Fields["PriceLastInvoiced"].Value, true, false)))
                                 {
@@ -297,7 +297,7 @@ namespace QuasaNo {
                                     if (oLastInvoicedPrice.RecordCount > 0)
                                     {
                                         CRefPrice = Conversion.Val(Operators.ConcatenateObject(oLastInvoicedPrice.Fields["RefPrice"].Value, ""));
-                                        customerRefPrice = Conversion.Val(Operators.ConcatenateObject(oLastInvoicedPrice.Fields["Price"].Value, ""));
+                                        customerPrice = Conversion.Val(Operators.ConcatenateObject(oLastInvoicedPrice.Fields["Price"].Value, ""));
                                     }
                                     oLastInvoicedPrice.Close();
                                 }
@@ -310,12 +310,12 @@ namespace QuasaNo {
                                 oCustomerSpecialPriceOverPQty.Close();
 
                                 if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(pbs_info.Fields["PriceLvl"].Value, true, false)))
-                                    CustHasPriceList = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["PriceLvl"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["PriceLvl"].Value, "")));
                                 else if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(pbsiInfo.Fields["PriceBySupplier"].Value, true, false)))
-                                    CustHasPriceList = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["PrefSupp"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["PrefSupp"].Value, "")));
                                 else
                                 {
-                                    CustHasPriceList = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["GrpCode"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["GrpCode"].Value, "")));
                                 }
 
                                 string strfiltersql = "SELECT CustCode,Group,SubGroup,Disc,GrpPrice,Part,Price,QtyPrice,RefPrice,StartDate,EndDate,PromoCode,Brand FROM CustPrce ";
@@ -328,8 +328,8 @@ namespace QuasaNo {
                                     strfiltersql = strfiltersql + " or PromoCode = '" + Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PromoAS"].Value, "")).Replace("'", "''") + "'";
                                 strfiltersql = strfiltersql + ")";
                                 strfiltersql = strfiltersql + " and (Part = '" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["Part"].Value, ""))).Replace("'", "''") + "'";
-                                if (Operators.CompareString(CustHasPriceList, "", false) > 0)
-                                    strfiltersql = strfiltersql + " or Group = '" + CustHasPriceList.Replace("'", "''") + "'";
+                                if (Operators.CompareString(priceGroup, "", false) > 0)
+                                    strfiltersql = strfiltersql + " or Group = '" + priceGroup.Replace("'", "''") + "'";
                                 if (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["Brand"].Value, ""))), "", false) > 0)
                                     strfiltersql = strfiltersql + " or Brand = '" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["Brand"].Value, ""))).Replace("'", "''") + "'";
                                 if (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["SubGroup"].Value, ""))), "", false) > 0 & Strings.InStr(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["SubGroup"].Value, ""))), "|", CompareMethod.Binary) == 0)
@@ -347,13 +347,13 @@ namespace QuasaNo {
                                     oCustomerSpecialPrice.MoveLast(0);
                                     oCustomerSpecialPrice.MoveFirst();
                                     qtyRowCount = oCustomerSpecialPrice.RecordCount;
-                                    object filterSpecial = new object();
+                                    object specialPriceRows = new object();
                                     if (qtyRowCount > 0)
                                     {
-                                        filterSpecial = oCustomerSpecialPrice.GetRows(qtyRowCount);
-                                        specialPrice = SpecPriceArray(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, "")), Conversions.ToString(customerRefPrice), pbs_info, oProd, oCustomer, pbsiInfo, businfo, RuntimeHelpers.GetObjectValue(filterSpecial), (int)Math.Round((double)CustomerDiscBetween), qtyRowCount, CustomerShowPriceNameLevel, customerPriceLvlF);
+                                        specialPriceRows = oCustomerSpecialPrice.GetRows(qtyRowCount);
+                                        specialPrice = SpecPriceArray(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, "")), Conversions.ToString(customerPrice), pbs_info, oProd, oCustomer, pbsiInfo, businfo, RuntimeHelpers.GetObjectValue(specialPriceRows), (int)Math.Round(qty), qtyRowCount, priceDate, customerPriceLvlF);
                                         if (specialPrice != 0)
-                                            customerRefPrice = specialPrice;
+                                            customerPrice = specialPrice;
                                     }
                                 }
                                 oCustomerSpecialPrice.Close();
@@ -361,12 +361,12 @@ namespace QuasaNo {
                                 double tempPromoPrice = 0;
                                 if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(oCustomer.Fields["NoPromo"].Value, false, false), Information.IsDate(Operators.ConcatenateObject(oProd.Fields["ProstDate"].Value, ""))), Information.IsDate(Operators.ConcatenateObject(oProd.Fields["ProFinDate"].Value, "")))))
                                 {
-                                    DateTime customerValidStartD = Conversions.ToDate(oProd.Fields["ProstDate"].Value);
-                                     DateTime customerValidEndD = Conversions.ToDate(oProd.Fields["ProFinDate"].Value);
+                                    DateTime promoStartDate = Conversions.ToDate(oProd.Fields["ProstDate"].Value);
+                                     DateTime promoEndDate = Conversions.ToDate(oProd.Fields["ProFinDate"].Value);
                                     DateTime invoicePbsDate = Conversions.ToDate(Operators.ConcatenateObject(pbs_info.Fields["PbsDate"].Value, ""));
-                                    if (Information.IsDate(CustomerShowPriceNameLevel))
-                                        invoicePbsDate = Conversions.ToDate(CustomerShowPriceNameLevel);
-                                    if (invoicePbsDate.CompareTo(customerValidStartD) >= 0 & invoicePbsDate.CompareTo(customerValidEndD) <= 0)
+                                    if (Information.IsDate(priceDate))
+                                        invoicePbsDate = Conversions.ToDate(priceDate);
+                                    if (invoicePbsDate.CompareTo(promoStartDate) >= 0 & invoicePbsDate.CompareTo(promoEndDate) <= 0)
                                     {
                                         if (Operators.CompareString(customerPriceLeft, "F", false) > 0 & Operators.CompareString(customerPriceLeft, "L", false) < 0)
                                             customerPriceLeft = "A";
@@ -392,10 +392,10 @@ namespace QuasaNo {
                                         }
 
                                     }
-                                    if (tempPromoPrice > 0 & tempPromoPrice < customerRefPrice)
+                                    if (tempPromoPrice > 0 & tempPromoPrice < customerPrice)
                                     {
-                                        basePriceHasValue = true;
-                                        customerRefPrice = tempPromoPrice;
+                                        promoPriceUsed = true;
+                                        customerPrice = tempPromoPrice;
                                         basePrice = tempPromoPrice;
                                         CustomerDisc = "";
                                     }
@@ -404,19 +404,19 @@ namespace QuasaNo {
                                 {
                                     if (Operators.ConditionalCompareObjectEqual(pbs_info.Fields["PrntRetail"].Value, true, false))
                                         CRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, ""));
-                                    if (Conversions.ToBoolean(Operators.OrObject((!basePriceHasValue & specialPrice == 0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, ""))), "", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, ""))), "A", false) == 0)), Operators.AndObject(Operators.CompareObjectEqual(oCustomer.Fields["EnforcePriceF"].Value, true, false), (!basePriceHasValue | Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, "")) < customerRefPrice)))))
+                                    if (Conversions.ToBoolean(Operators.OrObject((!promoPriceUsed & specialPrice == 0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, ""))), "", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oCustomer.Fields["PriceLvl"].Value, ""))), "A", false) == 0)), Operators.AndObject(Operators.CompareObjectEqual(oCustomer.Fields["EnforcePriceF"].Value, true, false), (!promoPriceUsed | Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, "")) < customerPrice)))))
                                     {
                                         CRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, ""));
-                                        customerRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, ""));
-                                        basePrice = customerRefPrice;
+                                        customerPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Price6"].Value, ""));
+                                        basePrice = customerPrice;
                                         CustomerDisc = "";
                                         CustomerPLvl = "";
                                     }
                                 }
                                 if (customerEnforcePriceF && Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Rebate"].Value, "")) != 0.0 && !(Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(oProd.Fields["PriceLvl"].Value, ""))), "N", false) == 0))
                                 {
-                                    customerRefPrice = customerRefPrice * (100 - Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Rebate"].Value, ""))) / 100;
-                                    customerRefPrice = Rounding(customerRefPrice, 0.01);
+                                    customerPrice = customerPrice * (100 - Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Rebate"].Value, ""))) / 100;
+                                    customerPrice = Rounding(customerPrice, 0.01);
                                     basePrice = basePrice * (100 - Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Rebate"].Value, ""))) / 100;
                                     basePrice = Rounding(basePrice, 0.01);
                                     CRefPrice = CRefPrice * (100 - Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Rebate"].Value, ""))) / 100;
@@ -427,8 +427,8 @@ namespace QuasaNo {
                                     DirectoryInfo dir = new DirectoryInfo(DBLocation + @"\POLData");
                                     if (dir.Exists)
                                     {
-                                        customerRefPrice = customerRefPrice * (100 + Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Markup"].Value, ""))) / 100;
-                                        customerRefPrice = Rounding(customerRefPrice, 0.01);
+                                        customerPrice = customerPrice * (100 + Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Markup"].Value, ""))) / 100;
+                                        customerPrice = Rounding(customerPrice, 0.01);
                                         basePrice = basePrice * (100 + Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Markup"].Value, ""))) / 100;
                                         basePrice = Rounding(basePrice, 0.01);
                                     }
@@ -440,16 +440,16 @@ namespace QuasaNo {
                                     if (dir.Exists)
                                     {
                                         if (Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Cycle"].Value, "")) == 1 & Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future1"].Value, "")) > 0)
-                                            customerRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future1"].Value, ""));
+                                            customerPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future1"].Value, ""));
                                         if (Conversion.Val(Operators.ConcatenateObject(oCustomer.Fields["Cycle"].Value, "")) == 2 & Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future2"].Value, "")) > 0)
-                                            customerRefPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future2"].Value, ""));
+                                            customerPrice = Conversion.Val(Operators.ConcatenateObject(oProd.Fields["Future2"].Value, ""));
                                     }
                                 }
-                                if (CRefPrice < customerRefPrice)
-                                    CRefPrice = customerRefPrice;
+                                if (CRefPrice < customerPrice)
+                                    CRefPrice = customerPrice;
 
                                 fieldValue[10] = CRefPrice;
-                                fieldValue[11] = customerRefPrice;
+                                fieldValue[11] = customerPrice;
                                 fieldValue[12] = QtyPriceLevels;
                                 if (Conversions.ToBoolean(Operators.ConditionalCompareObjectEqual(pbsiInfo.Fields["GSTIncPrice"].Value, true, false)))
                                 {
@@ -458,16 +458,16 @@ namespace QuasaNo {
                                         TaxRateValue = 0;
                                     // reverse GST
                                     CRefPrice = CRefPrice / (100f + TaxRateValue) * 100f;
-                                    customerRefPrice = customerRefPrice / (100f + TaxRateValue) * 100f;
+                                    customerPrice = customerPrice / (100f + TaxRateValue) * 100f;
                                     fieldValue[10] = Rounding(CRefPrice, 0.01);
-                                    fieldValue[11] = Rounding(customerRefPrice, 0.01);
+                                    fieldValue[11] = Rounding(customerPrice, 0.01);
                                 }
                                 oCustomer.Close();
                             }
-                            keyValue[1] = string.Join("~_", fieldValue);
+                            outList[1] = string.Join("~_", fieldValue);
                         }
                     }
-                    result = string.Join("~|", keyValue);
+                    result = string.Join("~|", outList);
                     pbs_info.Close();
                     pbsiInfo.Close();
                     businfo.Close();

@@ -22,7 +22,7 @@ namespace QuasaNo
             Recordset rs, rs2, rs21;
 
             //Define variables
-            string _DBLocation = getLockStatus(DBLocation, "READ", "");
+            string lockStatus = getLockStatus(DBLocation, "READ", "");
 
             Stopwatch mySW = new Stopwatch();
             Stopwatch mySW2 = new Stopwatch();
@@ -34,32 +34,32 @@ namespace QuasaNo
             mySW3.Start();
             mySW4.Start();
 
-            float CAdjustHigh = 1;
+            float qty = 1;
             string CFutureDate = "";
             bool CFutureDateF = false;
-            bool useAdjustHigh = false;
+            bool promoPriceUsed = false;
             bool retainAdjustPrice = false;
 
             string retMessage;
             string passWord;
             string custCode = "";
-            string signoncd = "";
+            string userName = "";
             string stockList = "";
             string jsonData;
             string wh = "";
-            string myAPI, suppPart;
+            string aapiPart, suppPart;
             string barcode = "";
             int recordCount;
             bool priceListOnly = false;
             bool flaggedNotes = false;
             bool showProductNotes=false;
-            bool ShowRoundUp=false;
-            string priceLevel;
+            bool availableIncludesBO=false;
+            string priceGroup;
             double baseSpecialPrice = 0;
             string SQLStmt = "";
-            if (Strings.Mid(_DBLocation, 1, 1) == "!")
+            if (Strings.Mid(lockStatus, 1, 1) == "!")
             {
-                retMessage = _DBLocation;
+                retMessage = lockStatus;
                 return retMessage;
             }
 
@@ -89,27 +89,27 @@ namespace QuasaNo
                 if (string.IsNullOrEmpty(DBLocation))
                     DBLocation = @"c:\pbsvb";
 
-                string CR = Conversions.ToString(Strings.Chr(149));
-                string PL = Conversions.ToString(Strings.Chr(151));
-                string sR = Conversions.ToString(Strings.Chr(155));
+                string tableSep = Conversions.ToString(Strings.Chr(149));
+                string fieldSep = Conversions.ToString(Strings.Chr(151));
+                string rowSep = Conversions.ToString(Strings.Chr(155));
 
-                partListDX = partListDX.Replace("~~", CR);
-                partListDX = partListDX.Replace("~_", PL);
-                partListDX = partListDX.Replace("~|", sR);
+                partListDX = partListDX.Replace("~~", tableSep);
+                partListDX = partListDX.Replace("~_", fieldSep);
+                partListDX = partListDX.Replace("~|", rowSep);
 
-                var prt = partListDX.Split(Conversions.ToChar(sR));
+                var partRows = partListDX.Split(Conversions.ToChar(rowSep));
 
-                signoncd = "";
+                userName = "";
                 passWord = "";
-                var x = POLCreditenials.Replace("~|", sR);
-                var CrEd = x.Split(Conversions.ToChar(sR));
+                var x = POLCreditenials.Replace("~|", rowSep);
+                var credentials = x.Split(Conversions.ToChar(rowSep));
 
-                if(CrEd.Length>1)
+                if(credentials.Length>1)
                 {
-                    signoncd = CrEd[0];
-                    passWord = CrEd[1];
+                    userName = credentials[0];
+                    passWord = credentials[1];
                 }
-                if (signoncd == "" | passWord == "")
+                if (userName == "" | passWord == "")
                 {
                     retMessage = "!+Invalid User/Pwd";
                     return retMessage;
@@ -132,7 +132,7 @@ namespace QuasaNo
                 string mySQLStmt = "Select c.CustCode,p.OrderAccess,p.CheckAvailable,p.Warehouse,p.MaxOrderStock,p.LocalStock,p.AvailableIncludesBO";
                 mySQLStmt += ",p.PriceListOnly,p.FlaggedNotes,p.ShowProductNotes,p.ViewSales,p.DisableAccess,p.DisablePeachService,p.Rebate,p.SuppressRefPrice ";
                 mySQLStmt += "from customer as c inner join polusers as p ";
-                mySQLStmt += "on c.custcode = p.custcode where p.username = '" + signoncd.Replace("'", "''") + "' and p.password = '" + passWord.Replace("'", "''") + "'";
+                mySQLStmt += "on c.custcode = p.custcode where p.username = '" + userName.Replace("'", "''") + "' and p.password = '" + passWord.Replace("'", "''") + "'";
 
                 var rc = db.OpenRecordset(mySQLStmt);
                 if (rc.RecordCount > 0)
@@ -148,7 +148,7 @@ namespace QuasaNo
                     priceListOnly = xTrue(rc.Fields["PriceListOnly"].Value);
                     flaggedNotes = xTrue(rc.Fields["FlaggedNotes"].Value);
                     showProductNotes = xTrue(rc.Fields["ShowProductNotes"].Value);
-                    ShowRoundUp = xTrue(rc.Fields["AvailableIncludesBO"].Value);
+                    availableIncludesBO = xTrue(rc.Fields["AvailableIncludesBO"].Value);
                 }
 
                 if (custCode == "")
@@ -156,25 +156,25 @@ namespace QuasaNo
 
                 object[] item;
                 string part;
-                item = new object[] { Conversions.ToDouble(prt.Length - 1), "part", "supppart", "descr", "barcode", "instkqty", "available", "localinstkqty", "localavailable", "picturefile", "refprice", "price", "qtypricelevels", "areaqtyjson" };
-                var outList = partListDX.Split(Conversions.ToChar(sR));
+                item = new object[] { Conversions.ToDouble(partRows.Length - 1), "part", "supppart", "descr", "barcode", "instkqty", "available", "localinstkqty", "localavailable", "picturefile", "refprice", "price", "qtypricelevels", "areaqtyjson" };
+                var outList = partListDX.Split(Conversions.ToChar(rowSep));
                 outList[0] = string.Join("~_", item);
                 part = "";
-                myAPI = "";
+                aapiPart = "";
                 barcode = "";
                 suppPart = "";
                 string useWhat = "None";
 
-                var loopTo = prt.Length - 1;
+                var loopTo = partRows.Length - 1;
                 for (int j = 1; j <= loopTo; j++)
                 {
                     for (int ctr = 0, loopTo1 = item.Length - 1; ctr <= loopTo1; ctr++)
                         item[ctr] = "";
 
-                    part = PBS.getO(prt, j, "part");
-                    myAPI = PBS.getO(prt, j, "aapi");
-                    barcode = PBS.getO(prt, j, "barcode");
-                    suppPart = PBS.getO(prt, j, "supppart");
+                    part = PBS.getO(partRows, j, "part");
+                    aapiPart = PBS.getO(partRows, j, "aapi");
+                    barcode = PBS.getO(partRows, j, "barcode");
+                    suppPart = PBS.getO(partRows, j, "supppart");
 
                     item[0] = (j + 1);
                     item[1] = part;
@@ -186,9 +186,9 @@ namespace QuasaNo
                         useWhat = "Part";
                     if (rs.NoMatch)
                     {
-                        if (Operators.CompareString(myAPI, "", false) > 0)
+                        if (Operators.CompareString(aapiPart, "", false) > 0)
                         {
-                            rs3.Seek("=", myAPI, "#AAPI");
+                            rs3.Seek("=", aapiPart, "#AAPI");
                             if (!rs3.NoMatch)
                             {
                                 rs.Index = "Part";
@@ -242,7 +242,7 @@ namespace QuasaNo
                                 {
                                     item[7] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["Instkqty"].Value, ""))));
                                     item[8] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["Instkqty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["CustOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["JCOrdQty"].Value, ""))));
-                                    if (ShowRoundUp)
+                                    if (availableIncludesBO)
                                         item[8] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["Instkqty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["CustOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["JCOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs2.Fields["BkOrdQty"].Value, ""))));
                                 }
                                 else
@@ -255,7 +255,7 @@ namespace QuasaNo
                             {
                                 item[7] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["InStkQty"].Value, ""))));
                                 item[8] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["InStkQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["CustOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["JCOrdQty"].Value, ""))));
-                                if (ShowRoundUp)
+                                if (availableIncludesBO)
                                     item[8] = formatN1(Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["InStkQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["CustOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["JCOrdQty"].Value, ""))) - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["BkOrdQty"].Value, ""))));
                             }
 
@@ -287,7 +287,7 @@ namespace QuasaNo
 
                                 basePrice = 0d;
                                 baseSpecialPrice = 0;
-                                useAdjustHigh = false;
+                                promoPriceUsed = false;
                                 Recordset rsCust = db.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + custCode.Replace("'", "''") + "'");
                                 CRefPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price1"].Value, "")));
                                 rPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price1"].Value, "")));
@@ -295,7 +295,7 @@ namespace QuasaNo
                                 CustomerPLvl = "";
                                 QtyPriceLevels = "";
                                 ClearCustomerPLvl = false;
-                                rPrice = CalcPrice(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, "")), rPrice, rs1, rs, rsCust, rs22, rsquik, CAdjustHigh, CFutureDate, CFutureDateF);
+                                rPrice = CalcPrice(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, "")), rPrice, rs1, rs, rsCust, rs22, rsquik, qty, CFutureDate, CFutureDateF);
                                 if (Operators.ConditionalCompareObjectEqual(rsCust.Fields["PriceLastInvoiced"].Value, true, false))
                                 {
                                     rs4 = db.OpenRecordset("Select top 1 Part,RefPrice,Price from Stktrans where Reference ='" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["CustCode"].Value, ""))).Replace("'", "''") + "' and Part ='" + Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Part"].Value, "")).Replace("'", "''") + "'  and Trntype = 'IE' and DueDate>#" + Strings.Format(DateAndTime.DateAdd("m", -3d, Operators.ConcatenateObject(rs1.Fields["PbsDate"].Value, "")), "dd/MMM/yyyy") + "# Order By DueDate Desc ");
@@ -312,12 +312,12 @@ namespace QuasaNo
                                     CustSpecialPriceOverPQty = PBS.fnTrue(Operators.ConcatenateObject(rsOption.Fields["Value"].Value, ""));
                                 rsOption.Close();
                                 if (Operators.ConditionalCompareObjectEqual(rs1.Fields["PriceLvl"].Value, true, false))
-                                    priceLevel = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, "")));
                                 else if (Operators.ConditionalCompareObjectEqual(rs22.Fields["PriceBySupplier"].Value, true, false))
-                                    priceLevel = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PrefSupp"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PrefSupp"].Value, "")));
                                 else
                                 {
-                                    priceLevel = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["GrpCode"].Value, "")));
+                                    priceGroup = Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["GrpCode"].Value, "")));
                                 }
 
                                 SQLStmt = "SELECT CustCode,Group,SubGroup,Disc,GrpPrice,Part,Price,QtyPrice,RefPrice,StartDate,EndDate,PromoCode,Brand FROM CustPrce ";
@@ -330,8 +330,8 @@ namespace QuasaNo
                                     SQLStmt = SQLStmt + " or PromoCode = '" + Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PromoAS"].Value, "")).Replace("'", "''") + "'";
                                 SQLStmt += ")";
                                 SQLStmt = SQLStmt + " and (Part = '" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Part"].Value, ""))).Replace("'", "''") + "'";
-                                if (Operators.CompareString(priceLevel, "", false) > 0)
-                                    SQLStmt = SQLStmt + " or Group = '" + priceLevel.Replace("'", "''") + "'";
+                                if (Operators.CompareString(priceGroup, "", false) > 0)
+                                    SQLStmt = SQLStmt + " or Group = '" + priceGroup.Replace("'", "''") + "'";
                                 if (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Brand"].Value, ""))), "", false) > 0)
                                     SQLStmt = SQLStmt + " or Brand = '" + Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Brand"].Value, ""))).Replace("'", "''") + "'";
                                 if (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["SubGroup"].Value, ""))), "", false) > 0 && Strings.InStr(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["SubGroup"].Value, ""))), "|", CompareMethod.Binary) == 0)
@@ -355,65 +355,65 @@ namespace QuasaNo
                                     {
                                         vSpecialPrice = rs4.GetRows(recordCount);
 
-                                        baseSpecialPrice = SpecPriceArray(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, "")), Conversions.ToString(rPrice), rs1, rs, rsCust, rs22, rsquik, vSpecialPrice, (int)Math.Round((double)CAdjustHigh), recordCount, CFutureDate, CFutureDateF);
-                                        if (!(baseSpecialPrice == (double)0))
+                                        baseSpecialPrice = SpecPriceArray(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, "")), Conversions.ToString(rPrice), rs1, rs, rsCust, rs22, rsquik, vSpecialPrice, (int)Math.Round(qty), recordCount, CFutureDate, CFutureDateF);
+                                        if (!(baseSpecialPrice == 0))
                                             rPrice = baseSpecialPrice;
                                     }
                                 }
                                 rs4.Close();
-                                string AS_1 = Strings.UCase(Strings.Mid(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), 1, 1));
-                                double AS_1_double = 0.0;
+                                string custPriceLvl = Strings.UCase(Strings.Mid(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), 1, 1));
+                                double promoPrice = 0.0;
 
                                 // Promos
                                 if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["NoPromo"].Value, false, false), Information.IsDate(Operators.ConcatenateObject(rs.Fields["ProstDate"].Value, ""))), Information.IsDate(Operators.ConcatenateObject(rs.Fields["ProFinDate"].Value, "")))))
                                 {
-                                    DateTime dt1 = Conversions.ToDate(rs.Fields["ProstDate"].Value);
-                                    DateTime dt2 = Conversions.ToDate(rs.Fields["ProFinDate"].Value);
-                                    DateTime dt3 = Conversions.ToDate(Operators.ConcatenateObject(rs1.Fields["PbsDate"].Value, ""));
+                                    DateTime promoStartDate = Conversions.ToDate(rs.Fields["ProstDate"].Value);
+                                    DateTime promoEndDate = Conversions.ToDate(rs.Fields["ProFinDate"].Value);
+                                    DateTime pricingDate = Conversions.ToDate(Operators.ConcatenateObject(rs1.Fields["PbsDate"].Value, ""));
 
                                     if (Information.IsDate(CFutureDate))
-                                        dt3 = Conversions.ToDate(CFutureDate);
-                                    if (DateTime.Compare(dt3, dt1) >= 0 & DateTime.Compare(dt3, dt2) <= 0)
+                                        pricingDate = Conversions.ToDate(CFutureDate);
+                                    if (DateTime.Compare(pricingDate, promoStartDate) >= 0 & DateTime.Compare(pricingDate, promoEndDate) <= 0)
                                     {
-                                        if (Operators.CompareString(AS_1, "F", false) > 0 & Operators.CompareString(AS_1, "L", false) < 0)
-                                            AS_1 = "A";
-                                        AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo1"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "A", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo1"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "B", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo2"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "C", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo3"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "D", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo4"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "E", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo5"].Value, "")));
-                                        if (Operators.CompareString(AS_1, "F", false) == 0)
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "F", false) > 0 & Operators.CompareString(custPriceLvl, "L", false) < 0)
+                                            custPriceLvl = "A";
+                                        promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo1"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "A", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo1"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "B", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo2"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "C", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo3"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "D", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo4"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "E", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo5"].Value, "")));
+                                        if (Operators.CompareString(custPriceLvl, "F", false) == 0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, "")));
 
                                         //Primary Supplier Price
-                                        if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["PrimarySupplierPriceF"].Value, true, false), Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, ""))) > (double)0), Operators.CompareObjectEqual(rs.Fields["PriceFRetail"].Value, true, false))))
+                                        if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["PrimarySupplierPriceF"].Value, true, false), Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, ""))) > 0), Operators.CompareObjectEqual(rs.Fields["PriceFRetail"].Value, true, false))))
                                         {
-                                            AS_1_double = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, "")));
-                                            if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) > (double)0)
+                                            promoPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Promo6"].Value, "")));
+                                            if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) > 0)
                                                 CRefPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, "")));
                                         }
                                     }
 
-                                    if (AS_1_double > (double)0 & AS_1_double < rPrice)
+                                    if (promoPrice > 0 & promoPrice < rPrice)
                                     {
-                                        useAdjustHigh = true;
-                                        rPrice = AS_1_double;
-                                        basePrice = AS_1_double;
+                                        promoPriceUsed = true;
+                                        rPrice = promoPrice;
+                                        basePrice = promoPrice;
                                         CustomerDisc = "";
                                     }
                                 }
-                                if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["PrimarySupplierPriceF"].Value, true, false), Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) > (double)0), Operators.CompareObjectEqual(rs.Fields["PriceFRetail"].Value, true, false))))
+                                if (Conversions.ToBoolean(Operators.AndObject(Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["PrimarySupplierPriceF"].Value, true, false), Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) > 0), Operators.CompareObjectEqual(rs.Fields["PriceFRetail"].Value, true, false))))
                                 {
                                     if (Operators.ConditionalCompareObjectEqual(rs1.Fields["PrntRetail"].Value, true, false))
                                         CRefPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, "")));
 
-                                    if (Conversions.ToBoolean(Operators.OrObject(!useAdjustHigh & baseSpecialPrice == (double)0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), "", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), "A", false) == 0), Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["EnforcePriceF"].Value, true, false), !useAdjustHigh | Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) < rPrice))))
+                                    if (Conversions.ToBoolean(Operators.OrObject(!promoPriceUsed & baseSpecialPrice == 0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), "", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["PriceLvl"].Value, ""))), "A", false) == 0), Operators.AndObject(Operators.CompareObjectEqual(rsCust.Fields["EnforcePriceF"].Value, true, false), !promoPriceUsed | Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, ""))) < rPrice))))
                                     {
                                         CRefPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, "")));
                                         rPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Price6"].Value, "")));
@@ -425,7 +425,7 @@ namespace QuasaNo
 
                                 // Customer Rebate
 
-                                if (retainAdjustPrice & (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Rebate"].Value, ""))) != (double)0 & Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "N", false) != 0))
+                                if (retainAdjustPrice & (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Rebate"].Value, ""))) != 0 & Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "N", false) != 0))
                                 {
                                     rPrice = rPrice * (100d - Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Rebate"].Value, "")))) / 100d;
                                     rPrice = Rounding(rPrice, 0.01);
@@ -437,7 +437,7 @@ namespace QuasaNo
 
                                 // Product Markup
 
-                                if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Markup"].Value, ""))) != (double)0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "N", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "Y", false) == 0))
+                                if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Markup"].Value, ""))) != 0 & (Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "N", false) == 0 | Operators.CompareString(Strings.Trim(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["PriceLvl"].Value, ""))), "Y", false) == 0))
                                 {
                                     DirectoryInfo Dir = new DirectoryInfo(DBLocation + "\\POLData");
                                     if (Dir.Exists)
@@ -451,14 +451,14 @@ namespace QuasaNo
 
                                 // Future dated pricing
 
-                                if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future1"].Value, ""))) > (double)0 | Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future2"].Value, ""))) > (double)0)
+                                if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future1"].Value, ""))) > 0 | Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future2"].Value, ""))) > 0)
                                 {
                                     DirectoryInfo Dir = new DirectoryInfo(DBLocation + "\\POLData");
                                     if (Dir.Exists)
                                     {
-                                        if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Cycle"].Value, ""))) == 1d & Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future1"].Value, ""))) > (double)0)
+                                        if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Cycle"].Value, ""))) == 1d & Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future1"].Value, ""))) > 0)
                                             rPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future1"].Value, "")));
-                                        if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Cycle"].Value, ""))) == 2d & Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future2"].Value, ""))) > (double)0)
+                                        if (Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rsCust.Fields["Cycle"].Value, ""))) == 2d & Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future2"].Value, ""))) > 0)
                                             rPrice = Conversion.Val(Conversions.ToString(Operators.ConcatenateObject(rs.Fields["Future2"].Value, "")));
                                     }
                                 }
