@@ -11,18 +11,18 @@ namespace QuasaNo
 
         internal string POLXCreateCOfromSODX(string DBLocation, string POLCreditenials, string dx)
         {
-            string xCreateCOfromSODx = "";
+            string result = "";
 
             string response = getLockStatus(DBLocation, "READ", "");
             if (Strings.Mid(response, 1, 1) == "!")
                 return response;
 
-            var pbetime = new Stopwatch();
+            var totalTimer = new Stopwatch();
             var polinfo = new Stopwatch();
             var prodpolcsgn = new Stopwatch();
             var prodcgn = new Stopwatch();
 
-            pbetime.Start();
+            totalTimer.Start();
             polinfo.Start();
             prodpolcsgn.Start();
             prodcgn.Start();
@@ -34,10 +34,10 @@ namespace QuasaNo
             bool Promos = false;
             string Customer = "";
             string WhsCode = "";
-            bool ps = false;
-            bool LN = false;
-            bool CS = false;
-            double gdt = 0;
+            bool availableIncludesBO = false;
+            bool priceListOnly = false;
+            bool flaggedNotes = false;
+            double specialPrice = 0;
             bool promoApplied = false;
 
             dx = dx.Replace("^", "&").Replace("`", "<");
@@ -65,28 +65,28 @@ namespace QuasaNo
                     DBLocation = "c:\\pbsvb";
 
 
-                var tpos = Convert.ToString(Strings.Chr(149));
-                var tvln = Convert.ToString(Strings.Chr(151));
-                var trec = Convert.ToString(Strings.Chr(155));
+                var tableSep = PBS.splitTables;
+                var fieldSep = PBS.splitFields;
+                var rowSep = PBS.splitRows;
 
                 dx = dx.Replace("^", "&");
 
-                dx = dx.Replace("~~", tpos);
-                dx = dx.Replace("~_", tvln);
-                dx = dx.Replace("~|", trec);
+                dx = dx.Replace("~~", tableSep);
+                dx = dx.Replace("~_", fieldSep);
+                dx = dx.Replace("~|", rowSep);
 
                 string[] ds;
-                var arr = dx.Split(Conversions.ToChar(tpos));
-                ds = arr[0].Split(Conversions.ToChar(trec));
-                var dss = arr[1].Split(Conversions.ToChar(trec));
+                var arr = dx.Split(Conversions.ToChar(tableSep));
+                ds = arr[0].Split(Conversions.ToChar(rowSep));
+                var lineRows = arr[1].Split(Conversions.ToChar(rowSep));
 
 
                 string localUser = "";
                 string localPassword = "";
                 string[] pc;
 
-                POLCreditenials = POLCreditenials.Replace("~|", trec);
-                pc = POLCreditenials.Split(Conversions.ToChar(trec));
+                POLCreditenials = POLCreditenials.Replace("~|", rowSep);
+                pc = POLCreditenials.Split(Conversions.ToChar(rowSep));
                 if (pc.Length > 1)
                 {
                     localUser = pc[0];
@@ -95,8 +95,8 @@ namespace QuasaNo
 
                 if (localUser == "" | localPassword == "")
                 {
-                    xCreateCOfromSODx = "!+Invalid User/Pwd";
-                    return xCreateCOfromSODx;
+                    result = "!+Invalid User/Pwd";
+                    return result;
                 }
 
                 polDB = DBEngine.OpenDatabase(DBLocation + "\\" + "PBS.Mdb", false, true, ";pwd=" + dbPwd);
@@ -115,46 +115,46 @@ namespace QuasaNo
                 Microsoft.Office.Interop.Access.Dao.Recordset csgninfo = polDB.OpenRecordset("CsgnArea");
                 csgninfo.Index = "Area";
 
-                var sip = "Select c.CustCode,p.OrderAccess,p.CheckAvailable,p.Warehouse,p.MaxOrderStock,p.LocalStock,p.AvailableIncludesBO";
-                sip += ",p.PriceListOnly,p.FlaggedNotes,p.ViewSales,p.DisableAccess,p.DisablePeachService,p.Rebate,p.SuppressRefPrice ";
-                sip += "from customer as c inner join polusers as p ";
-                sip += "on c.custcode = p.custcode where p.username = '" + localUser.Replace("'", "''") + "' and p.password = '" + localPassword.Replace("'", "''") + "'";
-                Microsoft.Office.Interop.Access.Dao.Recordset polu = polDB.OpenRecordset(sip);
-                if (polu.RecordCount > 0)
+                var userSql = "Select c.CustCode,p.OrderAccess,p.CheckAvailable,p.Warehouse,p.MaxOrderStock,p.LocalStock,p.AvailableIncludesBO";
+                userSql += ",p.PriceListOnly,p.FlaggedNotes,p.ViewSales,p.DisableAccess,p.DisablePeachService,p.Rebate,p.SuppressRefPrice ";
+                userSql += "from customer as c inner join polusers as p ";
+                userSql += "on c.custcode = p.custcode where p.username = '" + localUser.Replace("'", "''") + "' and p.password = '" + localPassword.Replace("'", "''") + "'";
+                Microsoft.Office.Interop.Access.Dao.Recordset polUser = polDB.OpenRecordset(userSql);
+                if (polUser.RecordCount > 0)
                 {
-                    polu.MoveFirst();
-                    if (Operators.ConditionalCompareObjectEqual(polu.Fields["DisableAccess"].Value, true, false))
+                    polUser.MoveFirst();
+                    if (Operators.ConditionalCompareObjectEqual(polUser.Fields["DisableAccess"].Value, true, false))
                         throw new Exception("+Online Portal currently disabled for this user...");
-                    if (Operators.ConditionalCompareObjectEqual(polu.Fields["DisablePeachService"].Value, true, false))
+                    if (Operators.ConditionalCompareObjectEqual(polUser.Fields["DisablePeachService"].Value, true, false))
                         throw new Exception("+Peach Service currently disabled for this user...");
-                    Customer = this.xTrim(polu.Fields["CustCode"].Value);
-                    WhsCode = this.xTrim(polu.Fields["Warehouse"].Value);
-                    LN = this.xTrue(polu.Fields["PriceListOnly"].Value);
-                    CS = this.xTrue(polu.Fields["FlaggedNotes"].Value);
-                    ps = this.xTrue(polu.Fields["AvailableIncludesBO"].Value);
+                    Customer = this.xTrim(polUser.Fields["CustCode"].Value);
+                    WhsCode = this.xTrim(polUser.Fields["Warehouse"].Value);
+                    priceListOnly = this.xTrue(polUser.Fields["PriceListOnly"].Value);
+                    flaggedNotes = this.xTrue(polUser.Fields["FlaggedNotes"].Value);
+                    availableIncludesBO = this.xTrue(polUser.Fields["AvailableIncludesBO"].Value);
                 }
 
                 if (Customer == "")
                     throw new Exception("+Customer not valid");
 
-                var action = "";
+                var priceDate = "";
                 var pbsdte = Convert.ToDateTime(pbsinfo.Fields["PbsDate"].Value + "");
 
                 var df = new object[]
                 {"RecordCount", "Part", "RefPart", "Description", "Status", "Ord", "Supp", "RefPrice", "Disc", "Price", "Total", "UID"};
-                var outLines = arr[1].Split(Conversions.ToChar(trec));
+                var outLines = arr[1].Split(Conversions.ToChar(rowSep));
                 outLines[0] = string.Join("~_", df);
 
                 string tPart;
 
                 double Ord;
 
-                for (var i = 1; i <= dss.Length - 1; i++)
+                for (var i = 1; i <= lineRows.Length - 1; i++)
                 {
                     for (var j = 0; j <= df.Length - 1; j++)
                         df[j] = "";
-                    tPart = PBS.getO(dss, i, "part");
-                    Ord = Convert.ToDouble(PBS.getO(dss, i, "ord"));
+                    tPart = PBS.getO(lineRows, i, "part");
+                    Ord = Convert.ToDouble(PBS.getO(lineRows, i, "ord"));
                     bOrd = Convert.ToSingle(Ord);
 
                     if (tPart.Length > 0)
@@ -169,37 +169,37 @@ namespace QuasaNo
                         prodpolcsgn.Stop();
 
                         basePrice = 0;
-                        gdt = 0;
+                        specialPrice = 0;
                         promoApplied = false;
-                        var bCapp = 0.00d;
+                        var linePrice = 0.00d;
 
-                        var pfinv = polDB.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + Customer.Replace("'", "''") + "'");
+                        var custPricing = polDB.OpenRecordset("Select CustCode, PriceLvl, PriceAs, PriceAs2,PromoAS, Rebate, GSTExempt, NoPromo, PriceLastInvoiced,OverRideF8,Cycle,PrimarySupplierPriceF,EnforcePriceF from Customer where Custcode = '" + Customer.Replace("'", "''") + "'");
                         CRefPrice = Conversion.Val(prodInfo.Fields["Price1"].Value + "");
-                        bCapp = Conversion.Val(prodInfo.Fields["Price1"].Value + "");
+                        linePrice = Conversion.Val(prodInfo.Fields["Price1"].Value + "");
                         CustomerDisc = "";
                         CustomerPLvl = "";
                         QtyPriceLevels = "";
                         ClearCustomerPLvl = false;
-                        bCapp = CalcPrice(pfinv.Fields["PriceLvl"].Value + "", bCapp, pbsinfo, prodInfo, pfinv, pbsfo, busInfo, bOrd, action, Promos);
+                        linePrice = CalcPrice(custPricing.Fields["PriceLvl"].Value + "", linePrice, pbsinfo, prodInfo, custPricing, pbsfo, busInfo, bOrd, priceDate, Promos);
 
-                        if (Operators.ConditionalCompareObjectEqual(pfinv.Fields["PriceLastInvoiced"].Value, true, false))
+                        if (Operators.ConditionalCompareObjectEqual(custPricing.Fields["PriceLastInvoiced"].Value, true, false))
                         {
                             Microsoft.Office.Interop.Access.Dao.Recordset pli = polDB.OpenRecordset("Select top 1 Part,RefPrice,Price from Stktrans where Reference ='" 
-                                + Strings.Trim(pfinv.Fields["CustCode"].Value + "").Replace("'", "''") + "' and Part ='" + (prodInfo.Fields["Part"].Value + "").Replace("'", "''") + "'" 
+                                + Strings.Trim(custPricing.Fields["CustCode"].Value + "").Replace("'", "''") + "' and Part ='" + (prodInfo.Fields["Part"].Value + "").Replace("'", "''") + "'" 
                                 + "  and Trntype = 'IE' and DueDate>#" + Strings.Format(DateAndTime.DateAdd("m", -3, Convert.ToDateTime(pbsinfo.Fields["PbsDate"].Value + "")), "dd/MMM/yyyy") + "# Order By DueDate Desc ");
                             if (pli.RecordCount > 0)
                             {
                                 CRefPrice = Conversion.Val(pli.Fields["RefPrice"].Value + "");
-                                bCapp = Conversion.Val(pli.Fields["Price"].Value + "");
+                                linePrice = Conversion.Val(pli.Fields["Price"].Value + "");
                             }
                             pli.Close();
-                        } // if pfinv.Fields("PriceLastInvoiced").Value = True Then
+                        } // if custPricing.Fields("PriceLastInvoiced").Value = True Then
 
                         CustSpecialPriceOverPQty = false;
-                        var polssp = polDB.OpenRecordset("Select top 1 [value] from userlist where field = 'option_CustSpecialPriceOverPQty'");
-                        if (polssp.RecordCount > 0)
-                            CustSpecialPriceOverPQty = PBS.fnTrue(polssp.Fields["Value"].Value + "");
-                        polssp.Close();
+                        var optionRs = polDB.OpenRecordset("Select top 1 [value] from userlist where field = 'option_CustSpecialPriceOverPQty'");
+                        if (optionRs.RecordCount > 0)
+                            CustSpecialPriceOverPQty = PBS.fnTrue(optionRs.Fields["Value"].Value + "");
+                        optionRs.Close();
 
 
                         string lvl;
@@ -212,13 +212,13 @@ namespace QuasaNo
 
 
                         var str = "SELECT CustCode,Group,SubGroup,Disc,GrpPrice,Part,Price,QtyPrice,RefPrice,StartDate,EndDate,PromoCode,Brand FROM CustPrce ";
-                        str += "WHERE ((CustCode = '" + Strings.Trim(pfinv.Fields["Custcode"].Value + "").Replace("'", "''") + "'";
-                        if (Strings.Trim(pfinv.Fields["PriceAs"].Value + "") != "")
-                            str = str + " or CustCode = '" + (pfinv.Fields["PriceAs"].Value + "").Replace("'", "''") + "'";
-                        if (Strings.Trim(pfinv.Fields["PriceAs2"].Value + "") != "")
-                            str = str + " or CustCode = '" + (pfinv.Fields["PriceAs2"].Value + "").Replace("'", "''") + "'";
-                        if (Strings.Trim(pfinv.Fields["PromoAS"].Value + "") != "")
-                            str = str + " or PromoCode = '" + (pfinv.Fields["PromoAS"].Value + "").Replace("'", "''") + "'";
+                        str += "WHERE ((CustCode = '" + Strings.Trim(custPricing.Fields["Custcode"].Value + "").Replace("'", "''") + "'";
+                        if (Strings.Trim(custPricing.Fields["PriceAs"].Value + "") != "")
+                            str = str + " or CustCode = '" + (custPricing.Fields["PriceAs"].Value + "").Replace("'", "''") + "'";
+                        if (Strings.Trim(custPricing.Fields["PriceAs2"].Value + "") != "")
+                            str = str + " or CustCode = '" + (custPricing.Fields["PriceAs2"].Value + "").Replace("'", "''") + "'";
+                        if (Strings.Trim(custPricing.Fields["PromoAS"].Value + "") != "")
+                            str = str + " or PromoCode = '" + (custPricing.Fields["PromoAS"].Value + "").Replace("'", "''") + "'";
                         str += ")";
                         str = str + " and (Part = '" + Strings.Trim(prodInfo.Fields["Part"].Value + "").Replace("'", "''") + "'";
                         if (lvl != "")
@@ -233,33 +233,33 @@ namespace QuasaNo
                         var cp = polDB.OpenRecordset(str);
                         prodcgn.Stop();
 
-                        var cmpsNg = 0;
+                        var specialCount = 0;
                         if (cp.RecordCount > 0)
                         {
                             cp.MoveLast(0);
                             cp.MoveFirst();
-                            cmpsNg = cp.RecordCount;
-                            var rows = new object();
+                            specialCount = cp.RecordCount;
+                            object rows;
 
-                            if (cmpsNg > 0)
+                            if (specialCount > 0)
                             {
-                                rows = cp.GetRows(cmpsNg);
-                                gdt = SpecPriceArray(pfinv.Fields["PriceLvl"].Value + "", Conversions.ToString(bCapp), pbsinfo, prodInfo, pfinv, pbsfo, busInfo, rows, (int)Math.Round(bOrd), cmpsNg, action, Promos);
-                                if (gdt != 0)
-                                    bCapp = gdt;
+                                rows = cp.GetRows(specialCount);
+                                specialPrice = SpecPriceArray(custPricing.Fields["PriceLvl"].Value + "", Conversions.ToString(linePrice), pbsinfo, prodInfo, custPricing, pbsfo, busInfo, rows, (int)Math.Round(bOrd), specialCount, priceDate, Promos);
+                                if (specialPrice != 0)
+                                    linePrice = specialPrice;
                             }
                         }
 
                         cp.Close();
-                        var tPriLvl = Strings.UCase(Strings.Mid(Strings.Trim(pfinv.Fields["PriceLvl"].Value + ""), 1, 1));
+                        var tPriLvl = Strings.UCase(Strings.Mid(Strings.Trim(custPricing.Fields["PriceLvl"].Value + ""), 1, 1));
                         double promo = 0;
-                        if (Operators.ConditionalCompareObjectEqual(pfinv.Fields["NoPromo"].Value, false, false) & Information.IsDate(prodInfo.Fields["ProstDate"].Value + "") & Information.IsDate(prodInfo.Fields["ProFinDate"].Value + ""))
+                        if (Operators.ConditionalCompareObjectEqual(custPricing.Fields["NoPromo"].Value, false, false) & Information.IsDate(prodInfo.Fields["ProstDate"].Value + "") & Information.IsDate(prodInfo.Fields["ProFinDate"].Value + ""))
                         {
-                            DateTime pst = Convert.ToDateTime(prodInfo.Fields["ProstDate"].Value);
-                            DateTime pfin = Convert.ToDateTime(prodInfo.Fields["ProFinDate"].Value);
-                            if (Information.IsDate(action))
-                                pbsdte = Convert.ToDateTime(action);
-                            if (DateTime.Compare(pbsdte, pst) >= 0 && DateTime.Compare(pbsdte, pfin) <= 0)
+                            DateTime promoStart = Convert.ToDateTime(prodInfo.Fields["ProstDate"].Value);
+                            DateTime promoEnd = Convert.ToDateTime(prodInfo.Fields["ProFinDate"].Value);
+                            if (Information.IsDate(priceDate))
+                                pbsdte = Convert.ToDateTime(priceDate);
+                            if (DateTime.Compare(pbsdte, promoStart) >= 0 && DateTime.Compare(pbsdte, promoEnd) <= 0)
                             {
                                 if (Operators.CompareString(tPriLvl, "F", false) > 0 & Operators.CompareString(tPriLvl, "L", false) < 0)
                                     tPriLvl = "A"; // levels after F and before L use A
@@ -276,30 +276,30 @@ namespace QuasaNo
                                     promo = Conversion.Val(prodInfo.Fields["Promo5"].Value + "");
                                 if (Strings.UCase(tPriLvl) == "F")
                                     promo = Conversion.Val(prodInfo.Fields["Promo6"].Value + "");
-                                if (Operators.ConditionalCompareObjectEqual(pfinv.Fields["PrimarySupplierPriceF"].Value, true, false) & Conversion.Val(prodInfo.Fields["Promo6"].Value + "") > 0 & Operators.ConditionalCompareObjectEqual(prodInfo.Fields["PriceFRetail"].Value, true, false))
+                                if (Operators.ConditionalCompareObjectEqual(custPricing.Fields["PrimarySupplierPriceF"].Value, true, false) & Conversion.Val(prodInfo.Fields["Promo6"].Value + "") > 0 & Operators.ConditionalCompareObjectEqual(prodInfo.Fields["PriceFRetail"].Value, true, false))
                                 {
                                     promo = Conversion.Val(prodInfo.Fields["Promo6"].Value + "");
                                     if (Conversion.Val(prodInfo.Fields["Price6"].Value + "") > 0)
                                         CRefPrice = Conversion.Val(prodInfo.Fields["Price6"].Value + "");
                                 }
                             }
-                            if (promo > 0 && promo < bCapp)
+                            if (promo > 0 && promo < linePrice)
                             {
                                 promoApplied = true;
-                                bCapp = promo;
+                                linePrice = promo;
                                 basePrice = promo;
                                 CustomerDisc = "";
                             }
                         } // if NoPromo
-                        if (Operators.ConditionalCompareObjectEqual(pfinv.Fields["PrimarySupplierPriceF"].Value, true, false) & Conversion.Val(prodInfo.Fields["Price6"].Value + "") > 0 & Operators.ConditionalCompareObjectEqual(prodInfo.Fields["PriceFRetail"].Value, true, false))
+                        if (Operators.ConditionalCompareObjectEqual(custPricing.Fields["PrimarySupplierPriceF"].Value, true, false) & Conversion.Val(prodInfo.Fields["Price6"].Value + "") > 0 & Operators.ConditionalCompareObjectEqual(prodInfo.Fields["PriceFRetail"].Value, true, false))
                         {
                             if (Operators.ConditionalCompareObjectEqual(pbsinfo.Fields["PrntRetail"].Value, true, false))
                                 CRefPrice = Conversion.Val(prodInfo.Fields["Price6"].Value + "");
-                            if ((promoApplied == false & gdt == 0 & (Strings.Trim(pfinv.Fields["PriceLvl"].Value + "") == "" | Strings.Trim(pfinv.Fields["PriceLvl"].Value + "") == "A")) | (Operators.ConditionalCompareObjectEqual(pfinv.Fields["EnforcePriceF"].Value, true, false) & (promoApplied == false | Conversion.Val(prodInfo.Fields["Price6"].Value + "") < bCapp)))
+                            if ((promoApplied == false & specialPrice == 0 & (Strings.Trim(custPricing.Fields["PriceLvl"].Value + "") == "" | Strings.Trim(custPricing.Fields["PriceLvl"].Value + "") == "A")) | (Operators.ConditionalCompareObjectEqual(custPricing.Fields["EnforcePriceF"].Value, true, false) & (promoApplied == false | Conversion.Val(prodInfo.Fields["Price6"].Value + "") < linePrice)))
                             {
                                 CRefPrice = Conversion.Val(prodInfo.Fields["Price6"].Value + "");
-                                bCapp = Conversion.Val(prodInfo.Fields["Price6"].Value + "");
-                                basePrice = bCapp;
+                                linePrice = Conversion.Val(prodInfo.Fields["Price6"].Value + "");
+                                basePrice = linePrice;
                                 CustomerDisc = "";
                                 CustomerPLvl = "";
                             }
@@ -310,8 +310,8 @@ namespace QuasaNo
                             var dFilePath = new System.IO.DirectoryInfo(DBLocation + "\\POLData");
                             if (dFilePath.Exists)
                             {
-                                bCapp = (bCapp * (100 + Conversion.Val(prodInfo.Fields["Markup"].Value + ""))) / 100;
-                                bCapp = Rounding(bCapp, 0.01);
+                                linePrice = (linePrice * (100 + Conversion.Val(prodInfo.Fields["Markup"].Value + ""))) / 100;
+                                linePrice = Rounding(linePrice, 0.01);
                                 basePrice = (basePrice * (100 + Conversion.Val(prodInfo.Fields["Markup"].Value + ""))) / 100;
                                 basePrice = Rounding(basePrice, 0.01);
                             }
@@ -322,18 +322,18 @@ namespace QuasaNo
                             var dFilePath = new System.IO.DirectoryInfo(DBLocation + "\\POLData");
                             if (dFilePath.Exists)
                             {
-                                if (Conversion.Val(pfinv.Fields["Cycle"].Value + "") == 1 & Conversion.Val(prodInfo.Fields["Future1"].Value + "") > 0)
-                                    bCapp = Conversion.Val(prodInfo.Fields["Future1"].Value + "");
-                                if (Conversion.Val(pfinv.Fields["Cycle"].Value + "") == 2 & Conversion.Val(prodInfo.Fields["Future2"].Value + "") > 0)
-                                    bCapp = Conversion.Val(prodInfo.Fields["Future2"].Value + "");
+                                if (Conversion.Val(custPricing.Fields["Cycle"].Value + "") == 1 & Conversion.Val(prodInfo.Fields["Future1"].Value + "") > 0)
+                                    linePrice = Conversion.Val(prodInfo.Fields["Future1"].Value + "");
+                                if (Conversion.Val(custPricing.Fields["Cycle"].Value + "") == 2 & Conversion.Val(prodInfo.Fields["Future2"].Value + "") > 0)
+                                    linePrice = Conversion.Val(prodInfo.Fields["Future2"].Value + "");
                             }
                         }
 
-                        if (CRefPrice < bCapp)
-                            CRefPrice = bCapp;
+                        if (CRefPrice < linePrice)
+                            CRefPrice = linePrice;
 
-                        pfinv.Close();
-                        var bCapppost = bCapp * Ord; // sub total for line
+                        custPricing.Close();
+                        var lineTotal = linePrice * Ord; // sub total for line
                         df[0] = i + 1;
                         df[1] = Strings.Trim(prodInfo.Fields["Part"].Value + "");
                         df[2] = "";
@@ -343,8 +343,8 @@ namespace QuasaNo
                         df[6] = Ord;
                         df[7] = CRefPrice;
                         df[8] = "";
-                        df[9] = bCapp;
-                        df[10] = bCapppost;
+                        df[9] = linePrice;
+                        df[10] = lineTotal;
                         df[11] = 0;
                         outLines[i] = string.Join("~_", df);
                     } // if tPart
@@ -356,7 +356,7 @@ namespace QuasaNo
                     throw new Exception("+Customer not found");
 
                 var head = new string[44];
-                var first = new string[2];
+                var headerRows = new string[2];
                 head[0] = "UID";
                 head[1] = "CustCode";
                 head[2] = "BillTo";
@@ -401,15 +401,15 @@ namespace QuasaNo
                 head[41] = "DeptCode";
                 head[42] = "GLCode";
                 head[43] = "Email";
-                first[0] = string.Join("~_", head);
+                headerRows[0] = string.Join("~_", head);
 
                 var sBillTo = Customer;
                 if (this.xTrim(custInfo.Fields["BillTo"].Value) != "")
                     sBillTo = this.xTrim(custInfo.Fields["BillTo"].Value);
-                var ncour = this.xTrim(custInfo.Fields["Courier"].Value);
-                var popu = Convert.ToDateTime(PBS.getO(ds, 1, "DueDate"));
-                if (DateTime.Compare(popu, pbsdte) < 0)
-                    popu = pbsdte;
+                var courier = this.xTrim(custInfo.Fields["Courier"].Value);
+                var dueDate = Convert.ToDateTime(PBS.getO(ds, 1, "DueDate"));
+                if (DateTime.Compare(dueDate, pbsdte) < 0)
+                    dueDate = pbsdte;
 
                 head[0] = 0 + "";
                 head[1] = Customer;
@@ -424,10 +424,10 @@ namespace QuasaNo
                 head[10] = PBS.getO(ds, 1, "DelAd3");
                 head[11] = "0";
                 head[12] = PBS.getO(ds, 1, "OrderNo");
-                head[13] = Conversions.ToString(popu);
+                head[13] = Conversions.ToString(dueDate);
                 head[14] = PBS.getO(ds, 1, "Reference");
                 head[15] = this.xTrim(custInfo.Fields["Salesman"].Value);
-                head[16] = ncour;
+                head[16] = courier;
                 head[17] = "";
                 head[18] = "";
                 head[19] = "";
@@ -455,12 +455,12 @@ namespace QuasaNo
                 head[41] = "";
                 head[42] = "";
                 head[43] = "";
-                first[1] = string.Join("~_", head);
+                headerRows[1] = string.Join("~_", head);
 
-                var h9 = string.Join("~|", first);
-                var l9 = string.Join("~|", outLines);
+                var headerTable = string.Join("~|", headerRows);
+                var linesTable = string.Join("~|", outLines);
 
-                var hl = h9 + "~~" + l9;
+                var orderDx = headerTable + "~~" + linesTable;
 
                 pbsinfo.Close();
                 pbsfo.Close();
@@ -468,16 +468,15 @@ namespace QuasaNo
                 prodsInfo.Close();
                 prodInfo.Close();
                 altInfo.Close();
-                polu.Close();
+                polUser.Close();
                 csgninfo.Close();
                 custInfo.Close();
                 polDB.Close();
 
-                pbetime.Stop();
-                var retVal = UpdateCustomerOrderDX(hl, DBLocation);
+                totalTimer.Stop();
+                return UpdateCustomerOrderDX(orderDx, DBLocation);
 
 
-                return retVal;
             }
             catch (Exception exc)
             {
@@ -485,9 +484,9 @@ namespace QuasaNo
                 if (polDB != null)
                     polDB.Close();
 
-                xCreateCOfromSODx = "!" + exc.Message;
+                result = "!" + exc.Message;
             } // Try catch
-            return xCreateCOfromSODx;
+            return result;
         }
     }
 

@@ -60,7 +60,7 @@ namespace QuasaNo
                 double pweight;
                 double weight;
                 double Labour;
-                double GST;
+                double TaxF;
                 double TaxG;
                 double FreightGST;
                 double LineTotal;
@@ -140,13 +140,13 @@ namespace QuasaNo
 
                             Labour = 0;
                             FreightGST = 0;
-                            GST = 0;
+                            TaxF = 0;
                             // Freight GST is Freight divided by PrimaryGSTRate, not multiplied by
                             // a percentage, so PrimaryGSTRate is treated here as a divisor; with
                             // 10 it turns freight 50 into 5.
                             Freight = PBS.xVal(PboSet.Fields["Freight"].Value);
                             if (Freight != 0 & Operators.ConditionalCompareObjectEqual(Custset.Fields["GSTExempt"].Value, false, false))
-                                FreightGST = Conversion.Val(Freight) / PrimaryGSTRate;
+                                FreightGST = Freight / PrimaryGSTRate;
 
                             GrossProfit = 0;
                             weight = 0;
@@ -187,11 +187,11 @@ namespace QuasaNo
                                 taxstring = PBS.xTrim(stktransrec.Fields["TaxCode"].Value);
                                 double taxpc;
                                 // taxpc is a percentage, for example 15 for 15%.
-                                taxpc = Conversions.ToDouble(TaxpcDAO(taxstring));
+                                taxpc = TaxpcDAO(taxstring);
                                 // TaxG and the F total (written to TaxF) add up the gross line
                                 // value by tax code, whatever GSTInvPrice is set to.
                                 if (taxstring == "G") TaxG = TaxG + misc;
-                                if (taxstring == "F") GST = GST + misc;
+                                if (taxstring == "F") TaxF = TaxF + misc;
 
                                 nsupp = 0;
                                 PartNumber = PBS.xTrim(stktransrec.Fields["Part"].Value);
@@ -253,10 +253,10 @@ namespace QuasaNo
 
                             // An EXEMPT tax number moves the whole subtotal into the F bucket and
                             // zeroes G. SalesTax still includes FreightGST here.
-                            if (Strings.Trim(PBS.getO(pbsO,1,"TaxNumber")) == "EXEMPT") { TaxG = 0; GST = SubTotal; }
+                            if (Strings.Trim(PBS.getO(pbsO,1,"TaxNumber")) == "EXEMPT") { TaxG = 0; TaxF = SubTotal; }
 
                             TaxG = PBS.Rounding(TaxG,0.01f);
-                            GST = PBS.Rounding(GST,0.01f);
+                            TaxF = PBS.Rounding(TaxF,0.01f);
                             SalesTax = PBS.Rounding(SalesTax + FreightGST,0.01f);
                             // Labour and freight are added outside SubTotal, so Parts and SubTotal
                             // hold product lines only.
@@ -272,7 +272,7 @@ namespace QuasaNo
                             PboSet.Fields["UnPaid"].Value = UnPaid;
                             PboSet.Fields["Parts"].Value = SubTotal;
                             PboSet.Fields["TaxG"].Value = TaxG;
-                            PboSet.Fields["TaxF"].Value = GST;
+                            PboSet.Fields["TaxF"].Value = TaxF;
                             PboSet.Fields["COGS"].Value = COGS;
                             PboSet.Fields["NSCOGS"].Value = NSCOGS;
                             PboSet.Fields["Profit"].Value = GrossProfit;
