@@ -53,7 +53,7 @@ http {
     server {
         listen 127.0.0.1:$HTTP_PORT;
         listen 127.0.0.1:80;
-        root $ROOT/001_QuasaNo;
+        root $ROOT/QuasaNo;
         rewrite (?i)^/peachonline/peachonlineserver\.aspx\$ /peachonline/PeachOnlineServer.aspx last;
         location / {
             fastcgi_pass 127.0.0.1:$FCGI_PORT;
@@ -68,8 +68,8 @@ http {
     }
 }
 CONF
-    LD_PRELOAD="$ROOT/001_QuasaNo/bin/libwinpath.so" setsid fastcgi-mono-server4 \
-        "/applications=/peachonline:$ROOT/001_QuasaNo,/ipad:$ROOT/stubs/portal" /socket=tcp:127.0.0.1:$FCGI_PORT \
+    LD_PRELOAD="$ROOT/QuasaNo/bin/libwinpath.so" setsid fastcgi-mono-server4 \
+        "/applications=/peachonline:$ROOT/QuasaNo,/ipad:$ROOT/stubs/portal" /socket=tcp:127.0.0.1:$FCGI_PORT \
         > "$RUN/logs/fastcgi.log" 2>&1 < /dev/null &
     echo $! > "$RUN/fastcgi.pid"
     nginx -c "$RUN/nginx.conf"
@@ -85,7 +85,7 @@ case "${1:-}" in
     test)
         install; build; start
         trap stop EXIT
-        LD_PRELOAD="$ROOT/001_QuasaNo/bin/libwinpath.so" dotnet test "$ROOT/tests/QuasaNo.Tests.csproj" --no-build
+        LD_PRELOAD="$ROOT/QuasaNo/bin/libwinpath.so" dotnet test "$ROOT/tests/QuasaNo.Tests.csproj" --no-build
         ;;
     start) install; build; start; echo "serving http://127.0.0.1:$HTTP_PORT/peachonline/peachonlineserver.aspx (stop: ./run.sh stop)" ;;
     stop) stop ;;

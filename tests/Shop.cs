@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Mono.Data.Sqlite;
 
-/// <summary>Makes shop folders for the tests: databases from the schema in 001_QuasaNo/App_Data plus test rows.</summary>
+/// <summary>Makes shop folders for the tests: databases from the schema in QuasaNo/App_Data plus test rows.</summary>
 static class Shop
 {
     public static readonly string Site = FindSite();
@@ -11,8 +11,8 @@ static class Shop
     static string FindSite()
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "001_QuasaNo"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-        return Path.Combine(dir, "001_QuasaNo");
+        while (!Directory.Exists(Path.Combine(dir, "QuasaNo"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        return Path.Combine(dir, "QuasaNo");
     }
 
     /// <summary>A new shop folder whose pbs.mdb holds the schema and the given rows.</summary>
